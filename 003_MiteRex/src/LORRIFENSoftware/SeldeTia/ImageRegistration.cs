@@ -1,0 +1,67 @@
+using System;
+using System.Linq;
+using Emgu.CV.Features2D;
+using Emgu.CV.Structure;
+using Emgu.CV;
+using Emgu.CV.CvEnum;
+using Emgu.CV.Util;
+using Emgu.CV.XImgproc;
+using System.Windows.Shapes;
+using System.Drawing;
+using System.Windows;
+using Emgu.CV.XFeatures2D;
+
+
+public class ImageRegistration
+{
+    public static void CalculateRotationAndDistance(Mat stationaryImage, Mat movingImage, out float rotationAngle, out System.Drawing.PointF translation)
+    {
+        rotationAngle = 0.0f;
+        translation = System.Drawing.PointF.Empty;
+
+        // Convert images to grayscale
+        Mat grayStationaryImage = new Mat();
+        Mat grayMovingImage = new Mat();
+
+        CvInvoke.CvtColor(stationaryImage, grayStationaryImage, ColorConversion.Bgr2Gray);
+        CvInvoke.CvtColor(movingImage, grayMovingImage, ColorConversion.Bgr2Gray);
+
+        // Detect keypoints using the SIFT detector
+        SIFT detector = new SIFT(nFeatures: 500, nOctaveLayers: 4, contrastThreshold: 2.0, edgeThreshold: 10.0, sigma: 1.6);
+        VectorOfKeyPoint keypointModel = new VectorOfKeyPoint();
+        VectorOfKeyPoint keypointObserved = new VectorOfKeyPoint();
+        detector.DetectAndCompute(grayStationaryImage, null, keypointModel, null, false);
+        detector.DetectAndCompute(grayMovingImage, null, keypointObserved, null, false);
+
+        // Match using the BFMatcher
+        BFMatcher matcher = new BFMatcher(DistanceType.L2, false);
+        VectorOfVectorOfDMatch matches = new VectorOfVectorOfDMatch();
+        matcher.Add(keypointModel);
+        matcher.KnnMatch(keypointObserved, matches, 2, null, false);
+
+        // Compute homography from the voted matches
+        Mat mask = new Mat(matches.Size, 1, DepthType.Cv8U, 1);
+        mask.SetTo(new MCvScalar(255));
+        Features2DToolbox.VoteForSizeAndOrientation(keypointModel, keypointObserved, matches, mask, 1.5, 20);
+        Mat homography = Features2DToolbox.GetHomographyMatrixFromMatchedFeatures(keypointModel, keypointObserved, matches, mask, 2);
+
+        if (homography != null)
+        {
+            // Initialize the region to draw
+            System.Drawing.Rectangle rect = new System.Drawing.Rectangle(System.Drawing.Point.Empty, stationaryImage.GetInputArray().GetSize());
+            System.Drawing.PointF[] points = new System.Drawing.PointF[]
+            {
+                    new System.Drawing.PointF(rect.Left, rect.Bottom),
+                    new System.Drawing.PointF(rect.Right, rect.Bottom),
+                    new System.Drawing.PointF(rect.Right, rect.Top),
+                    new System.Drawing.PointF(rect.Left, rect.Top)
+            };
+
+
+
+            // Transform the region to draw
+            points = CvInvoke.PerspectiveTransform(points, homography);
+        }
+
+    }
+}

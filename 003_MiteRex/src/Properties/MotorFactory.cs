@@ -1,0 +1,10 @@
+namespace MiteRex.Properties
+{
+    public enum MotorTypes
+    {
+        CoolMuscle,
+        Faulhauber,
+        Simulation,
+        Indigo
+    }
+}

@@ -1,0 +1,13 @@
+using System.Xml.Serialization;
+
+namespace MiteRex.Properties
+{
+    public class FilterProperties
+    {
+
+        public bool isConnected = false;
+        public int FilterPosition = 0;
+
+    }
+
+}
