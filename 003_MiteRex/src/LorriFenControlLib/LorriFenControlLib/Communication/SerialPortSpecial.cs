@@ -1,5 +1,6 @@
 using System;
 using System.IO.Ports;
+using System.Threading;
 
 namespace MiteRex
 {
@@ -30,6 +31,59 @@ namespace MiteRex
             Parity = parity;
             DataBits = dataBits;
             StopBits = stopBits;
+        }
+
+        // Mono never raises DataReceived, and its ReadExisting() on an empty buffer waits ReadTimeout and throws:
+        // under Mono this port raises DataReceived itself (e = null) and ReadExisting() returns "" at once.
+        private static readonly bool OnMono = Type.GetType("Mono.Runtime") != null;
+        private SerialDataReceivedEventHandler dataReceived;
+        private Thread poller;
+
+        public new event SerialDataReceivedEventHandler DataReceived
+        {
+            add { if (OnMono) dataReceived += value; else base.DataReceived += value; }
+            remove { if (OnMono) dataReceived -= value; else base.DataReceived -= value; }
+        }
+
+        public new void Open()
+        {
+            base.Open();
+            if (OnMono)
+            {
+                poller = new Thread(RaiseDataReceived) { IsBackground = true };
+                poller.Start();
+            }
+        }
+
+        public new string ReadExisting()
+        {
+            return OnMono && BytesToRead == 0 ? "" : base.ReadExisting();
+        }
+
+        // One event per line or burst waiting: again at once while the handlers take bytes, else when more arrive.
+        private void RaiseDataReceived()
+        {
+            int untaken = 0;
+            try
+            {
+                while (poller == Thread.CurrentThread && IsOpen)
+                {
+                    int waiting = BytesToRead;
+                    if (waiting != untaken && waiting > 0 && dataReceived != null)
+                    {
+                        dataReceived(this, null);
+                        untaken = BytesToRead < waiting ? 0 : waiting;
+                    }
+                    else
+                    {
+                        untaken = Math.Min(untaken, waiting);
+                        Thread.Sleep(10);
+                    }
+                }
+            }
+            catch (InvalidOperationException)
+            {
+            }
         }
 
         public event EventHandler<string> WriteInvoked;
