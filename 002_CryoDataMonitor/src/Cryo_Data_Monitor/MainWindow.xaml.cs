@@ -2,8 +2,6 @@ using Microsoft.Win32;
 using MiteRex.HighLevelDeviceControl;
 using Syncfusion.UI.Xaml.Grid;
 using Syncfusion.UI.Xaml.Grid.Converter;
-using Syncfusion.UI.Xaml.Grid.Helpers;
-using Syncfusion.UI.Xaml.Grid.Printing;
 using Syncfusion.Windows.Shared;
 using Syncfusion.XlsIO;
 using System;
