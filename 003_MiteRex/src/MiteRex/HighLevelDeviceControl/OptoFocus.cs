@@ -1,4 +1,3 @@
-using AForge.Video.DirectShow;
 using Emgu.CV;
 using Emgu.CV.CvEnum;
 using Emgu.CV.Structure;
