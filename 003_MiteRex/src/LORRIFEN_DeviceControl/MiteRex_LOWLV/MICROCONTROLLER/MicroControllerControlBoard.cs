@@ -62,13 +62,13 @@ namespace MiteRex.LowLevelDeviceControl
         {
             switch (readType)
             {
-                case ControllerReadType.XY:
+                case ControllerReadType.XY_Stage:
                     MicroControllerPort.WriteLine("#ModeXY");
                     break;
-                case ControllerReadType.ZSTREAM:
+                case ControllerReadType.Z_Stage:
                     MicroControllerPort.WriteLine("#ModeZS");
                     break;
-                case ControllerReadType.XSTREAM:
+                case ControllerReadType.X_Stage:
                     MicroControllerPort.WriteLine("#ModeXS");
                     break;
 

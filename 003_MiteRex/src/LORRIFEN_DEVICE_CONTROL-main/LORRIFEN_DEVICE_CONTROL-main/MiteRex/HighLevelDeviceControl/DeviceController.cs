@@ -10,7 +10,7 @@ namespace MiteRex.HighLevelDeviceControl
         public Properties.ControllerProperties Properties=new Properties.ControllerProperties();
         public flags EventFlags=new flags();
         private MicroControllerControlBoard controlBoard=new MicroControllerControlBoard();
-        private SerialPortSpecial MicroController;
+        private SerialPortSpecial MicroController = new SerialPortSpecial();
         private Timer timerFlags=new Timer();
         public int Init(ref String ID_ERROR, String COMPORT)
         {
