@@ -11,7 +11,7 @@ namespace MiteRex.HighLevelDeviceControl
 
         public SIM(string portName, int baudRate)
         {
-            serialPort = new SerialPortSpecial(portName, baudRate, Parity.Even, 1, StopBits.One);
+            serialPort = new SerialPortSpecial(portName, baudRate, Parity.Even, 8, StopBits.One);
             serialPort.DataReceived += new SerialDataReceivedEventHandler(SerialPort_DataReceived);
             serialPort.Open();
         }
