@@ -39,22 +39,24 @@ namespace Emgu.CV
         readonly bool _owned;
         readonly Action<OpenCvSharp.Mat> _commit;
         readonly IntPtr _data;
-        internal InputArray(OpenCvSharp.Mat m, bool owned, Action<OpenCvSharp.Mat> commit = null) { M = m; _owned = owned; _commit = commit; _data = m.Data; }
+        readonly object _keep; // the pinned pixels a view points at
+        internal InputArray(OpenCvSharp.Mat m, bool owned, Action<OpenCvSharp.Mat> commit = null, object keep = null) { M = m; _owned = owned; _commit = commit; _data = m.Data; _keep = keep; }
         public Size GetSize(int idx = -1) => new Size(M.Cols, M.Rows);
         public void Dispose()
         {
             if (_commit != null && M.Data != _data) _commit(M);
             if (_owned) M.Dispose();
+            GC.KeepAlive(_keep);
         }
     }
 
     public class OutputArray : InputArray
     {
-        internal OutputArray(OpenCvSharp.Mat m, bool owned, Action<OpenCvSharp.Mat> commit = null) : base(m, owned, commit) { }
+        internal OutputArray(OpenCvSharp.Mat m, bool owned, Action<OpenCvSharp.Mat> commit = null, object keep = null) : base(m, owned, commit, keep) { }
     }
 
     public class InputOutputArray : OutputArray
     {
-        internal InputOutputArray(OpenCvSharp.Mat m, bool owned, Action<OpenCvSharp.Mat> commit = null) : base(m, owned, commit) { }
+        internal InputOutputArray(OpenCvSharp.Mat m, bool owned, Action<OpenCvSharp.Mat> commit = null, object keep = null) : base(m, owned, commit, keep) { }
     }
 }

@@ -56,19 +56,19 @@ namespace Emgu.CV
             get
             {
                 var r = new Image<Gray, TDepth>(Width, Height);
-                using (var s = View()) using (var d = r.View()) Cv2.ExtractChannel(s, d, channel);
+                using (var s = GetInputArray()) using (var d = r.GetOutputArray()) Cv2.ExtractChannel(s.M, d.M, channel);
                 return r;
             }
         }
 
         public Image<TOtherColor, TOtherDepth> Convert<TOtherColor, TOtherDepth>() where TOtherColor : struct, IColor where TOtherDepth : new()
         {
-            using (var s = View()) return new Image<TOtherColor, TOtherDepth>(s, typeof(TColor));
+            using (var s = GetInputArray()) return new Image<TOtherColor, TOtherDepth>(s.M, typeof(TColor));
         }
         public Image<TColor, TDepth> Copy()
         {
             var r = new Image<TColor, TDepth>(Width, Height);
-            using (var s = View()) using (var d = r.View()) s.CopyTo(d);
+            using (var s = GetInputArray()) using (var d = r.GetOutputArray()) s.M.CopyTo(d.M);
             return r;
         }
         public Image<TColor, TDepth> Copy(Rectangle roi)
@@ -80,24 +80,24 @@ namespace Emgu.CV
         public Image<TColor, TDepth> Clone() => Copy();
         public void CopyTo(Image<TColor, TDepth> destImage)
         {
-            using (var s = View()) using (var d = destImage.GetOutputArray()) s.CopyTo(d.M);
+            using (var s = GetInputArray()) using (var d = destImage.GetOutputArray()) s.M.CopyTo(d.M);
         }
         public Image<TColor, TDepth> Resize(int width, int height, Inter interpolationType)
         {
             var r = new Image<TColor, TDepth>(width, height);
-            using (var s = View()) using (var d = r.View()) Cv2.Resize(s, d, new OpenCvSharp.Size(width, height), 0, 0, (InterpolationFlags)interpolationType);
+            using (var s = GetInputArray()) using (var d = r.GetOutputArray()) Cv2.Resize(s.M, d.M, new OpenCvSharp.Size(width, height), 0, 0, (InterpolationFlags)interpolationType);
             return r;
         }
         public void Save(string fileName)
         {
-            using (var s = View())
-            using (var bgr = typeof(TColor) == typeof(Rgb) ? Cv.Convert(s, typeof(Rgb), typeof(Bgr), s.Depth()) : s.Clone())
+            using (var s = GetInputArray())
+            using (var bgr = typeof(TColor) == typeof(Rgb) ? Cv.Convert(s.M, typeof(Rgb), typeof(Bgr), s.M.Depth()) : s.M.Clone())
                 if (!Cv2.ImWrite(fileName, bgr)) throw new InvalidOperationException("Unable to save image to file \"" + fileName + "\".");
         }
 
-        public override InputArray GetInputArray() => new InputArray(View(), true);
-        public override OutputArray GetOutputArray() => new OutputArray(View(), true, Take);
-        public override InputOutputArray GetInputOutputArray() => new InputOutputArray(View(), true, Take);
+        public override InputArray GetInputArray() => new InputArray(View(), true, null, _pin);
+        public override OutputArray GetOutputArray() => new OutputArray(View(), true, Take, _pin);
+        public override InputOutputArray GetInputOutputArray() => new InputOutputArray(View(), true, Take, _pin);
 
         /// <summary>An OpenCV header on the pixels of the ROI (no copy).</summary>
         OpenCvSharp.Mat View()
@@ -112,18 +112,18 @@ namespace Emgu.CV
         /// <summary>Stores a result into the ROI, or into new storage of its size when no ROI is set.</summary>
         void Take(OpenCvSharp.Mat m)
         {
+            if (m.Empty() && _roi.IsEmpty) { Data = new TDepth[0, 0, Channels]; return; }
             if (m.Type() != Type) throw new ArgumentException("Result of type " + m.Type() + " does not fit " + GetType().Name);
             if (_roi.IsEmpty && (m.Rows != _array.GetLength(0) || m.Cols != _array.GetLength(1))) Data = new TDepth[m.Rows, m.Cols, Channels];
-            if (m.Empty()) return;
-            using (var d = View())
+            using (var d = new InputArray(View(), true, null, _pin))
             {
-                if (d.Rows != m.Rows || d.Cols != m.Cols) throw new ArgumentException("Result size does not fit the image's ROI");
-                m.CopyTo(d);
+                if (d.M.Rows != m.Rows || d.M.Cols != m.Cols) throw new ArgumentException("Result size does not fit the image's ROI");
+                m.CopyTo(d.M);
             }
         }
     }
 
-    /// <summary>Keeps a managed array pinned while anything points at it.</summary>
+    /// <summary>Keeps a managed array pinned while anything (image, view, Mat) points at it.</summary>
     sealed class Pin
     {
         GCHandle _h;

@@ -35,9 +35,9 @@ namespace Emgu.CV
         }
         public Image<TColor, TDepth> ToImage<TColor, TDepth>() where TColor : struct, IColor where TDepth : new() => new Image<TColor, TDepth>(this);
 
-        public InputArray GetInputArray() => new InputArray(M, false);
-        public OutputArray GetOutputArray() => new OutputArray(M, false);
-        public InputOutputArray GetInputOutputArray() => new InputOutputArray(M, false);
+        public InputArray GetInputArray() => new InputArray(M, false, null, _keep);
+        public OutputArray GetOutputArray() => new OutputArray(M, false, null, _keep);
+        public InputOutputArray GetInputOutputArray() => new InputOutputArray(M, false, null, _keep);
         protected override void DisposeObject() { _m?.Dispose(); }
     }
 }
