@@ -23,7 +23,8 @@ namespace CameraLib
         {
             DijSDK_EAcqModeLive,
             DijSDK_EAcqModeSingle,
-            DijSDK_EAcqModeSlowMotion
+            DijSDK_EAcqModeSlowMotion,
+            DijSDK_EAcqModeShot = DijSDK_EAcqModeSingle
         }
 
 

@@ -31,14 +31,14 @@ namespace CameraLib
         {
             if (Invert)
             {
-                Emgu.CV.CvInvoke.BitwiseNot(Image,Image);
+                Emgu.CV.CvInvoke.BitwiseNot(Image,(Emgu.CV.IOutputArray)Image);
             }
 
             if (Sharpness != 0)
             {
                 var GaussianImage = new Emgu.CV.Mat();
                 Emgu.CV.CvInvoke.GaussianBlur(Image, GaussianImage, new System.Drawing.Size(-1, -1), 3, 0);
-                Emgu.CV.CvInvoke.AddWeighted(Image, Sharpness, GaussianImage, -Sharpness + 1, 0, Image);
+                Emgu.CV.CvInvoke.AddWeighted(Image, Sharpness, GaussianImage, -Sharpness + 1, 0, (Emgu.CV.IOutputArray)Image);
                 GaussianImage.Dispose();
             }
 

@@ -1,5 +1,4 @@
 using DijLibCSharp;
-using DijLibCSharp.DijImageFormat;
 using System;
 using System.Runtime.CompilerServices;
 

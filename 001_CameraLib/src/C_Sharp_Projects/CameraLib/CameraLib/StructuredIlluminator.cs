@@ -3,7 +3,6 @@ using Emgu.CV.CvEnum;
 using Emgu.CV.Structure;
 using Emgu.CV.StructuredLight;
 using Emgu.CV.Util;
-using Enums;
 using System;
 using System.Text;
 using System.Drawing;
@@ -183,7 +182,7 @@ namespace CameraLib
                 Console.WriteLine("[SINUSOIDAL PATTERN GENERATOR] GENERATING PATTERNS...");
                 if (StructuredLightInvoke.Generate(sinusoidalPattern, patterns))
                 {
-                    Console.WriteLine("[SINUSOIDAL PATTERN GENERATOR] PATTERNS GENERATED: " + patterns.Length.ToString());
+                    Console.WriteLine("[SINUSOIDAL PATTERN GENERATOR] PATTERNS GENERATED: " + patterns.Size.ToString());
                     VectorOfMat projectorCameraSetup = new VectorOfMat();
                     Console.WriteLine("[CAMERA] Getting Camera Details...");
                     Console.WriteLine("[CAMERA] Video Camera: " + videoCapture.BackendName);
@@ -207,7 +206,7 @@ namespace CameraLib
                 Console.WriteLine("[SINUSOIDAL PATTERN GENERATOR] GENERATING PATTERNS...");
                 if (StructuredLightInvoke.Generate(sinusoidalPattern, patterns))
                 {
-                    Console.WriteLine("[SINUSOIDAL PATTERN GENERATOR] PATTERNS GENERATED: " + patterns.Length.ToString());
+                    Console.WriteLine("[SINUSOIDAL PATTERN GENERATOR] PATTERNS GENERATED: " + patterns.Size.ToString());
                     Console.WriteLine("[CAMERA] Getting Camera Details...");
                     Console.WriteLine("[CAMERA] Video Camera: " + videoCapture.BackendName);
                     Console.WriteLine("[CAMERA] Video Camera Width/Height: " + videoCapture.Width.ToString() + "/" + videoCapture.Height.ToString());
