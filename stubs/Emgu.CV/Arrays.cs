@@ -28,7 +28,6 @@ namespace Emgu.CV
 {
     public interface IInputArray { InputArray GetInputArray(); }
     public interface IOutputArray : IInputArray { OutputArray GetOutputArray(); }
-    public interface IInputOutputArray : IOutputArray { InputOutputArray GetInputOutputArray(); }
     public interface IInputArrayOfArrays : IInputArray { }
     public interface IOutputArrayOfArrays : IOutputArray { }
 
@@ -53,10 +52,5 @@ namespace Emgu.CV
     public class OutputArray : InputArray
     {
         internal OutputArray(OpenCvSharp.Mat m, bool owned, Action<OpenCvSharp.Mat> commit = null, object keep = null) : base(m, owned, commit, keep) { }
-    }
-
-    public class InputOutputArray : OutputArray
-    {
-        internal InputOutputArray(OpenCvSharp.Mat m, bool owned, Action<OpenCvSharp.Mat> commit = null, object keep = null) : base(m, owned, commit, keep) { }
     }
 }

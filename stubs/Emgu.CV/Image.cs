@@ -10,11 +10,10 @@ using Size = System.Drawing.Size;
 
 namespace Emgu.CV
 {
-    public abstract class CvArray<TDepth> : UnmanagedObject, IInputOutputArray where TDepth : new()
+    public abstract class CvArray<TDepth> : UnmanagedObject, IOutputArray where TDepth : new()
     {
         public abstract InputArray GetInputArray();
         public abstract OutputArray GetOutputArray();
-        public abstract InputOutputArray GetInputOutputArray();
     }
 
     public class Image<TColor, TDepth> : CvArray<TDepth> where TColor : struct, IColor where TDepth : new()
@@ -97,7 +96,6 @@ namespace Emgu.CV
 
         public override InputArray GetInputArray() => new InputArray(View(), true, null, _pin);
         public override OutputArray GetOutputArray() => new OutputArray(View(), true, Take, _pin);
-        public override InputOutputArray GetInputOutputArray() => new InputOutputArray(View(), true, Take, _pin);
 
         /// <summary>An OpenCV header on the pixels of the ROI (no copy).</summary>
         OpenCvSharp.Mat View()

@@ -9,7 +9,7 @@ using Size = System.Drawing.Size;
 
 namespace Emgu.CV
 {
-    public class Mat : UnmanagedObject, IInputOutputArray
+    public class Mat : UnmanagedObject, IOutputArray
     {
         OpenCvSharp.Mat _m;
         readonly object _keep; // the pinned pixels a view points at
@@ -37,7 +37,6 @@ namespace Emgu.CV
 
         public InputArray GetInputArray() => new InputArray(M, false, null, _keep);
         public OutputArray GetOutputArray() => new OutputArray(M, false, null, _keep);
-        public InputOutputArray GetInputOutputArray() => new InputOutputArray(M, false, null, _keep);
         protected override void DisposeObject() { _m?.Dispose(); }
     }
 }

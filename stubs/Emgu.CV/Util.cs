@@ -6,7 +6,7 @@ using OpenCvSharp;
 
 namespace Emgu.CV.Util
 {
-    public class VectorOfMat : UnmanagedObject, IInputOutputArray, IInputArrayOfArrays, IOutputArrayOfArrays
+    public class VectorOfMat : UnmanagedObject, IInputArrayOfArrays, IOutputArrayOfArrays
     {
         internal readonly List<Mat> Items = new List<Mat>();
         public int Size => Items.Count;
@@ -21,22 +21,18 @@ namespace Emgu.CV.Util
         /// <summary>The calls that take a vector of Mats (Stitch, Generate, ComputePhaseMap) read its items; no single-Mat view.</summary>
         public InputArray GetInputArray() => throw new System.NotSupportedException("A vector of Mats has no single-Mat view");
         public OutputArray GetOutputArray() => throw new System.NotSupportedException("A vector of Mats has no single-Mat view");
-        public InputOutputArray GetInputOutputArray() => throw new System.NotSupportedException("A vector of Mats has no single-Mat view");
     }
 
-    public class VectorOfKeyPoint : UnmanagedObject, IInputOutputArray
+    public class VectorOfKeyPoint : UnmanagedObject, IInputArray
     {
         internal KeyPoint[] Items = new KeyPoint[0];
         public int Size => Items.Length;
 
         /// <summary>As an array OpenCV sees a vector of n KeyPoints as n rows of their 28 raw bytes.</summary>
-        public InputArray GetInputArray() => new InputArray(Raw(), true);
-        public OutputArray GetOutputArray() => new OutputArray(Raw(), true);
-        public InputOutputArray GetInputOutputArray() => new InputOutputArray(Raw(), true);
-        OpenCvSharp.Mat Raw()
+        public InputArray GetInputArray()
         {
-            if (Size == 0) return new OpenCvSharp.Mat();
-            using (var v = OpenCvSharp.Mat.FromPixelData(Size, 1, MatType.CV_8UC(28), Items)) return v.Clone();
+            if (Size == 0) return new InputArray(new OpenCvSharp.Mat(), true);
+            using (var v = OpenCvSharp.Mat.FromPixelData(Size, 1, MatType.CV_8UC(28), Items)) return new InputArray(v.Clone(), true);
         }
     }
 
