@@ -1,0 +1,120 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using System.Windows.Forms;
+using Cryo_Data_Monitor;
+using Devices;
+using MiteRex.HighLevelDeviceControl;
+using Xunit;
+
+namespace MiteRex.Tests
+{
+    public class CryoSystemTests : IDisposable
+    {
+        // Held steady at these (set point = temperature), so every reading is known exactly.
+        private readonly IndigoT device = new IndigoT(Path.GetTempFileName())
+        {
+            Temperatures = new[] { -120.5, -80.25, 3.75 },
+            SetPoints = new[] { -120.5, -80.25, 3.75 },
+        };
+        private readonly CryoSystem cryo = new CryoSystem();
+
+        public void Dispose()
+        {
+            cryo.Disconnect();
+            device.Dispose();
+        }
+
+        // CryoSystem's Windows Forms timer ticks only while this thread pumps messages.
+        private static bool PumpUntil(Func<bool> done, int ms = 5000)
+        {
+            var clock = Stopwatch.StartNew();
+            while (!done() && clock.ElapsedMilliseconds < ms)
+            {
+                Application.DoEvents();
+                Thread.Sleep(5);
+            }
+            return done();
+        }
+
+        private int Connect()
+        {
+            string id = "";
+            int error = cryo.Init(ref id, device.Link);
+            Assert.Contains("INDIGO T", id);
+            return error;
+        }
+
+        private void AssertRowsLoggedEvery(int ms)
+        {
+            var rows = cryo.sensorViewModel.OutputLogger;
+            Assert.True(PumpUntil(() => rows.Count >= 5));
+            var gaps = rows.Skip(2).Select((row, i) => (row.CurrentDateTime - rows[i + 1].CurrentDateTime).TotalMilliseconds).ToList();
+            Assert.All(gaps, gap => Assert.InRange(gap, ms * 0.8, ms * 2));
+            Assert.All(rows, row => Assert.Equal(new[] { -120.5f, -80.25f, 3.75f }, new[] { row.Sensor1Temp, row.Sensor2Temp, row.Sensor3Temp }));
+        }
+
+        [Fact]
+        public void ReadingsArriveAndAreLoggedAtTheIntervalSet()
+        {
+            Assert.Equal(0, Connect());
+            cryo.SetLogger(true);
+            cryo.SetCallerTime(200);
+
+            AssertRowsLoggedEvery(200);
+            var values = cryo.sensorViewModel;
+            Assert.Equal(new[] { -120.5f, -80.25f, 3.75f }, new[] { values.SensorValue1, values.SensorValue2, values.SensorValue3 });
+        }
+
+        [Fact]
+        public void APortWithoutAnIndigoTIsRefusedAndClosed()
+        {
+            using (var other = new Echo(Path.GetTempFileName()))
+            {
+                string reason = "";
+                Assert.Equal(1, cryo.Init(ref reason, other.Link));
+                Assert.Contains("T stage not found on the selected port", reason);
+                Assert.False(cryo.CryoPort.IsOpen);
+                Assert.False(cryo.properties.isConnected);
+            }
+        }
+
+        [Fact]
+        public void DisconnectStopsThePollingAndClosesThePort()
+        {
+            Assert.Equal(0, Connect());
+            cryo.SetCallerTime(100);
+            Assert.True(PumpUntil(() => device.Commands.Count(c => c == "#?TEMP") >= 3));
+
+            cryo.Disconnect();
+            int asked = device.Commands.Length;
+            PumpUntil(() => false, 400);
+
+            Assert.Equal(asked, device.Commands.Length);
+            Assert.False(cryo.CryoPort.IsOpen);
+        }
+
+        [Fact]
+        public void TheWindowsRefreshRateAndLoggingReachTheConnectedSystem()
+        {
+            var window = new MainViewModel();
+            Assert.Equal(0, Connect());
+            window.SetModel(cryo);
+
+            window.EnableLogging = true;
+            window.ControllerRefreshRate = 250;
+
+            Assert.Same(cryo.sensorViewModel, window.SensorViewModel);
+            AssertRowsLoggedEvery(250);
+        }
+
+        // A device of another kind: it echoes each command.
+        private class Echo : LineDevice
+        {
+            public Echo(string link) : base(link) { }
+            protected override string Answer(string command) => command;
+        }
+    }
+}
