@@ -203,7 +203,7 @@ namespace MiteRex.HighLevelDeviceControl
                     case FilterType.Simulation:
                         this.properties.isConnected = true;
                         ID_ERROR = "Filter Changer Simulator";
-                        this.Move(MoveEnum.Home);
+                        this.Move(filterStartPosition);
                         break;
 
                     case FilterType.Wheel:
@@ -218,7 +218,7 @@ namespace MiteRex.HighLevelDeviceControl
                             {
                                 this.FilterPort.DataReceived += new SerialDataReceivedEventHandler(this.DataRecieved);
                                 this.properties.isConnected = true;
-                                this.Move(MoveEnum.Home);
+                                this.Move(filterStartPosition);
                             }
                             catch
                             {
