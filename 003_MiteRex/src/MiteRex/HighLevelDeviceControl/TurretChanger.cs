@@ -104,7 +104,7 @@ namespace MiteRex.HighLevelDeviceControl
             switch (changerType)
             {
                 case ChangerType.INDIGO:
-
+                    Properties.CurrentPosition = turretChangerPosition;
                     switch (turretChangerPosition)
                     {
                         case TurretChangerPositions.POS1:
@@ -176,7 +176,7 @@ namespace MiteRex.HighLevelDeviceControl
 
                         if (line.Contains("INPOS"))
                         {
-                            InvokeInPosition(TurretChangerPositions.UNDEFINED);
+                            InvokeInPosition(Properties.CurrentPosition);
                         }
 
 
