@@ -1,4 +1,5 @@
 using System;
+using System.Runtime.CompilerServices;
 
 namespace MiteRex.HighLevelDeviceControl
 {
@@ -208,6 +209,7 @@ namespace MiteRex.HighLevelDeviceControl
             InvokeError("Error from filter 1: " + fw1.ErrorString);
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         private void Fw2_filterInPosition()
         {
             fw2Moving = false;
@@ -216,6 +218,7 @@ namespace MiteRex.HighLevelDeviceControl
                 InvokeInPosition();
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         private void Fw1_filterInPosition()
         {
             fw1Moving = false;
