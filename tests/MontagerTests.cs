@@ -14,6 +14,9 @@ namespace MiteRex.Tests
             Assert.Equal(6, m.maxPosition);
             Assert.Equal(new decimal[] { 100, 210 }, m.GetPositionPoints(2));
             Assert.Equal(new decimal[] { 110, 200 }, m.GetPositionPoints(3));
+            m.SetPosition(4);
+            Assert.Equal(new decimal[] { 110, 210 }, m.PositionNext());
+            Assert.Equal(new decimal[] { 100, 205 }, m.PositionNext());
         }
     }
 }

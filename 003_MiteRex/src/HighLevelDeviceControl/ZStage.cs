@@ -626,10 +626,6 @@ namespace MiteRex.HighLevelDeviceControl
         /// <returns></returns>
         public decimal Getmm(int steps)
         {
-            if (steps == 0)
-            {
-                steps = 1;
-            }
             decimal data = (decimal)steps * this.Properties.ZStepSize;
             return data;
         }
@@ -1055,12 +1051,14 @@ namespace MiteRex.HighLevelDeviceControl
                 {
                     desiredPosition = steps;
                     Properties.StepPosition = steps;
+                    Properties.RealPosition = Getmm(Properties.StepPosition);
                     PositionUpdateInvoke();
                 }
                 else
                 {
                     desiredPosition = Properties.StepPosition + steps;
                     this.Properties.StepPosition = Properties.StepPosition + steps;
+                    Properties.RealPosition = Getmm(Properties.StepPosition);
                     PositionUpdateInvoke();
                 }
             }

@@ -102,7 +102,7 @@ namespace MiteRex.LowLevelDeviceControl
         {
             ZPort.ReadExistingWithEvent();
             ZPort.WriteLineWithEvent("/1z" + PositionSteps.ToString() + "R\r\n");
-            ZPort.ReadExistingWithEvent();
+            ZPort.ReadLineWithEvent();
         }
 
         private void QueryZStage(ref string iD_ERROR, SerialPortSpecial zPort)

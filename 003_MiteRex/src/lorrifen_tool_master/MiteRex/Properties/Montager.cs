@@ -171,7 +171,7 @@ namespace MiteRex.Properties
         public decimal[] PositionNext()
         {
             decimal[] CurrentPos = new decimal[2];
-            if (position < maxPosition)
+            if (position < maxPosition - 1)
             {
                 position++;
             }

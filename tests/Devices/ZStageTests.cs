@@ -1,0 +1,168 @@
+using System;
+using System.Linq;
+using MiteRex.HighLevelDeviceControl;
+using Xunit;
+
+namespace MiteRex.Tests
+{
+    public class ZStageTests
+    {
+        private int inPosition;
+
+        private ZStage Connect(ZStage.ZType type, string port, int startPosition = -1, double maxHeight = 30)
+        {
+            var z = new ZStage();
+            z.ZInPosition += () => inPosition++;
+            string id = "";
+            Assert.Equal(0, z.Init(0.001m, maxHeight, ref id, port, type, startPosition));
+            Assert.True(z.CheckIfConnected());
+            return z;
+        }
+
+        private void Moves(Func<int> move, int expectedOk = 0)
+        {
+            int before = inPosition;
+            Assert.Equal(expectedOk, move());
+            Assert.True(Wait.For(() => inPosition > before), "no ZInPosition");
+        }
+
+        [Fact]
+        public void LinR256StartsAtItsStartPositionMovesAndHomes()
+        {
+            using (var device = new Devices.LinR256(Wait.Link()))
+            {
+                var z = Connect(ZStage.ZType.LinR256, device.Link, startPosition: 100);
+                Assert.Equal(100, z.Properties.StepPosition);
+                z.SetVelocity(1000);
+                z.SetCurrents(40, 60);
+                Assert.Equal(new[] { 1000, 40, 60 }, new[] { "V", "h", "m" }.Select(k => device.Settings[k]));
+
+                Moves(() => z.Move(500, isAbsolute: true));
+                Assert.Equal(500, z.Properties.StepPosition);
+                Assert.Equal(0.5m, z.Properties.RealPosition);
+                Moves(() => z.MoveMM(-0.2m));
+                Assert.Equal(300, z.Properties.StepPosition);
+                Moves(() => z.Home(1));
+                Assert.Equal(0, z.Properties.StepPosition);
+                Assert.Equal(0m, z.Properties.RealPosition);
+
+                string error = "";
+                z.Disconnect(ref error);
+                Assert.False(z.zStagePort.IsOpen);
+            }
+        }
+
+        [Fact]
+        public void LinR256RefusesAMoveAboveTheHeightLimit()
+        {
+            using (var device = new Devices.LinR256(Wait.Link()))
+            {
+                var z = Connect(ZStage.ZType.LinR256, device.Link, maxHeight: 1);
+                bool error = false;
+                z.ZError += () => error = true;
+
+                Assert.Equal(1, z.Move(1500, isAbsolute: true));
+                Assert.True(error);
+                Assert.Contains("out of range", z.ZErrorString);
+                Assert.DoesNotContain(device.Commands, c => c.StartsWith("/1A"));
+                Assert.False(z.CheckIfConnected());
+            }
+        }
+
+        [Fact]
+        public void IndigoMovesReportsInPositionAndHomes()
+        {
+            using (var device = new Devices.IndigoZ(Wait.Link()))
+            {
+                var z = Connect(ZStage.ZType.Indigo, device.Link);
+
+                Moves(() => z.Move(300, isAbsolute: true));
+                Assert.Equal(300, z.Properties.StepPosition);
+                Assert.Equal(0.3m, z.Properties.RealPosition);
+                Moves(() => z.Move(-100));
+                Moves(() => z.MoveMM(0.05m));
+                Assert.Equal(250, z.Properties.StepPosition);
+                Assert.Equal(250, device.Z.Position);
+                Moves(() => z.Home(1));
+                Assert.Equal(0, z.Properties.StepPosition);
+
+                z.SetVelocity(7);
+                Assert.True(Wait.For(() => device.Acceleration == 7));
+                string error = "";
+                z.Disconnect(ref error);
+                Assert.False(z.zStagePort.IsOpen);
+            }
+        }
+
+        [Fact]
+        public void IndigoNotFoundOnAPortWhereAnotherDeviceAnswers()
+        {
+            using (var device = new Devices.LinR256(Wait.Link()))
+            {
+                var z = new ZStage();
+                string id = "";
+                Assert.Equal(1, z.Init(0.001m, 30, ref id, device.Link, ZStage.ZType.Indigo));
+                Assert.Contains("Z stage not found", id);
+                Assert.False(z.CheckIfConnected());
+                Assert.False(z.zStagePort.IsOpen);
+            }
+        }
+
+        [Fact]
+        public void AZoomMovesFromItsReportedPosition()
+        {
+            using (var device = new Devices.AZoom(Wait.Link()))
+            {
+                device.Z.Stop(-40);
+                var z = Connect(ZStage.ZType.AZoom, device.Link);
+                Assert.True(Wait.For(() => inPosition == 1));
+                Assert.Equal(40, z.Properties.StepPosition);
+
+                Moves(() => z.Move(200, isAbsolute: true));
+                Assert.Equal(200, z.Properties.StepPosition);
+                Moves(() => z.Move(-50));
+                Assert.Equal(150, z.Properties.StepPosition);
+                Moves(() => z.Home(0.15m));
+                Assert.Equal(0, z.Properties.StepPosition);
+                Assert.Equal(0.0, device.Z.Position);
+            }
+        }
+
+        [Fact]
+        public void SimulationMovesAndKeepsItsRealPosition()
+        {
+            var z = Connect(ZStage.ZType.Simulation, "");
+
+            Moves(() => z.Move(100, isAbsolute: true));
+            Moves(() => z.Move(50));
+            Assert.Equal(150, z.Properties.StepPosition);
+            Assert.Equal(0.15m, z.Properties.RealPosition);
+            Moves(() => z.MoveMM(0.05m, isAbsolute: true));
+            Assert.Equal(50, z.Properties.StepPosition);
+            Moves(() => z.Home(1));
+            Assert.Equal(0m, z.Properties.RealPosition);
+        }
+
+        [Fact]
+        public void RunZCalibrationDerivesTheDistancePerStepFromTheEncoder()
+        {
+            using (var stage = new Devices.IndigoZ(Wait.Link()))
+            using (var readout = new Devices.ND280(Wait.Link()))
+            {
+                readout.ScaleMM = () => stage.Z.Position * 0.0008;
+                var z = Connect(ZStage.ZType.Indigo, stage.Link);
+                var encoder = new ZEncoder();
+                string id = "";
+                Assert.Equal(0, encoder.Init(ref id, readout.Link));
+                bool done = false;
+
+                z.RunZCalibration(encoder, new[] { 100, -50 }, 2);
+                z.ZCalibration.CalibrationDone += () => done = true;
+
+                Assert.True(Wait.For(() => done, 10000));
+                Assert.Equal(0.0008m, z.ZCalibration.MMPerStep);
+                Assert.Equal(100, z.Properties.StepPosition);
+            }
+        }
+    }
+}
