@@ -331,7 +331,7 @@ namespace MiteRex.Properties
     }
     public class MotorProperties
     {
-        public readonly int MotorType;
+        public readonly MotorTypes MotorType;
         public readonly string ComPort;
         public bool SequenceRunning = false;
         public decimal[] SequencePositions = new decimal[4] { 0, 0, 0, 0 };
@@ -348,7 +348,7 @@ namespace MiteRex.Properties
         public int MotorStatus = 0;
         public MotorProperties(int type, string COMPORT)
         {
-            MotorType = type;
+            MotorType = (MotorTypes)type;
             ComPort = COMPORT;
         }
     }

@@ -2,9 +2,9 @@ namespace MiteRex.Properties
 {
     public enum MotorTypes
     {
-        CoolMuscle,
-        Faulhauber,
-        Simulation,
-        Indigo
+        CoolMuscleMotorTwoAxis,
+        FaulHaberMotorTwoAxis,
+        SaturnMotors,
+        IndigoXYControllerTwoAxis
     }
 }
