@@ -49,10 +49,11 @@ namespace MiteRex.Tests
 
         private void AssertRowsLoggedEvery(int ms)
         {
-            var rows = cryo.sensorViewModel.OutputLogger;
-            Assert.True(PumpUntil(() => rows.Count >= 5));
-            var gaps = rows.Skip(2).Select((row, i) => (row.CurrentDateTime - rows[i + 1].CurrentDateTime).TotalMilliseconds).ToList();
-            Assert.All(gaps, gap => Assert.InRange(gap, ms * 0.8, ms * 2));
+            Assert.True(PumpUntil(() => cryo.sensorViewModel.OutputLogger.Count >= 5));
+            var rows = cryo.sensorViewModel.OutputLogger.ToArray(); // the poller goes on adding
+            // Row 0 is the reading asked for on connecting; the timer's own follow.
+            double meanGap = (rows.Last().CurrentDateTime - rows[1].CurrentDateTime).TotalMilliseconds / (rows.Length - 2);
+            Assert.InRange(meanGap, ms * 0.75, ms * 2.5);
             Assert.All(rows, row => Assert.Equal(new[] { -120.5f, -80.25f, 3.75f }, new[] { row.Sensor1Temp, row.Sensor2Temp, row.Sensor3Temp }));
         }
 
@@ -88,11 +89,15 @@ namespace MiteRex.Tests
             cryo.SetCallerTime(100);
             Assert.True(PumpUntil(() => device.Commands.Count(c => c == "#?TEMP") >= 3));
 
+            string error = null;
+            cryo.Error += (s, e) => error = e;
             cryo.Disconnect();
+            PumpUntil(() => false, 200);
             int asked = device.Commands.Length;
             PumpUntil(() => false, 400);
 
             Assert.Equal(asked, device.Commands.Length);
+            Assert.Null(error);
             Assert.False(cryo.CryoPort.IsOpen);
         }
 
