@@ -141,12 +141,12 @@ namespace MiteRex.HighLevelDeviceControl.Stitcher
             {
                 indigoStitcher.MethodComplete -= IndigoStitcher_MethodComplete;
                 InvokeExperimentInfoUpdate("[STITCHER] Stitch Complete");
-                Console.WriteLine(SaveFolder + "\\Montage\\" + CurrentStitchFolder.ProfileName + "\\" + CurrentStitchFolder.ProfileName + "_" + CurrentStitchFolder.BatchNumber.ToString().PadLeft(6, '0') + ".jpg");
+                Console.WriteLine(System.IO.Path.Combine(SaveFolder, "Montage", CurrentStitchFolder.ProfileName, CurrentStitchFolder.ProfileName + "_" + CurrentStitchFolder.BatchNumber.ToString().PadLeft(6, '0') + ".jpg"));
                 try
                 {
-                    if (DirectoryTools.CheckIfFolderExists(SaveFolder + "\\Montage\\" + CurrentStitchFolder.ProfileName + "\\", true))
+                    if (DirectoryTools.CheckIfFolderExists(System.IO.Path.Combine(SaveFolder, "Montage", CurrentStitchFolder.ProfileName), true))
                     {
-                        indigoStitcher.CurrentImage.Save(SaveFolder + "\\Montage\\" + CurrentStitchFolder.ProfileName + "\\" + CurrentStitchFolder.ProfileName + "_" + CurrentStitchFolder.BatchNumber.ToString().PadLeft(6, '0') + ".jpg");
+                        indigoStitcher.CurrentImage.Save(System.IO.Path.Combine(SaveFolder, "Montage", CurrentStitchFolder.ProfileName, CurrentStitchFolder.ProfileName + "_" + CurrentStitchFolder.BatchNumber.ToString().PadLeft(6, '0') + ".jpg"));
                     }
                 }
                 catch (Exception)

@@ -97,9 +97,9 @@ namespace MiteRex.Stitcher
                 Console.WriteLine("[STITCHER] Running External Thread");
                 indigoStitcher.MethodComplete += IndigoStitcher_MethodComplete;
 
-                if (DirectoryTools.CheckIfFolderExists(SaveFolder + @"\Montage\" + CurrentStitchFolder.ProfileName + @"\", true))
+                if (DirectoryTools.CheckIfFolderExists(System.IO.Path.Combine(SaveFolder, "Montage", CurrentStitchFolder.ProfileName), true))
                 {
-                    indigoStitcher.ApplyStichAsIs(CurrentStitchFolder.FetchPath, SaveFolder + @"\Montage\" + CurrentStitchFolder.ProfileName + @"\" + CurrentStitchFolder.ProfileName + "_" + CurrentStitchFolder.BatchNumber.ToString().PadLeft(6, '0') + ".jpg");
+                    indigoStitcher.ApplyStichAsIs(CurrentStitchFolder.FetchPath, System.IO.Path.Combine(SaveFolder, "Montage", CurrentStitchFolder.ProfileName, CurrentStitchFolder.ProfileName + "_" + CurrentStitchFolder.BatchNumber.ToString().PadLeft(6, '0') + ".jpg"));
                 }
             }
           

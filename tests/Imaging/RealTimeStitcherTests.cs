@@ -1,0 +1,71 @@
+using System.Drawing;
+using System.IO;
+using IndigoStitcher;
+using IndigoStitcher.Enums;
+using Xunit;
+using HighLevel = MiteRex.HighLevelDeviceControl.Stitcher;
+
+namespace MiteRex.Tests.Imaging
+{
+    public class RealTimeStitcherTests
+    {
+        // 3 x 2 tiles of 100 px, 80 px apart: a 260 x 180 scene.
+        static readonly Size Tile = new Size(100, 100), Step = new Size(80, 80);
+
+        static StitcherIndigo Profile(TempFolder dir)
+        {
+            using (var scene = Pictures.Scene(260, 180, 1))
+                Pictures.Tiles(scene, dir["profile"], 3, 2, Tile, Step);
+            var indigo = new StitcherIndigo();
+            indigo.LoadImages(dir["profile"], 3, 100, false, false, false, true, true, true, new[] { 5, 5 }, FeatureFinders.Both, GrayColours.Off, BlendingType.Linear);
+            indigo.RunFeatureMatcherOnLoadedImages();
+            return indigo;
+        }
+
+        [Fact]
+        public void BothStitchEachQueuedSectionIntoMontageProfile()
+        {
+            using (var dir = new TempFolder())
+            using (var scene = Pictures.Scene(260, 180, 2))
+            using (var expected = Pictures.AsSavedJpeg(scene, dir["scene.jpg"]))
+            {
+                var indigo = Profile(dir);
+                Pictures.Tiles(scene, dir["section"], 3, 2, Tile, Step);
+
+                var fuller = new HighLevel.RealTimeStitcher();
+                fuller.Init(dir["save"], indigo);
+                fuller.AddFolder(new HighLevel.StitcherSaveProperties(dir["section"], "P", 7));
+                string montage = Path.Combine(dir["save"], "Montage", "P", "P_000007.jpg");
+                Pictures.WaitFor(() => File.Exists(montage) && !fuller.stitchBW.IsBusy);
+                using (var stitched = Pictures.Load(montage))
+                    Assert.InRange(Pictures.Difference(stitched, expected), 0, 1);
+
+                var older = new MiteRex.Stitcher.RealTimeStitcher();
+                older.Init(dir["save"], indigo);
+                older.AddFolder(new MiteRex.Stitcher.StitcherSaveProperties(dir["section"], "P", 8));
+                montage = Path.Combine(dir["save"], "Montage", "P", "P_000008.jpg");
+                Pictures.WaitFor(() => File.Exists(montage) && !older.stitchBW.IsBusy);
+                using (var stitched = Pictures.Load(montage))
+                    Assert.InRange(Pictures.Difference(stitched, expected), 0, 1);
+            }
+        }
+
+        [Fact]
+        public void AnEmptySectionFolderIsReportedAndNothingSaved()
+        {
+            using (var dir = new TempFolder())
+            {
+                var indigo = Profile(dir);
+                Directory.CreateDirectory(dir["section"]);
+                var rts = new HighLevel.RealTimeStitcher();
+                string report = null;
+                rts.ExperimentInfoUpdate += (s, e) => { if (e.StartsWith("Found")) report = e; };
+                rts.Init(dir["save"], indigo);
+                rts.AddFolder(new HighLevel.StitcherSaveProperties(dir["section"], "P", 1));
+                Pictures.WaitFor(() => report != null);
+                Assert.Equal("Found 0 images in " + dir["section"] + ", the stitch takes 6", report);
+                Assert.False(Directory.Exists(Path.Combine(dir["save"], "Montage", "P")) && Directory.GetFiles(Path.Combine(dir["save"], "Montage", "P")).Length > 0);
+            }
+        }
+    }
+}
