@@ -125,6 +125,8 @@ namespace MiteRex.Tests
                 Moves(() => z.Home(0.15m));
                 Assert.Equal(0, z.Properties.StepPosition);
                 Assert.Equal(0.0, device.Z.Position);
+                string error = "";
+                z.Disconnect(ref error);
             }
         }
 
@@ -162,6 +164,8 @@ namespace MiteRex.Tests
                 Assert.True(Wait.For(() => done, 10000));
                 Assert.Equal(0.0008m, z.ZCalibration.MMPerStep);
                 Assert.Equal(100, z.Properties.StepPosition);
+                z.Disconnect(ref id);
+                encoder.Disconnect(ref id);
             }
         }
     }

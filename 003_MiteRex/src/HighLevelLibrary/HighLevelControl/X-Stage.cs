@@ -663,6 +663,7 @@ namespace MiteRex.HighLevelDeviceControl
                         break;
                     case MiteRex.Properties.MotorTypes.SaturnMotors:
                         ID_ERROR = "X Simulator";
+                        Properties.StepSize = StepSize;
                         break;
                     case MiteRex.Properties.MotorTypes.IndigoXYControllerTwoAxis:
                         xStagePort.SetSerialPortSpecial(COMPORT, 9600, System.IO.Ports.Parity.None, 8, System.IO.Ports.StopBits.One);

@@ -120,9 +120,9 @@ namespace MiteRex.HighLevelDeviceControl
                     {
                         case XYType.CM:
 
-                            XYStageError("Fast abort called");
                             CM.StopMotor(xyStagePort);
                             CM.FreeMotors(xyStagePort, true);
+                            XYStageError("Fast abort called");
                             this.Disconnect(ref err);
                             break;
 
@@ -254,6 +254,7 @@ namespace MiteRex.HighLevelDeviceControl
                         Error = IndigoXYController.Init(ref ID_ERROR, xyStagePort);
                         if (Error == 0)
                         {
+                            Properties.StepSize = StepSize;
                             xyStagePort.DataReceived += new SerialDataReceivedEventHandler(DataRecieved);
                             Properties.isConnected = true;
                         }
