@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using MiteRex.HighLevelDeviceControl;
 using MiteRex.Properties;
@@ -136,6 +137,14 @@ namespace MiteRex.Tests
             MovesTo(x, 500);
             Assert.Equal(new decimal[] { 500, 500 }, x.Properties.Position);
             RunsSequence(x);
+            var visited = new List<decimal>();
+            x.XinPosition += () => visited.Add(x.Properties.Position[0]);
+            x.SetupSequence(new decimal[] { 10, 20, 30, 40 }, new decimal[] { 10, 10, 10, 10 }, 30);
+            x.RunSequence(Repeat: false);
+            x.AbortSequence();
+            Assert.True(Wait.For(() => sequencesDone == 2));
+            Assert.DoesNotContain(40m, visited);
+            Assert.Equal(10, x.Properties.Position[0]);
             Assert.Throws<Exception>(() => x.SetupSequence(new decimal[] { 20000 }, new decimal[] { 10 }, 30));
         }
     }

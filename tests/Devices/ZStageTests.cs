@@ -85,6 +85,10 @@ namespace MiteRex.Tests
                 Assert.Equal(250, device.Z.Position);
                 Moves(() => z.Home(1));
                 Assert.Equal(0, z.Properties.StepPosition);
+                device.Z.MoveTime = TimeSpan.FromSeconds(5);
+                Moves(() => { z.Move(1000, isAbsolute: true); z.StopCommand(); return 0; });
+                Assert.True(device.Z.Position < 1000);
+                Assert.Equal(Math.Round(device.Z.Position), z.Properties.StepPosition);
 
                 z.SetVelocity(7);
                 Assert.True(Wait.For(() => device.Acceleration == 7));
