@@ -82,6 +82,11 @@ namespace Basler.Pylon
         // Waits for the next frame time (frame rate when enabled, never shorter than the exposure), then exposes.
         internal IGrabResult Grab(ref DateTime next)
         {
+            lock (sensor) return GrabLocked(ref next);
+        }
+
+        IGrabResult GrabLocked(ref DateTime next)
+        {
             if (!IsOpen) throw new InvalidOperationException("The camera is not open.");
             double periodMs = Math.Max(sensor.ExposureUs / 1000, Parameters[PLCamera.AcquisitionFrameRateEnable].GetValue() ? 1000 / Parameters[PLCamera.AcquisitionFrameRate].GetValue() : 0);
             TimeSpan wait = next - DateTime.UtcNow;
@@ -98,7 +103,8 @@ namespace Basler.Pylon
         readonly Camera camera;
         DateTime next = DateTime.MinValue;
         internal StreamGrabber(Camera camera) { this.camera = camera; }
-        public bool IsGrabbing { get; private set; }
+        volatile bool grabbing;
+        public bool IsGrabbing { get => grabbing; private set => grabbing = value; }
         public event EventHandler<GrabStopEventArgs> GrabStopped;
 
         public void Stop()

@@ -1,0 +1,22 @@
+using Emgu.CV;
+using Emgu.CV.Structure;
+using System;
+using TIS.Imaging;
+
+namespace CameraLib
+{
+    /// <summary>
+    /// Frame-sink listener of an ICCamera's live video: hands each frame to the camera's CameraImageEvent
+    /// </summary>
+    public class Listener : IFrameNotificationSinkListener
+    {
+        public event EventHandler<bool> FrameRecieved;
+        public ICCamera ICCamera { get; set; }
+
+        public void FrameReceived(IFrame frame)
+        {
+            ICCamera?.Events.CameraImageEventInvoke(FrameExtensions.CreateBitmapCopy(frame).ToImage<Bgr, byte>().Convert<Rgb, byte>(), 0, false);
+            FrameRecieved?.Invoke(this, true);
+        }
+    }
+}
