@@ -19,7 +19,7 @@ namespace CameraLib
 
         System.Drawing.Bitmap bitmap = null;
 
-        ImageSaveCredentials imageSaveCredentials = new ImageSaveCredentials();
+        ImageSaveCredentials imageSaveCredentials { get => ImageSaveCredentials; set => ImageSaveCredentials = value; }
 
         public override void SetTrigger(int T)
         {

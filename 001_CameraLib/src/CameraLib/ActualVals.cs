@@ -25,7 +25,7 @@ namespace CameraLib
             {
                 if (exposureTime != value)
                 {
-                    exposureTime = value / 1e6f;
+                    exposureTime = value;
                     OnPropertyChanged(nameof(ExposureTime));
                 }
             }

@@ -369,9 +369,9 @@ namespace CameraLib
                 if (AEInvoked)
                 {
                     AEInvoked = false;
-                    Events.AECompleteInvoke(true);
                     Camera.Parameters[Basler.Pylon.PLCamera.ExposureAuto].TrySetValue(Basler.Pylon.PLCamera.ExposureAuto.Off);
                     Camera.Parameters[Basler.Pylon.PLCamera.GainAuto].TrySetValue(Basler.Pylon.PLCamera.GainAuto.Off);
+                    Events.AECompleteInvoke(true);
                 }
             }
             catch (Exception e)
@@ -488,94 +488,6 @@ namespace CameraLib
             }
             return true;
         }
-
-        private void SaveShot(object sender, Emgu.CV.IInputArray e)
-        {
-            Events.CameraImageEvent -= SaveShot;
-
-            Type dataType = e.GetType();
-
-
-            Enums.SaveType SaveType = this.ImageSaveCredentials.FileFormat;
-            string Extension = Enums.GetStringFromSaveType(SaveType);
-            string FullPath = this.ImageSaveCredentials.SavePath + Extension;
-            System.Console.WriteLine("Saving Image... " + FullPath);
-
-            try
-            {
-                if (dataType == new Emgu.CV.Image<Emgu.CV.Structure.Rgb, byte>(0, 0).GetType())
-                {
-
-                    using (Emgu.CV.Image<Emgu.CV.Structure.Rgb, byte> Img = (Emgu.CV.Image<Emgu.CV.Structure.Rgb, byte>)e)
-                    {
-
-                        Img.Save(FullPath);
-
-                    }
-
-
-                }
-                else if (dataType == new Emgu.CV.Image<Emgu.CV.Structure.Gray, byte>(0, 0).GetType())
-                {
-
-                    using (Emgu.CV.Image<Emgu.CV.Structure.Gray, byte> Img = (Emgu.CV.Image<Emgu.CV.Structure.Gray, byte>)e)
-                    {
-                        if (SaveType == Enums.SaveType.tiff || SaveType == Enums.SaveType.tif)
-                        {
-                            Write8BitTif(FullPath, Img);
-
-                        }
-                        else
-                        {
-                            Img.Save(FullPath);
-                        }
-
-                    }
-
-                }
-                else if (dataType == new Emgu.CV.Image<Emgu.CV.Structure.Gray, ushort>(0, 0).GetType())
-                {
-
-                    using (Emgu.CV.Image<Emgu.CV.Structure.Gray, ushort> Img = (Emgu.CV.Image<Emgu.CV.Structure.Gray, ushort>)e)
-                    {
-                        if (SaveType == Enums.SaveType.tiff || SaveType == Enums.SaveType.tif)
-                        {
-                            Write16BitTif(FullPath, Img);
-                        }
-                        else
-                        {
-                            using (Emgu.CV.Image<Emgu.CV.Structure.Gray, byte> ConvertedImg = Img.Convert<Emgu.CV.Structure.Gray, byte>())
-                            {
-                                ConvertedImg.Save(FullPath);
-                            }
-
-
-
-                        }
-
-                    }
-                }
-
-                if (System.IO.File.Exists(FullPath))
-                {
-
-                    Events.ImageSavedResultInvoke(Enums.ImageCaptureResult.OK);
-                    Events.ImageSavedEventInvoke(FullPath);
-                }
-                else
-                {
-
-                    Events.ImageSavedResultInvoke(Enums.ImageCaptureResult.ERROR_SAVING_IMAGE);
-                }
-            }
-            catch (Exception ex)
-            {
-
-                Events.ImageSavedResultInvoke(Enums.ImageCaptureResult.ERROR_SAVING_IMAGE);
-                System.Console.WriteLine(ex.ToString());
-            }
-        }
-
 
         #endregion
         #region Camera Control And Parameterization

@@ -393,6 +393,94 @@ namespace CameraLib
         }
 
 
+        protected void SaveShot(object sender, Emgu.CV.IInputArray e)
+        {
+            Events.CameraImageEvent -= SaveShot;
+
+            Type dataType = e.GetType();
+
+
+            Enums.SaveType SaveType = this.ImageSaveCredentials.FileFormat;
+            string Extension = Enums.GetStringFromSaveType(SaveType);
+            string FullPath = this.ImageSaveCredentials.SavePath + Extension;
+            System.Console.WriteLine("Saving Image... " + FullPath);
+
+            try
+            {
+                if (dataType == new Emgu.CV.Image<Emgu.CV.Structure.Rgb, byte>(0, 0).GetType())
+                {
+
+                    using (Emgu.CV.Image<Emgu.CV.Structure.Rgb, byte> Img = (Emgu.CV.Image<Emgu.CV.Structure.Rgb, byte>)e)
+                    {
+
+                        Img.Save(FullPath);
+
+                    }
+
+
+                }
+                else if (dataType == new Emgu.CV.Image<Emgu.CV.Structure.Gray, byte>(0, 0).GetType())
+                {
+
+                    using (Emgu.CV.Image<Emgu.CV.Structure.Gray, byte> Img = (Emgu.CV.Image<Emgu.CV.Structure.Gray, byte>)e)
+                    {
+                        if (SaveType == Enums.SaveType.tiff || SaveType == Enums.SaveType.tif)
+                        {
+                            Write8BitTif(FullPath, Img);
+
+                        }
+                        else
+                        {
+                            Img.Save(FullPath);
+                        }
+
+                    }
+
+                }
+                else if (dataType == new Emgu.CV.Image<Emgu.CV.Structure.Gray, ushort>(0, 0).GetType())
+                {
+
+                    using (Emgu.CV.Image<Emgu.CV.Structure.Gray, ushort> Img = (Emgu.CV.Image<Emgu.CV.Structure.Gray, ushort>)e)
+                    {
+                        if (SaveType == Enums.SaveType.tiff || SaveType == Enums.SaveType.tif)
+                        {
+                            Write16BitTif(FullPath, Img);
+                        }
+                        else
+                        {
+                            using (Emgu.CV.Image<Emgu.CV.Structure.Gray, byte> ConvertedImg = Img.Convert<Emgu.CV.Structure.Gray, byte>())
+                            {
+                                ConvertedImg.Save(FullPath);
+                            }
+
+
+
+                        }
+
+                    }
+                }
+
+                if (System.IO.File.Exists(FullPath))
+                {
+
+                    Events.ImageSavedResultInvoke(Enums.ImageCaptureResult.OK);
+                    Events.ImageSavedEventInvoke(FullPath);
+                }
+                else
+                {
+
+                    Events.ImageSavedResultInvoke(Enums.ImageCaptureResult.ERROR_SAVING_IMAGE);
+                }
+            }
+            catch (Exception ex)
+            {
+
+                Events.ImageSavedResultInvoke(Enums.ImageCaptureResult.ERROR_SAVING_IMAGE);
+                System.Console.WriteLine(ex.ToString());
+            }
+        }
+
+
         public float Remap(float Value, float start1, float stop1, float start2, float stop2)
         {
             return start2 + (stop2 - start2) * ((Value - start1) / (stop1 - start1));

@@ -134,12 +134,12 @@ namespace CameraLib
         }
         public override void SelectShotResolution(int Index)
         {
-            GenericCameraProperties.SelectedLiveMode = Index;
+            GenericCameraProperties.SelectedShotMode = Index;
         }
 
         public override void SelectShotResolution(string Index)
         {
-            GenericCameraProperties.SelectedLiveMode = GetResFromIndexShot(Index);
+            GenericCameraProperties.SelectedShotMode = GetResFromIndexShot(Index);
         }
 
         public override void SetParamter(Enums.Parameters parameters, double Value)
@@ -222,6 +222,7 @@ namespace CameraLib
             SetParamter(Enums.Parameters.GAIN, ImageSaveCredentials.Gain);
             SetParamter(Enums.Parameters.EXPOSURE, ImageSaveCredentials.Exposure);
             SelectMode((int)ImageSaveCredentials.Mode);
+            Events.CameraImageEvent += SaveShot;
             GetShot();
         }
 
@@ -229,6 +230,7 @@ namespace CameraLib
         {
             imageSaveCredentials.SavePath = Path;
             imageSaveCredentials.FileFormat = SaveType;
+            Events.CameraImageEvent += SaveShot;
             GetShot();
         }
 
@@ -313,6 +315,7 @@ namespace CameraLib
             var Frame = snapSink.SnapSingle(TimeSpan.FromSeconds(10));
             var bmp = FrameExtensions.CreateBitmapCopy(Frame);                     
             var ret = bmp.ToImage<Bgr, byte>();
+            Events.CameraImageEventInvoke(ret.Convert<Rgb, byte>(), 0, false);
             icImagingControl1.LiveStop();
             icImagingControl1.Sink = oldsink;
             Events.CameraStatusChangeInvoke(Enums.CameraStatus.Still);
@@ -329,6 +332,7 @@ namespace CameraLib
             var Frame = snapSink.SnapSequence(Frames, TimeSpan.FromSeconds(10));
             var bmp = FrameExtensions.CreateBitmapCopy(Frame[Frames-1]);
             var ret = bmp.ToImage<Bgr, byte>();
+            Events.CameraImageEventInvoke(ret.Convert<Rgb, byte>(), 0, false);
             icImagingControl1.LiveStop();
             icImagingControl1.Sink = oldsink;
             Events.CameraStatusChangeInvoke(Enums.CameraStatus.Still);

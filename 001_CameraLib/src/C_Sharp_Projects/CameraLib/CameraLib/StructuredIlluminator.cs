@@ -162,7 +162,7 @@ namespace CameraLib
         {
             for (int i = 0; i < 3; i++)
             {
-                GetImage("Capture " + i.ToString(), DisplayPatterns[i]);
+                GetImage2("Capture " + i.ToString(), DisplayPatterns[i]);
             }
             CvInvoke.WaitKey(0);
             return Captures;
