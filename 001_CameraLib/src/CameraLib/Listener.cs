@@ -15,7 +15,10 @@ namespace CameraLib
 
         public void FrameReceived(IFrame frame)
         {
-            ICCamera?.Events.CameraImageEventInvoke(FrameExtensions.CreateBitmapCopy(frame).ToImage<Bgr, byte>().Convert<Rgb, byte>(), 0, false);
+            using (var bmp = FrameExtensions.CreateBitmapCopy(frame))
+            {
+                ICCamera?.Events.CameraImageEventInvoke(bmp.ToImage<Bgr, byte>().Convert<Rgb, byte>(), 0, false);
+            }
             FrameRecieved?.Invoke(this, true);
         }
     }
