@@ -145,9 +145,11 @@ namespace MiteRex.Tests
             Assert.Equal(ExperimentProperties.Experiment.XYMode.Still, xy.XyMode);
             Moves(() => xy.Move(xy.StillPositon));
             Assert.Equal(new decimal[] { 5, 6 }, xy.Properties.Position);
-            xy.SetMultiPositions(new List<decimal[]> { new decimal[] { 1, 2 }, new decimal[] { 3, 4 } });
+            xy.SetMultiPositions(new List<decimal[]> { new decimal[] { 1, 2 }, new decimal[] { 3, 4 }, new decimal[] { 5, 6 } });
             Assert.Equal(ExperimentProperties.Experiment.XYMode.MultiPosition, xy.XyMode);
-            Moves(() => xy.SetMontagePosition(1));
+            Moves(() => xy.SetMontagePosition(2));
+            Assert.Equal(new decimal[] { 5, 6 }, xy.Properties.Position);
+            Moves(() => xy.MoveNextMontagePosition());
             Assert.Equal(new decimal[] { 3, 4 }, xy.Properties.Position);
 
             xy.STOP();

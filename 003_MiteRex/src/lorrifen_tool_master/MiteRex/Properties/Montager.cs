@@ -103,7 +103,7 @@ namespace MiteRex.Properties
                 dict.Add((decimal)p, Position);
                 Console.WriteLine("i=  " + Position[0] + "   " + Position[1]);
                 p++;
-                maxPosition = p + 1;
+                maxPosition = p;
 
             }
         }
