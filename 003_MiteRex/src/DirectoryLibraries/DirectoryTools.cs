@@ -44,7 +44,7 @@ namespace SeldeTia.Util
         }
         public static long CalculateImageSize(int Width, int Height, int BitDepth)
         {
-            return ((Width * Height * 3) / BitDepth) / 1024 / 1024; //Size in MB
+            return ((long)Width * Height * 3 * BitDepth / 8) / 1024 / 1024; //Size in MB
 
         }
 
@@ -213,15 +213,15 @@ namespace SeldeTia.Util
 
         public static string ImageSavePathCreator(string BaseDirectory, string ImagePrefix, int ImageNumber, ImgType imgType, bool Create = false, bool isJPEG = false)
         {
-            string output = BaseDirectory + "\\" + ImagePrefix + ImageNumber.ToString().PadLeft(6, '0') + "." + Enum.GetName(typeof(ImgType), imgType);
+            string output = Path.Combine(BaseDirectory, ImagePrefix + ImageNumber.ToString().PadLeft(6, '0') + "." + Enum.GetName(typeof(ImgType), imgType));
 
 
             if (isJPEG)
-            { output = BaseDirectory + "\\" + ImagePrefix + ImageNumber.ToString().PadLeft(6, '0') + ".jpeg"; }
+            { output = Path.Combine(BaseDirectory, ImagePrefix + ImageNumber.ToString().PadLeft(6, '0') + ".jpeg"); }
 
-            if (!Directory.Exists(BaseDirectory + "\\") & Create == true)
+            if (!Directory.Exists(BaseDirectory + Path.DirectorySeparatorChar) & Create == true)
             {
-                Directory.CreateDirectory(BaseDirectory + "\\");
+                Directory.CreateDirectory(BaseDirectory + Path.DirectorySeparatorChar);
             }
 
             return output;

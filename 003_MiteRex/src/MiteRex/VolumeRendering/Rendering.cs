@@ -153,7 +153,7 @@ namespace SeldeTia.Imaging.VolumeRendering
             {
                 try
                 {
-                    MiteRex.Util.DirectoryTools.ClearDirectory(renderingInformation.TempSaveFolder);
+                    SeldeTia.Util.DirectoryTools.ClearDirectory(renderingInformation.TempSaveFolder);
                 }
                 catch
                 {
@@ -351,13 +351,13 @@ namespace SeldeTia.Imaging.VolumeRendering
             Status = "Making Volume";
             Scale = (renderingInformation.ImageSkip * ScaleFactor * renderingInformation.SliceSize);
 
-            int FileNumber = DirectoryTools.GetImageFiles(renderingInformation.TempSaveFolder + "\\").Count();
+            int FileNumber = DirectoryTools.GetImageFiles(renderingInformation.TempSaveFolder + Path.DirectorySeparatorChar).Count();
 
             if (renderingInformation.ImageSkip > FileNumber)
             {
                 renderingInformation.ImageSkip = FileNumber - 1;
             }
-            Reader.SetFileNames(GetVtkStringArray(renderingInformation.TempSaveFolder + "\\", renderingInformation.ImageSkip));
+            Reader.SetFileNames(GetVtkStringArray(renderingInformation.TempSaveFolder + Path.DirectorySeparatorChar, renderingInformation.ImageSkip));
             Reader.SetDataSpacing(1,1, (double) (decimal) Scale);
             Reader.Update();
             imageData = Reader.GetOutput();
@@ -611,7 +611,7 @@ namespace SeldeTia.Imaging.VolumeRendering
         private vtkStringArray GetVtkStringArray(string path, double skip)
         {
             vtkStringArray truth = vtkStringArray.New();
-            var Files = Directory.GetFiles(path, "*.jpeg");
+            var Files = Directory.GetFiles(path, "*.jpg");
             Array.Sort(Files);
             int counter = 0;
             foreach (var file in Files)

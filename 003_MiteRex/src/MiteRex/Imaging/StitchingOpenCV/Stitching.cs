@@ -41,6 +41,12 @@ namespace SeldeTia.Imaging.StitchingOpenCV
 
         public StitchingProperties properties = new StitchingProperties();
 
+        public Stitching()
+        {
+            StitcherBW.DoWork += StitcherBW_DoWork;
+            StitcherBW.RunWorkerCompleted += StitcherBW_RunWorkerCompleted;
+        }
+
 
         public class StitchingProperties
         {
@@ -94,10 +100,6 @@ namespace SeldeTia.Imaging.StitchingOpenCV
                 properties.isRunning = true;
                 properties.isAborted = false;
                 properties.isPaused = false;
-
-
-                StitcherBW.DoWork += StitcherBW_DoWork;
-                StitcherBW.RunWorkerCompleted += StitcherBW_RunWorkerCompleted;
 
 
                 properties = new StitchingProperties();
@@ -300,9 +302,6 @@ namespace SeldeTia.Imaging.StitchingOpenCV
                 }
                 else
                 {
-                    StitcherBW.DoWork -= StitcherBW_DoWork;
-                    StitcherBW.RunWorkerCompleted -= StitcherBW_RunWorkerCompleted;
-
                     StitchTimer.Enabled = false;
                     StitchTimer.Stop();
                     properties.CurrentStatus = "Aborted";

@@ -1,0 +1,55 @@
+using System.Drawing;
+using System.Drawing.Imaging;
+using System.IO;
+using Kitware.VTK;
+using SeldeTia.Imaging.VolumeRendering;
+using SeldeTia.Properties;
+using Xunit;
+
+namespace MiteRex.Tests.Imaging
+{
+    public class VolumeRenderingTests
+    {
+        [Fact]
+        public void SlicesArePreprocessedIntoTempSlicesAndRenderedAsOneVolume()
+        {
+            using (var dir = new TempFolder())
+            {
+                Directory.CreateDirectory(dir["slices"]);
+                Directory.CreateDirectory(dir["temp"]);
+                for (int i = 0; i < 4; i++)
+                    using (var slice = new Bitmap(40, 30, PixelFormat.Format24bppRgb))
+                    {
+                        using (var g = Graphics.FromImage(slice))
+                        {
+                            g.Clear(Color.Black);
+                            g.FillRectangle(Brushes.White, 10 + i, 8, 12, 10);
+                        }
+                        slice.Save(Path.Combine(dir["slices"], "slice_" + i + ".jpg"), ImageFormat.Jpeg);
+                    }
+                var window = vtkRenderWindow.New();
+                var renderer = new Renderer(window);
+                renderer.init();
+
+                renderer.NewRender(new VolumeRendering.RenderingInformation { FilePath = dir["slices"], TempSaveFolder = dir["temp"], ImageSkip = 1, AutoProcessImages = true }, 0.5m);
+                Pictures.WaitFor(() => renderer.Status == "Images processed");
+
+                // Grey, brightened, inverted (black becomes white), at half size.
+                string[] temp = Directory.GetFiles(dir["temp"], "Temp*.jpg");
+                Assert.Equal(4, temp.Length);
+                using (var first = Pictures.Load(temp[0]))
+                {
+                    Assert.Equal(new Size(20, 15), first.Size);
+                    Assert.InRange(first.GetPixel(0, 0).R, 180, 255);
+                }
+                // The volume of the four 20 x 15 slices, flipped in x and y about the origin, is what the camera looks at.
+                Assert.Equal(new[] { -9.5, -7, 1.5 }, window.GetRenderers().GetFirstRenderer().GetActiveCamera().GetFocalPoint());
+
+                renderer.SetColour(VolumeColourPresets.Viridis);
+                Assert.Equal(8, renderer.ColourProfile.Amplitude.Count);
+                renderer.AddMeasuringTool(new[] { true, true, true }, 100, 80);
+                Assert.Equal(new double[] { 100, 80, 2 }, renderer.GetVolumeDimensions());
+            }
+        }
+    }
+}
