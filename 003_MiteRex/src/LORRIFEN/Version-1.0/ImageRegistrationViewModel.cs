@@ -20,8 +20,7 @@ public class ImageRegistrationViewModel
 
     public ImageRegistrationViewModel(Image<Gray, byte> Stationary ,Camera camera)
     {
-        this.stationaryImage = new Mat();
-        this.movingImage = new Mat();
+        this.stationaryImage = Stationary.Convert<Bgr, byte>().Mat;
         this.Camera = camera;
         camera.Events.CameraImageEvent += Events_CameraImageEvent; ;
 
@@ -31,7 +30,7 @@ public class ImageRegistrationViewModel
     private void Events_CameraImageEvent(object sender, IInputArray e)
     {
 
-        movingImage = Camera.GetBGRByteFromIInput(e).Convert<Gray, byte>().Mat;
+        MovingImage = Camera.GetBGRByteFromIInput(e).Mat;
     }
 
     public Mat StationaryImage
@@ -82,6 +81,7 @@ public class ImageRegistrationViewModel
         {
 
             ImageRegistration.CalculateRotationAndDistance(stationaryImage, movingImage, out rotationAngle, out translation);
+            OnRegistrationCompleted();
         }
     }
 

@@ -27,17 +27,18 @@ public class ImageRegistration
         CvInvoke.CvtColor(movingImage, grayMovingImage, ColorConversion.Bgr2Gray);
 
         // Detect keypoints using the SIFT detector
-        SIFT detector = new SIFT(nFeatures: 500, nOctaveLayers: 4, contrastThreshold: 2.0, edgeThreshold: 10.0, sigma: 1.6);
+        SIFT detector = new SIFT(nFeatures: 500, nOctaveLayers: 4, contrastThreshold: 0.04, edgeThreshold: 10.0, sigma: 1.6);
         VectorOfKeyPoint keypointModel = new VectorOfKeyPoint();
         VectorOfKeyPoint keypointObserved = new VectorOfKeyPoint();
-        detector.DetectAndCompute(grayStationaryImage, null, keypointModel, null, false);
-        detector.DetectAndCompute(grayMovingImage, null, keypointObserved, null, false);
+        Mat descriptorsModel = new Mat(), descriptorsObserved = new Mat();
+        detector.DetectAndCompute(grayStationaryImage, null, keypointModel, descriptorsModel, false);
+        detector.DetectAndCompute(grayMovingImage, null, keypointObserved, descriptorsObserved, false);
 
         // Match using the BFMatcher
         BFMatcher matcher = new BFMatcher(DistanceType.L2, false);
         VectorOfVectorOfDMatch matches = new VectorOfVectorOfDMatch();
-        matcher.Add(keypointModel);
-        matcher.KnnMatch(keypointObserved, matches, 2, null, false);
+        matcher.Add(descriptorsModel);
+        matcher.KnnMatch(descriptorsObserved, matches, 2, null, false);
 
         // Compute homography from the voted matches
         Mat mask = new Mat(matches.Size, 1, DepthType.Cv8U, 1);
@@ -61,6 +62,8 @@ public class ImageRegistration
 
             // Transform the region to draw
             points = CvInvoke.PerspectiveTransform(points, homography);
+            rotationAngle = (float)(Math.Atan2(points[1].Y - points[0].Y, points[1].X - points[0].X) * 180 / Math.PI);
+            translation = new System.Drawing.PointF(points[3].X - rect.Left, points[3].Y - rect.Top);
         }
 
     }
