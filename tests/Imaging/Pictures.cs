@@ -37,6 +37,14 @@ namespace MiteRex.Tests.Imaging
                         tile.Save(Path.Combine(folder, "tile_" + (r * cols + c).ToString("00") + ext), ext == ".bmp" ? ImageFormat.Bmp : ImageFormat.Jpeg);
         }
 
+        /// <summary>A montage's tiles: a 260 x 180 scene cut into 3 x 2 tiles of 100 px, 80 px apart; returns the scene.</summary>
+        public static Bitmap Montage(string folder, int seed)
+        {
+            var scene = Scene(260, 180, seed);
+            Tiles(scene, folder, 3, 2, new Size(100, 100), new Size(80, 80));
+            return scene;
+        }
+
         /// <summary>Mean absolute difference per channel between two pictures of the same size.</summary>
         public static double Difference(Bitmap a, Bitmap b)
         {

@@ -1,4 +1,3 @@
-using System.Drawing;
 using System.IO;
 using IndigoStitcher;
 using IndigoStitcher.Enums;
@@ -9,13 +8,9 @@ namespace MiteRex.Tests.Imaging
 {
     public class RealTimeStitcherTests
     {
-        // 3 x 2 tiles of 100 px, 80 px apart: a 260 x 180 scene.
-        static readonly Size Tile = new Size(100, 100), Step = new Size(80, 80);
-
         static StitcherIndigo Profile(TempFolder dir)
         {
-            using (var scene = Pictures.Scene(260, 180, 1))
-                Pictures.Tiles(scene, dir["profile"], 3, 2, Tile, Step);
+            Pictures.Montage(dir["profile"], 1).Dispose();
             var indigo = new StitcherIndigo();
             indigo.LoadImages(dir["profile"], 3, 100, false, false, false, true, true, true, new[] { 5, 5 }, FeatureFinders.Both, GrayColours.Off, BlendingType.Linear);
             indigo.RunFeatureMatcherOnLoadedImages();
@@ -26,11 +21,10 @@ namespace MiteRex.Tests.Imaging
         public void BothStitchEachQueuedSectionIntoMontageProfile()
         {
             using (var dir = new TempFolder())
-            using (var scene = Pictures.Scene(260, 180, 2))
+            using (var scene = Pictures.Montage(dir["section"], 2))
             using (var expected = Pictures.AsSavedJpeg(scene, dir["scene.jpg"]))
             {
                 var indigo = Profile(dir);
-                Pictures.Tiles(scene, dir["section"], 3, 2, Tile, Step);
 
                 var fuller = new HighLevel.RealTimeStitcher();
                 fuller.Init(dir["save"], indigo);

@@ -1,13 +1,12 @@
 using AForge;
 using CameraLib;
-using CameraLib.Enums;
+using static CameraLib.Enums;
 using Emgu.CV;
 using Emgu.CV.CvEnum;
 using Emgu.CV.Structure;
 using IndigoStitcher;
 using IndigoStitcher.Enums;
 using MiteRex.HighLevelDeviceControl;
-using MiteRex.ImageFormatTools;
 using MiteRex.Properties;
 using SeldeTia.Util;
 using System;
@@ -270,7 +269,7 @@ namespace MiteRex.Stitcher
             else
             {
                 Camera.Events.ImageSavedEvent += Camera_CameraImageCapturedEvent;
-                Camera.ShotSaveWrap(SavePath + "\\STITCH_TEST_" + xYStage.MontageSequenceProperties.position.ToString().PadLeft(4, '0'), SaveType.AutoName_BMP_WritePath);
+                Camera.ShotSaveWrap(Path.Combine(SavePath, "STITCH_TEST_" + xYStage.MontageSequenceProperties.position.ToString().PadLeft(4, '0')), SaveType.bmp);
 
             }
 
@@ -280,7 +279,7 @@ namespace MiteRex.Stitcher
         {
             DetachEvents();
             Camera.Events.ImageSavedEvent += Camera_CameraImageCapturedEvent;
-            Camera.ShotSaveWrap(SavePath + "\\STITCH_TEST_" + xYStage.MontageSequenceProperties.position.ToString().PadLeft(4, '0'), SaveType.AutoName_BMP_WritePath);
+            Camera.ShotSaveWrap(Path.Combine(SavePath, "STITCH_TEST_" + xYStage.MontageSequenceProperties.position.ToString().PadLeft(4, '0')), SaveType.bmp);
         }
 
         /// <summary>
