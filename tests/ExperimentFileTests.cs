@@ -24,7 +24,7 @@ namespace MiteRex.Tests
             saved.ApplicationSetup = new Setup
             {
                 Prepare = new Prepare { PrepareStepSize = 2.5 },
-                Experiment = new Experiment { ExperimentName = "Mouse brain", ExperimentSections = 250, FileFormat = FileFormat.png },
+                Experiment = new Properties.Experiment { ExperimentName = "Mouse brain", ExperimentSections = 250, FileFormat = FileFormat.png },
             };
 
             saved.CreateJSON(path);

@@ -1,12 +1,7 @@
 using CameraLib;
-using ExperimentProperties;
-using MotorControl;
-using AForge.Video.DirectShow;
 using System;
 using System.Timers;
 using System.Windows.Controls;
-using XYAxisMotorControlLib;
-using ZAxisMotorControlLib;
 
 namespace MiteRex.Experiment
 {

@@ -1,4 +1,3 @@
-using MotorControl;
 using System;
 using System.Collections.Generic;
 
