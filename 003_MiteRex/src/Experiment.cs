@@ -132,6 +132,7 @@ namespace MiteRex.Experiment
                 else
                 {
                     returnStatuses.Add("XY Stage", DeviceReturnStatus.NotConnected);
+                    OK = false;
                 }
             }
 

@@ -1,13 +1,7 @@
 using CameraLib;
 using MiteRex.HighLevelDeviceControl;
-using MiteRex.HighLevelDeviceControl.DualFilter;
 using MiteRex.HighLevelDeviceControl.Stitcher;
-using MiteRex.HighLevelDeviceControl.XStage;
-using MiteRex.HighLevelDeviceControl.XYStage;
-using MiteRex.HighLevelDeviceControl.ZEncoder;
-using MiteRex.HighLevelDeviceControl.ZStage;
 using MiteRex.Properties;
-using MiteRex.Properties.ExperimentProperties;
 using SeldeTia.Util;
 using System;
 using System.Linq;
@@ -440,7 +434,7 @@ namespace MiteRex.Experiment
 
             //Starts Motion
 
-            ExecuteFunction(() => ExperimentDeviceProperties.ZStage.Move((int)SectionInformation.ZCurrentCutPositionSteps, silent: true, enableCheck: true, fastZ: ExperimentDeviceProperties.Misc.FastZ)); //Fast Z Wait Changed to silent
+            ExecuteFunction(() => ExperimentDeviceProperties.ZStage.Move((int)SectionInformation.ZCurrentCutPositionSteps, isAbsolute: true, IgnoreHeightError: false, IgnoreInPosition: ExperimentDeviceProperties.Misc.FastZ)); //Fast Z Wait Changed to silent
 
         }
         //Callback for Z Stage In Position
@@ -524,7 +518,7 @@ namespace MiteRex.Experiment
             
             StatusUpdate("Moving Blade");
             ExperimentDeviceProperties.XStage.XSequenceDone += XStage_XSequenceDone;
-            ExecuteFunction(() => ExperimentDeviceProperties.XStage.RunSequence(ShotsOnly: false, WaitTime: 200, GoHome: true));
+            ExecuteFunction(() => ExperimentDeviceProperties.XStage.RunSequence(Repeat: false, intervalMs: 200, ReturntoZero: true));
 
         }
         //Callback for blade cycles
@@ -556,7 +550,7 @@ namespace MiteRex.Experiment
 
                     if(ExperimentDeviceProperties.Stitcher != null && ExperimentDeviceProperties.Misc.AttemptStitch)
                     {
-                        if (ExperimentDeviceProperties.XYStage.XyMode == ExperimentProperties.Experiment.XYMode.Montage || ExperimentDeviceProperties.XYStage.XyMode == ExperimentProperties.Experiment.XYMode.MultiPositionMontage)
+                        if (ImagePropertiesArray.ApplicationSetup.Experiment.XYMode == ExperimentProperties.Experiment.XYMode.Montage || ImagePropertiesArray.ApplicationSetup.Experiment.XYMode == ExperimentProperties.Experiment.XYMode.MultiPositionMontage)
                         {
                             
                             GetCurretStitchDirectory();
@@ -574,7 +568,7 @@ namespace MiteRex.Experiment
                     {
                         SectionInformation.ImageProfileIndex = 0;
                         SectionInformation.AbsoluteImgProfile = 0;
-                        SectionInformation.AutoExposureCounter = 0;
+                        SectionInformation.AutoExposureCounter++;
                         SectionInformation.AutoPauseCounter++;
                         AbsoluteSectiionNumber++;
                         SectionInformation.SectionNumber++;
@@ -600,6 +594,7 @@ namespace MiteRex.Experiment
             DetatchEvents();
             SectionInformation.ImageProfileIndex = 0;
             SectionInformation.AbsoluteImgProfile = 0;
+            SectionInformation.AutoExposureCounter++;
             AbsoluteSectiionNumber++;
             SectionInformation.SectionNumber++;
             SectionInformation.SectionsRemaining = SectionInformation.SectionMax - (SectionInformation.SectionNumber + 1);
@@ -1177,13 +1172,13 @@ namespace MiteRex.Experiment
             }
             imageSaveCredentials.Note = "Step size =";
             imageSaveCredentials.BlackPoint = cameraImageProperties.BlackBalance;
-            imageSaveCredentials.Channel = cameraImageProperties.CameraFilter;
+            imageSaveCredentials.Channel = (Enums.Channel)cameraImageProperties.CameraFilter;
             imageSaveCredentials.Mode = (uint)cameraImageProperties.ModeIndex;
             imageSaveCredentials.PixelsPerMicron = GetResolutionPixelsPerUm();
             imageSaveCredentials.WBBlue = cameraImageProperties.WhiteBalanceRGB[2];
             imageSaveCredentials.WBRed = cameraImageProperties.WhiteBalanceRGB[0];
             imageSaveCredentials.WBGreen = cameraImageProperties.WhiteBalanceRGB[1];
-            imageSaveCredentials.FileFormat = ImagePropertiesArray.ApplicationSetup.Experiment.FileFormat;
+            imageSaveCredentials.FileFormat = (Enums.SaveType)ImagePropertiesArray.ApplicationSetup.Experiment.FileFormat;
             imageSaveCredentials.Resolution = cameraImageProperties.ResolutionIndexShot;
             imageSaveCredentials.Contrast = cameraImageProperties.CameraContrast;
             imageSaveCredentials.Sharpness = cameraImageProperties.CameraSharpness;
@@ -1249,7 +1244,7 @@ namespace MiteRex.Experiment
                 ExperimentDeviceProperties.ZStage.ZInPosition += ZStage_ZInFocusPosition;
                 SectionInformation.ZCurrentFocusPositionMM = SectionInformation.ZCurrentCutPositionMM + (decimal)ExperimentDeviceProperties.OpticalProperties.ZOffsets;
                 SectionInformation.ZCurrentFocusPositionSteps = SectionInformation.ZCurrentCutPositionSteps + (decimal)ExperimentDeviceProperties.ZStage.GetSteps((decimal)ExperimentDeviceProperties.OpticalProperties.ZOffsets);
-                ExecuteFunction(() => ExperimentDeviceProperties.ZStage.Move((int)SectionInformation.ZCurrentFocusPositionSteps, silent: true, enableCheck: true, fastZ: ExperimentDeviceProperties.Misc.FastZ));//Fast Z Wait Changed to silent
+                ExecuteFunction(() => ExperimentDeviceProperties.ZStage.Move((int)SectionInformation.ZCurrentFocusPositionSteps, isAbsolute: true, IgnoreHeightError: false, IgnoreInPosition: ExperimentDeviceProperties.Misc.FastZ));//Fast Z Wait Changed to silent
 
             }
             else
@@ -1358,6 +1353,8 @@ namespace MiteRex.Experiment
                 if (ExperimentDeviceProperties.ZEncoder.CheckIfConnected())
                     ExperimentDeviceProperties.ZEncoder.StartEncoderFeed();
                 
+                if (!Paused && !AbortRequested)
+                    SectionInformation.SectionNumber++;
                 CheckIfImageArrayInverted();
                 StatusUpdate("Paused");
                 ExperimentEvents.InvokePauseUpdate(true);
@@ -1543,7 +1540,7 @@ namespace MiteRex.Experiment
                 savePath = path + "\\" + ImagePropertiesArray.ApplicationSetup.Experiment.ExperimentName + "\\" + ImagePropertiesArray.ApplicationSetup.Experiment.ExperimentName + "_" + sectionNumber.ToString().PadLeft(6, '0') + "\\";
 
 
-                ExperimentDeviceProperties.Stitcher.AddFolder(new StitcherSaveProperties(savePath, imgName, SectionInformation.SectionNumber));
+                ExperimentDeviceProperties.Stitcher.AddFolder(new StitcherSaveProperties(savePath.Replace('\\', System.IO.Path.DirectorySeparatorChar), imgName, SectionInformation.SectionNumber));
 
             }
             else
@@ -1553,7 +1550,7 @@ namespace MiteRex.Experiment
                     imgName = ImagePropertiesArray.ImageProps[i].imgName;
                     savePath = path + "\\" + ImagePropertiesArray.ApplicationSetup.Experiment.ExperimentName + "\\" + imgName + "\\" + imgName + "_" + sectionNumber.ToString().PadLeft(6, '0') + "\\";
 
-                    ExperimentDeviceProperties.Stitcher.AddFolder(new StitcherSaveProperties(savePath, imgName, SectionInformation.SectionNumber));
+                    ExperimentDeviceProperties.Stitcher.AddFolder(new StitcherSaveProperties(savePath.Replace('\\', System.IO.Path.DirectorySeparatorChar), imgName, SectionInformation.SectionNumber));
                 }
             }
             return savePath;
@@ -1622,6 +1619,8 @@ namespace MiteRex.Experiment
                         savePath2 = path + "\\" + ImagePropertiesArray.ApplicationSetup.Experiment.ExperimentName + "\\" + imgName + "\\" + imgName + "_" + sectionNumber.ToString().PadLeft(6, '0') + "\\"; 
                         break;
                 }
+                savePath = savePath.Replace('\\', System.IO.Path.DirectorySeparatorChar);
+                savePath2 = savePath2.Replace('\\', System.IO.Path.DirectorySeparatorChar);
                 SeldeTia.Util.DirectoryTools.CheckIfFolderExists(savePath2, true);
             }
             catch (Exception ex)

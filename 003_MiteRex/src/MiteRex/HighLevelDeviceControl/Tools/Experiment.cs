@@ -930,7 +930,7 @@ namespace MiteRex.HighLevelDeviceControl
 
                             experimentDeviceProperties.XStage.XSequenceDone += XStage_XSequenceDone;
 
-                            experimentDeviceProperties.XStage.RunSequence();
+                            experimentDeviceProperties.XStage.RunSequence(false);
                         }
                     }
                     else
@@ -943,7 +943,7 @@ namespace MiteRex.HighLevelDeviceControl
 
                         experimentDeviceProperties.XStage.XSequenceDone += XStage_XSequenceDone;
 
-                        experimentDeviceProperties.XStage.RunSequence();
+                        experimentDeviceProperties.XStage.RunSequence(false);
                     }
 
 
@@ -1003,7 +1003,7 @@ namespace MiteRex.HighLevelDeviceControl
             CurrentStatus = "Moving X Stage";
             ExperimentUpdateInvoke();
             experimentDeviceProperties.XStage.XSequenceDone += ZElavetedToCompoundFocus; 
-            experimentDeviceProperties.XStage.RunSequence();
+            experimentDeviceProperties.XStage.RunSequence(false);
         }
 
         /// <summary>
@@ -1016,7 +1016,7 @@ namespace MiteRex.HighLevelDeviceControl
             CurrentStatus = "Moving X Stage";
             ExperimentUpdateInvoke();
             experimentDeviceProperties.XStage.XSequenceDone += ZElavetedToCompoundFocus;
-            experimentDeviceProperties.XStage.RunSequence();
+            experimentDeviceProperties.XStage.RunSequence(false);
         }
 
 
@@ -1478,6 +1478,8 @@ namespace MiteRex.HighLevelDeviceControl
                     }
                     break;
             }
+            Path = Path.Replace('\\', System.IO.Path.DirectorySeparatorChar);
+            FolderPath = FolderPath.Replace('\\', System.IO.Path.DirectorySeparatorChar);
             LastFolder = ExperimentName;
             LastPath = Path;
             SeldeTia.Util.DirectoryTools.CheckIfFolderExists(FolderPath, true);
@@ -1712,13 +1714,13 @@ namespace MiteRex.HighLevelDeviceControl
             ImageCredentials.Note = "Step size =" + LastZStepSize.ToString();
             ImageCredentials.BlackPoint = CameraParameters.BlackBalance;
             
-            ImageCredentials.Channel = CameraParameters.CameraFilter;
+            ImageCredentials.Channel = (CameraLib.Enums.Channel)CameraParameters.CameraFilter;
             ImageCredentials.Mode = (uint)CameraParameters.ModeIndex;
             ImageCredentials.PixelsPerMicron = GetResolutionPixelsPerUm();
             ImageCredentials.WBBlue = CameraParameters.WhiteBalanceRGB[2];
             ImageCredentials.WBRed = CameraParameters.WhiteBalanceRGB[0];
             ImageCredentials.WBGreen = CameraParameters.WhiteBalanceRGB[1];
-            ImageCredentials.FileFormat = ImagePropertiesArray.ApplicationSetup.Experiment.FileFormat;
+            ImageCredentials.FileFormat = (CameraLib.Enums.SaveType)ImagePropertiesArray.ApplicationSetup.Experiment.FileFormat;
             ImageCredentials.Resolution = CameraParameters.ResolutionIndexShot;
             ImageCredentials.SavePath = SavePathCreator();
             ImageCredentials.Contrast = CameraParameters.CameraContrast;

@@ -1,5 +1,5 @@
 using MiteRex.HighLevelDeviceControl;
-using MiteRex.Stitcher;
+using MiteRex.HighLevelDeviceControl.Stitcher;
 using System.Xml.Serialization;
 
 namespace MiteRex.Properties

@@ -1,0 +1,256 @@
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading;
+using IndigoStitcher;
+using MiteRex.Experiment;
+using MiteRex.HighLevelDeviceControl.Stitcher;
+using MiteRex.Properties;
+using Xunit;
+using XYMode = MiteRex.Properties.ExperimentProperties.Experiment.XYMode;
+
+namespace MiteRex.Tests
+{
+    public class ExperimentLogicTests
+    {
+        private readonly ExperimentLogic run = new ExperimentLogic();
+        private readonly List<string> statuses = new List<string>(), info = new List<string>();
+
+        public ExperimentLogicTests()
+        {
+            run.ExperimentEvents.ExperimentStatusUpdate += (s, e) => { lock (statuses) statuses.Add(e); };
+            run.ExperimentEvents.ExperimentInfoUpdate += (s, e) => { lock (info) info.Add(e); };
+        }
+
+        private void FeedStitcher(Rig rig)
+        {
+            var stitcher = new RealTimeStitcher();
+            stitcher.Init(rig.Dir, new StitcherIndigo());
+            rig.Devices.Stitcher = stitcher;
+            rig.Devices.Misc.AttemptStitch = true;
+        }
+
+        [Fact]
+        public void StillRunSavesOneImagePerSectionReportingEachSection()
+        {
+            var rig = new Rig(XYMode.Still, 1, 2);
+            var sections = new List<int>();
+            int sectionUpdates = 0;
+            rig.Camera.Events.ImageSavedEvent += (s, e) => sections.Add(run.SectionInformation.SectionNumber);
+            run.ExperimentEvents.ExperimentSectionUpdate += (s, e) => sectionUpdates++;
+
+            var complete = Rig.Completion(run.ExperimentEvents);
+
+            run.StartExperiment(rig.File, rig.Devices, false, 0);
+
+            Assert.False(complete(20000));
+            Assert.Equal(new[] { rig.Expect("Run", "Run_000000"), rig.Expect("Run", "Run_000001") }, rig.Saved);
+            Assert.Equal(new[] { 0, 1 }, sections);
+            Assert.Equal(1, sectionUpdates);
+            Assert.Equal(2, run.SectionInformation.SectionMax);
+            Assert.Equal(rig.Saved, run.CurrentImageInformation.ImageFiles[0]);
+        }
+
+        [Fact]
+        public void MontageRunShootsEveryProfileAtEveryGridPositionAndFeedsTheStitcher()
+        {
+            var rig = new Rig(XYMode.Montage, 2, 2);
+            rig.XY.CalculateMontagePositions(new decimal[] { 100, 100 }, 2, 1, new decimal[] { 50, 50 });
+            rig.File.ApplicationSetup.Experiment.StitchingParameters = new List<StitchingParameters> { new StitchingParameters(), new StitchingParameters { FocusCompensation = 7 } };
+            FeedStitcher(rig);
+            var at = new List<string>();
+            rig.Camera.Events.ImageSavedEvent += (s, e) => at.Add(rig.XY.Properties.Position[0] + "/" + rig.Lens.Properties.CurrentPosition);
+
+            var complete = Rig.Completion(run.ExperimentEvents);
+
+            run.StartExperiment(rig.File, rig.Devices, false, 0);
+
+            Assert.False(complete(20000));
+            var expected = new List<string>();
+            for (int section = 0; section < 2; section++)
+                for (int position = 0; position < 2; position++)
+                    foreach (string p in new[] { "P0", "P1" })
+                        expected.Add(rig.Expect("Run", p, p + "_00000" + section, p + "_00000" + section + "_00000" + position));
+            Assert.Equal(expected, rig.Saved);
+            Assert.Equal(new[] { "100/0", "100/10", "150/7", "150/17", "100/0", "100/10", "150/7", "150/17" }, at);
+            Assert.Contains("[STITCHER]Added Folder :" + System.IO.Path.Combine(rig.Dir, "Run", "P0", "P0_000000") + System.IO.Path.DirectorySeparatorChar, info);
+            Assert.Contains("[STITCHER]Added Folder :" + System.IO.Path.Combine(rig.Dir, "Run", "P1", "P1_000000") + System.IO.Path.DirectorySeparatorChar, info);
+        }
+
+        [Fact]
+        public void MultiPositionRunShootsEachProfileAtItsOwnPosition()
+        {
+            var rig = new Rig(XYMode.MultiPosition, 2, 1);
+            var at = new List<decimal>();
+            rig.Camera.Events.ImageSavedEvent += (s, e) => at.Add(rig.XY.Properties.Position[0]);
+
+            var complete = Rig.Completion(run.ExperimentEvents);
+
+            run.StartExperiment(rig.File, rig.Devices, false, 0);
+
+            Assert.False(complete(20000));
+            Assert.Equal(new[] { rig.Expect("Run", "P0", "P0_000000"), rig.Expect("Run", "P1", "P1_000000") }, rig.Saved);
+            Assert.Equal(new decimal[] { 10, 11 }, at);
+        }
+
+        [Fact]
+        public void MultiPositionMontageRunShootsAGridPerProfileAndFeedsTheStitcher()
+        {
+            var rig = new Rig(XYMode.MultiPositionMontage, 2, 2);
+            FeedStitcher(rig);
+            var at = new List<decimal>();
+            rig.Camera.Events.ImageSavedEvent += (s, e) => at.Add(rig.XY.Properties.Position[0]);
+
+            var complete = Rig.Completion(run.ExperimentEvents);
+
+            run.StartExperiment(rig.File, rig.Devices, false, 0);
+
+            Assert.False(complete(20000));
+            var expected = new List<string>();
+            for (int section = 0; section < 2; section++)
+                foreach (string p in new[] { "P0", "P1" })
+                    for (int position = 0; position < 2; position++)
+                        expected.Add(rig.Expect("Run", p, p + "_00000" + section, p + "_00000" + section + "_00000" + position));
+            Assert.Equal(expected, rig.Saved);
+            Assert.Equal(new decimal[] { 0, 1, 30, 31, 0, 1, 30, 31 }, at);
+            Assert.Contains("[STITCHER]Added Folder :" + System.IO.Path.Combine(rig.Dir, "Run", "P1", "P1_000000") + System.IO.Path.DirectorySeparatorChar, info);
+        }
+
+        [Fact]
+        public void PrepareRunCutsTheSectionsAndSavesNoImage()
+        {
+            var rig = new Rig(XYMode.Still, 1, 3);
+            int start = rig.Z.Properties.StepPosition;
+
+            var complete = Rig.Completion(run.ExperimentEvents);
+
+            run.StartExperiment(rig.File, rig.Devices, true, 0);
+
+            Assert.False(complete(20000));
+            Assert.Empty(rig.Saved);
+            Assert.Equal(start + 3 * 20, rig.Z.Properties.StepPosition);
+            Assert.Equal(3, statuses.Count(s => s == "Moving Blade"));
+        }
+
+        [Fact]
+        public void AutoExposureRunsEverySectionsPerAESections()
+        {
+            var rig = new Rig(XYMode.Still, 1, 3);
+            rig.File.ApplicationSetup.Experiment.UseAE = true;
+            rig.File.ApplicationSetup.Experiment.SectionsPerAE = 1;
+
+            var complete = Rig.Completion(run.ExperimentEvents);
+
+            run.StartExperiment(rig.File, rig.Devices, false, 0);
+
+            Assert.False(complete(20000));
+            Assert.Equal(3, rig.Saved.Count);
+            Assert.Equal(2, statuses.Count(s => s == "Auto Exposing"));
+        }
+    
+        private void WhenStatus(string status, System.Action action)
+        {
+            bool once = false;
+            run.ExperimentEvents.ExperimentStatusUpdate += (s, e) => { if (e == status && !once) { once = true; action(); } };
+        }
+
+        [Fact]
+        public void PauseStopsAtTheSectionEndAndResumeGoesOnWithTheNextSection()
+        {
+            var rig = new Rig(XYMode.Still, 1, 3);
+            var paused = new ManualResetEventSlim();
+            run.ExperimentEvents.ExperimentPaused += (s, e) => paused.Set();
+            WhenStatus("Moving Blade", run.Pause);
+
+            var complete = Rig.Completion(run.ExperimentEvents);
+
+            run.StartExperiment(rig.File, rig.Devices, false, 0);
+            Assert.True(paused.Wait(10000));
+            Assert.Single(rig.Saved);
+            run.Resume(rig.File, rig.Devices);
+
+            Assert.False(complete(20000));
+            Assert.Equal(new[] { rig.Expect("Run", "Run_000000"), rig.Expect("Run", "Run_000001"), rig.Expect("Run", "Run_000002") }, rig.Saved);
+        }
+
+        [Fact]
+        public void AbortRequestAndAbortAtSectionEndFinishTheSectionFirst()
+        {
+            foreach (bool request in new[] { true, false })
+            {
+                var rig = new Rig(XYMode.Still, 1, 3);
+                var logic = new ExperimentLogic();
+                logic.ExperimentEvents.ExperimentStatusUpdate += (s, e) => { if (e == "Moving Blade") { if (request) logic.RequestAbort(); else logic.AbortSectionEnd(); } };
+
+                var complete = Rig.Completion(logic.ExperimentEvents);
+
+                logic.StartExperiment(rig.File, rig.Devices, false, 0);
+
+                Assert.False(complete(20000));
+                Assert.Equal(new[] { rig.Expect("Run", "Run_000000") }, rig.Saved);
+            }
+        }
+
+        [Fact]
+        public void ASecondAbortRequestOrAForceAbortStopsAtOnce()
+        {
+            foreach (bool force in new[] { false, true })
+            {
+                var rig = new Rig(XYMode.Still, 1, 3);
+                var logic = new ExperimentLogic();
+                string error = null;
+                logic.ExperimentEvents.ExperimentError += (s, e) => error = e;
+                var cutting = new ManualResetEventSlim();
+                logic.ExperimentEvents.ExperimentStatusUpdate += (s, e) => { if (e == "Moving Blade") cutting.Set(); };
+
+                var complete = Rig.Completion(logic.ExperimentEvents);
+
+                logic.StartExperiment(rig.File, rig.Devices, false, 0);
+                Assert.True(cutting.Wait(10000));
+                if (force)
+                    logic.ForceAbort();
+                else
+                {
+                    logic.RequestAbort();
+                    logic.RequestAbort();
+                }
+
+                Assert.NotNull(complete(20000));
+                Assert.True(Rig.WaitFor(() => !rig.X.Properties.SequenceRunning));
+                Thread.Sleep(300);
+                Assert.Empty(rig.Saved);
+                Assert.False(logic.SectionInformation.isRunning);
+                Assert.Equal(force ? "Force aborted" : null, error);
+            }
+        }
+
+        [Fact]
+        public void ADeviceThatNeverAnswersTimesOutAsTheTimeoutTypeSays()
+        {
+            foreach (var type in new[] { TimeoutType.Abort, TimeoutType.Retry, TimeoutType.None })
+            {
+                var rig = new Rig(XYMode.Still, 1, 2);
+                rig.Devices.Camera = new CameraLib.BaslerCamera(); // never opened: no image ever comes
+                rig.Devices.TimeoutSettings = new TimeoutSettings(type, 1200, 1);
+                var logic = new ExperimentLogic();
+                string error = null;
+                int restarts = 0;
+                logic.ExperimentEvents.ExperimentError += (s, e) => error = e;
+                logic.ExperimentEvents.MinorUpdate += (s, e) => { if (e.StartsWith("Attempting to restart section")) restarts++; };
+
+                var complete = Rig.Completion(logic.ExperimentEvents);
+
+                logic.StartExperiment(rig.File, rig.Devices, false, 0);
+
+                if (type == TimeoutType.None)
+                    Assert.Null(complete(3000));
+                else
+                {
+                    Assert.NotNull(complete(20000));
+                    Assert.True(Rig.WaitFor(() => error != null));
+                    Assert.Equal("Timeout while completing :Taking Image P0", error);
+                }
+                Assert.Equal(type == TimeoutType.Retry ? 1 : 0, restarts);
+            }
+        }
+}
+}
