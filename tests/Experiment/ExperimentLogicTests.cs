@@ -230,7 +230,7 @@ namespace MiteRex.Tests
             {
                 var rig = new Rig(XYMode.Still, 1, 2);
                 rig.Devices.Camera = new CameraLib.BaslerCamera(); // never opened: no image ever comes
-                rig.Devices.TimeoutSettings = new TimeoutSettings(type, 1200, 1);
+                rig.Devices.TimeoutSettings = new TimeoutSettings(type, 2000, 1);
                 var logic = new ExperimentLogic();
                 string error = null;
                 int restarts = 0;
@@ -242,7 +242,7 @@ namespace MiteRex.Tests
                 logic.StartExperiment(rig.File, rig.Devices, false, 0);
 
                 if (type == TimeoutType.None)
-                    Assert.Null(complete(3000));
+                    Assert.Null(complete(2500));
                 else
                 {
                     Assert.NotNull(complete(20000));
