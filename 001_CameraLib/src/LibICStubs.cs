@@ -28,7 +28,7 @@ namespace CameraLib
 
         public override void UpdateCameraActualValues()
         {
-            
+            UpdateActualValues();
         }
 
         public void OpenSettings()

@@ -39,8 +39,15 @@ namespace TIS.Imaging
         public BaseSink Sink { get => sink; set { sink = value; if (value != null) value.Control = this; } }
         public VCDPropertyItems VCDPropertyItems { get; }
         public VideoFormat[] VideoFormats => DeviceValid ? new[] { new VideoFormat { Width = 800, Height = 600 }, new VideoFormat { Width = 400, Height = 300 } } : new VideoFormat[0];
-        public int ImageWidth => DeviceValid ? VideoFormats[0].Width : 0;
-        public int ImageHeight => DeviceValid ? VideoFormats[0].Height : 0;
+        int format;
+        // The current video format, by the name VideoFormats gives it; frames come at its size.
+        public string VideoFormat
+        {
+            get => VideoFormats[format].ToString();
+            set { int i = Array.FindIndex(VideoFormats, f => f.ToString() == value); format = i >= 0 ? i : throw new ArgumentException("No video format " + value); }
+        }
+        public int ImageWidth => DeviceValid ? VideoFormats[format].Width : 0;
+        public int ImageHeight => DeviceValid ? VideoFormats[format].Height : 0;
         public bool LiveVideoRunning { get; private set; }
 
         // Loads the device named in the state file; without one, the device dialog's choice is the only camera present. Saves the state.

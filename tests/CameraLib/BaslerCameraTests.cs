@@ -145,12 +145,12 @@ namespace MiteRex.Tests.CameraLibTests
             var last = rec.Images.ToArray().Select(i => camera.GetBGRByteFromIInput(i)).Last();
             Assert.InRange(Pixels.Mean(last), 120, 135);
 
-            camera.AutoExposureToggle(true, 25, 100000, 0);
-            camera.AutoExposureAlteration(25, 100000, 0);
-            camera.AutoExposeWrap(4);
+            camera.AutoExposeWrap(4, 25, 100000, 0);
             Assert.True(Recorder.Next(rec.AEComplete));
             Assert.InRange(camera.GenericCameraProperties.ActualVals.ExposureTime, 4500, 5500);
-            camera.AutoExposureToggleOff();
+            camera.AutoExposeWrap(4, 75, 100000, 0);
+            Assert.True(Recorder.Next(rec.AEComplete));
+            Assert.InRange(camera.GenericCameraProperties.ActualVals.ExposureTime, 14000, 16000);
         }
 
         [Fact]
@@ -162,7 +162,7 @@ namespace MiteRex.Tests.CameraLibTests
             camera.SetParamter(Enums.Parameters.CONTRAST, 0.5);
             camera.SetParamter(Enums.Parameters.SHARPNESS, 2);
             camera.SetParamter(Enums.Parameters.NOISE_REDUCTION, 1);
-            camera.UpdateActualValues();
+            camera.UpdateCameraActualValues();
             var a = camera.GenericCameraProperties.ActualVals;
             Assert.Equal(new double[] { 12000, 6, 0.5, 2, 1 }, new[] { a.ExposureTime, a.Gain, a.Contrast, a.Sharpness, a.NoiseReduction });
 

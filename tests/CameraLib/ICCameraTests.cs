@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using BitMiracle.LibTiff.Classic;
 using CameraLib;
 using Emgu.CV;
 using Emgu.CV.Structure;
@@ -32,6 +33,13 @@ namespace MiteRex.Tests.CameraLibTests
             camera.SelectShotResolution("RGB24 (400x300)");
             Assert.Equal(1, camera.GenericCameraProperties.SelectedShotMode);
             Assert.Equal(0, camera.GenericCameraProperties.SelectedLiveMode);
+            var p = camera.GenericCameraProperties;
+            Assert.Equal(new double[] { 100, 1000000, 24, 800, 600 }, new[] { p.Limits.ExposureTime[0], p.Limits.ExposureTime[1], p.Limits.GainMax, p.ActualVals.ImageWidth, p.ActualVals.ImageHeight });
+
+            camera.GetShot();
+            Assert.Equal(400, rec.NextImage(camera).Width);
+            camera.StartLiveFeed(1);
+            Assert.Equal(800, rec.NextImage(camera).Width);
         }
 
         [Fact]
@@ -52,10 +60,17 @@ namespace MiteRex.Tests.CameraLibTests
         public void ShotSaveWritesTheFileAndReportsIt()
         {
             string path = Pixels.TempPath("ic-shot");
-            camera.ShotSaveWrap(new ImageSaveCredentials { SavePath = path, FileFormat = Enums.SaveType.png, Exposure = 8000 });
-            Assert.Equal(path + ".png", Recorder.Next(rec.Saved));
+            camera.ShotSaveWrap(new ImageSaveCredentials { SavePath = path, FileFormat = Enums.SaveType.tif, Exposure = 3000, Resolution = 1, WBRed = 100, WBGreen = 64, WBBlue = 30, PixelsPerMicron = 2 });
+            Assert.Equal(path + ".tif", Recorder.Next(rec.Saved));
             Assert.Equal(Enums.ImageCaptureResult.OK, Recorder.Next(rec.Results));
-            Assert.True(File.Exists(path + ".png"));
+            using (Tiff tif = Tiff.Open(path + ".tif", "r"))
+            {
+                Assert.Equal(400, tif.GetField(TiffTag.IMAGEWIDTH)[0].ToInt());
+                Assert.Equal(20000, tif.GetField(TiffTag.XRESOLUTION)[0].ToDouble(), 3);
+                int[] rgba = new int[400 * 300];
+                Assert.True(tif.ReadRGBAImage(400, 300, rgba));
+                Assert.True(rgba.Average(Tiff.GetR) > rgba.Average(Tiff.GetG) * 1.4);
+            }
         }
 
         [Fact]
@@ -73,7 +88,7 @@ namespace MiteRex.Tests.CameraLibTests
             camera.SetParamter(Enums.Parameters.EXPOSURE, 12000);
             camera.SetParamter(Enums.Parameters.GAIN, 6);
             camera.SetParamter(Enums.Parameters.CONTRAST, 40);
-            camera.UpdateActualValues();
+            camera.UpdateCameraActualValues();
             var a = camera.GenericCameraProperties.ActualVals;
             Assert.Equal(new double[] { 12000, 6, 40, 800, 600 }, new double[] { a.ExposureTime, a.Gain, a.Contrast, a.ImageWidth, a.ImageHeight });
 

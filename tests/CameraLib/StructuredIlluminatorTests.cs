@@ -33,6 +33,12 @@ namespace MiteRex.Tests.CameraLibTests
                 var wrapped = (Mat)typeof(Structured_Illuminator).GetField("wrappedPhaseMap", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(illuminator);
                 Assert.Equal(800, wrapped.Width);
                 Assert.Equal(600, wrapped.Height);
+
+                float phase = wrapped.ToImage<Emgu.CV.Structure.Gray, float>().Data[300, 400, 0];
+                int shot = 0;
+                camera.Events.CameraImageEvent += (s, e) => camera.SetParamter(Enums.Parameters.EXPOSURE, 3000 + 2000 * ++shot);
+                illuminator.FAPS();
+                Assert.NotEqual(phase, wrapped.ToImage<Emgu.CV.Structure.Gray, float>().Data[300, 400, 0]);
             }
             finally
             {

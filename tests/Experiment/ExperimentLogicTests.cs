@@ -145,6 +145,7 @@ namespace MiteRex.Tests
             Assert.False(complete(20000));
             Assert.Equal(3, rig.Saved.Count);
             Assert.Equal(2, statuses.Count(s => s == "Auto Exposing"));
+            Assert.InRange(rig.File.ImageProps[0].camProperties.CameraExposureTime, 0.01, 1);
         }
     
         private void WhenStatus(string status, System.Action action)

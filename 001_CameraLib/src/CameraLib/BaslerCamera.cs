@@ -523,6 +523,7 @@ namespace CameraLib
         {
             if (GenericCameraProperties.Connected)
             {
+                AutoExposureAlteration(Percentage, exposureLimit, GainLimit);
                 AutoExpose(Frames);
 
             }
@@ -1185,6 +1186,7 @@ namespace CameraLib
         }
         public override void UpdateCameraActualValues()
         {
+            UpdateActualValues();
         }
         #endregion
         #region External, Non Used Interfaced methods

@@ -412,8 +412,14 @@ namespace CameraLib
 
                     using (Emgu.CV.Image<Emgu.CV.Structure.Rgb, byte> Img = (Emgu.CV.Image<Emgu.CV.Structure.Rgb, byte>)e)
                     {
-
-                        Img.Save(FullPath);
+                        if (SaveType == Enums.SaveType.tiff || SaveType == Enums.SaveType.tif)
+                        {
+                            Write8BitTif(FullPath, Img);
+                        }
+                        else
+                        {
+                            Img.Save(FullPath);
+                        }
 
                     }
 

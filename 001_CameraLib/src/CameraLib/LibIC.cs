@@ -57,6 +57,8 @@ namespace CameraLib
                 var frameNotificationSink = new FrameNotificationSink(listener);
                 icImagingControl1.Sink = frameNotificationSink;
                 GetModes();
+                GetLimits();
+                UpdateActualValues();
 
                 retval = GetError(ICERROR.OK);
             }
@@ -217,7 +219,7 @@ namespace CameraLib
             
             SetChannel((int)imageSaveCredentials.Channel);
             SelectShotResolution(imageSaveCredentials.Resolution);
-            WhiteBalance(new double[] { imageSaveCredentials.WBGreen, imageSaveCredentials.WBRed, imageSaveCredentials.WBBlue });
+            WhiteBalance(imageSaveCredentials.WBRed, imageSaveCredentials.WBGreen, imageSaveCredentials.WBBlue);
             SetParamter(Enums.Parameters.CONTRAST, ImageSaveCredentials.Contrast);
             SetParamter(Enums.Parameters.GAIN, ImageSaveCredentials.Gain);
             SetParamter(Enums.Parameters.EXPOSURE, ImageSaveCredentials.Exposure);
@@ -239,6 +241,7 @@ namespace CameraLib
             Console.WriteLine("[IC] Starting feed...");
             GenericCameraProperties.isLive = true;
             Events.CameraStatusChangeInvoke(Enums.CameraStatus.Live);
+            icImagingControl1.VideoFormat = LiveResolutions[(uint)GenericCameraProperties.SelectedLiveMode];
             icImagingControl1.LiveStart();
             return GetError(ICERROR.OK);
         }
@@ -311,6 +314,7 @@ namespace CameraLib
             var oldsink = icImagingControl1.Sink;
             var snapSink = new FrameSnapSink();
             icImagingControl1.Sink = snapSink;
+            icImagingControl1.VideoFormat = ShotResolutions[(uint)GenericCameraProperties.SelectedShotMode];
             icImagingControl1.LiveStart();
             var Frame = snapSink.SnapSingle(TimeSpan.FromSeconds(10));
             var bmp = FrameExtensions.CreateBitmapCopy(Frame);                     
@@ -328,6 +332,7 @@ namespace CameraLib
             var oldsink = icImagingControl1.Sink;
             var snapSink = new FrameSnapSink();
             icImagingControl1.Sink = snapSink;
+            icImagingControl1.VideoFormat = LiveResolutions[(uint)GenericCameraProperties.SelectedLiveMode];
             icImagingControl1.LiveStart();
             var Frame = snapSink.SnapSequence(Frames, TimeSpan.FromSeconds(10));
             var bmp = FrameExtensions.CreateBitmapCopy(Frame[Frames-1]);

@@ -1101,7 +1101,7 @@ namespace MiteRex.Experiment
                 {
                     
                     StatusUpdate("Auto Exposing");
-                    ExperimentDeviceProperties.Camera.AutoExposeWrap(ImagePropertiesArray.ApplicationSetup.Experiment.FramesPerAE, 99, (uint)ImagePropertiesArray.ApplicationSetup.Experiment.MaxAEExposure, ImagePropertiesArray.ApplicationSetup.Experiment.MaxAEGainExposure);
+                    ExperimentDeviceProperties.Camera.AutoExposeWrap(ImagePropertiesArray.ApplicationSetup.Experiment.FramesPerAE, 99, (uint)(ImagePropertiesArray.ApplicationSetup.Experiment.MaxAEExposure * 1000000), ImagePropertiesArray.ApplicationSetup.Experiment.MaxAEGainExposure);
                     aeCompleting = true;
                     SectionInformation.AutoExposureCounter = 0;
                 }
@@ -1109,7 +1109,7 @@ namespace MiteRex.Experiment
                 {
                     
                     StatusUpdate("Auto Exposing");
-                    ExperimentDeviceProperties.Camera.AutoExposeWrap(ImagePropertiesArray.ApplicationSetup.Experiment.SingleAutoExposureFrames, 99, (uint)ImagePropertiesArray.ApplicationSetup.Experiment.MaxAEExposure, ImagePropertiesArray.ApplicationSetup.Experiment.MaxAEGainExposure);
+                    ExperimentDeviceProperties.Camera.AutoExposeWrap(ImagePropertiesArray.ApplicationSetup.Experiment.SingleAutoExposureFrames, 99, (uint)(ImagePropertiesArray.ApplicationSetup.Experiment.MaxAEExposure * 1000000), ImagePropertiesArray.ApplicationSetup.Experiment.MaxAEGainExposure);
                 }
                 else if(aeCompleting == false)
                     CaptureAndSave();

@@ -211,6 +211,7 @@ namespace CameraLib
                     Console.WriteLine("[CAMERA] Video Camera: " + videoCapture.BackendName);
                     Console.WriteLine("[CAMERA] Video Camera Width/Height: " + videoCapture.Width.ToString() + "/" + videoCapture.Height.ToString());
 
+                    Captures = new VectorOfMat();
                     Captures = CaptureVideoFrames2(patterns);
 
                     sinusoidalPattern.ComputePhaseMap(Captures, wrappedPhaseMap, shadowMask);
