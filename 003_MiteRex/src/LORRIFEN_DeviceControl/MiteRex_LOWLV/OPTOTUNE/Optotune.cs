@@ -47,7 +47,11 @@ namespace MiteRex.LowLevelDeviceControl
         public void Move(int position, SerialPortSpecial optoPort)
         {
             byte[] b1 = BitConverter.GetBytes(position);
-            byte[] outArr = new byte[] { (byte)'A', (byte)'w', b1[1], b1[0], (byte)'&', 147 };
+            int crc = 0;
+            foreach (byte b in new byte[] { (byte)'A', (byte)'w', b1[1], b1[0] })
+                for (int i = 0; i < 8; i++)
+                    crc = ((crc ^ (b >> i)) & 1) == 1 ? (crc >> 1) ^ 0xA001 : crc >> 1;
+            byte[] outArr = new byte[] { (byte)'A', (byte)'w', b1[1], b1[0], (byte)crc, (byte)(crc >> 8) };
             optoPort.WriteWithEvent(outArr, 0, outArr.Length);
         }
 
