@@ -6,7 +6,8 @@ namespace Devices
 {
     /// <summary>
     /// Optotune lens: the line Start -> Ready; the binary frame 'A' 'w' &lt;hi&gt; &lt;lo&gt; &lt;2 check bytes&gt; sets the
-    /// current (16 bits, signed), no answer. The check bytes are taken as the driver sends them.
+    /// current (16 bits, signed), no answer. The check bytes are the frame's CRC-16 (polynomial 0xA001 reflected, initial
+    /// 0, low byte first) over 'A' 'w' and the current; a frame whose CRC is wrong is refused: the lens does not move.
     /// </summary>
     public class OptotuneLens : Device
     {
@@ -23,8 +24,15 @@ namespace Devices
                 if (pending.Count >= 2 && pending[0] == 'A' && pending[1] == 'w')
                 {
                     if (pending.Count < 6) return;
-                    Current = (short)(pending[2] << 8 | pending[3]);
-                    Log("Aw " + Current);
+                    int crc = 0;
+                    for (int i = 0; i < 32; i++)
+                        crc = ((crc ^ (pending[i / 8] >> (i % 8))) & 1) == 1 ? (crc >> 1) ^ 0xA001 : crc >> 1;
+                    if (crc == (pending[4] | pending[5] << 8))
+                    {
+                        Current = (short)(pending[2] << 8 | pending[3]);
+                        Log("Aw " + Current);
+                    }
+                    else Log("Aw refused: CRC");
                     pending.RemoveRange(0, 6);
                     continue;
                 }
