@@ -1,7 +1,9 @@
 using System;
+using System.Collections;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Resources;
 using System.Threading;
 using System.Windows.Forms;
 using Cryo_Data_Monitor;
@@ -113,6 +115,14 @@ namespace MiteRex.Tests
 
             Assert.Same(cryo.sensorViewModel, window.SensorViewModel);
             AssertRowsLoggedEvery(250);
+        }
+
+        [Fact]
+        public void TheBuiltProgramHoldsItsMainWindowWhereItsStartupUriLeads()
+        {
+            // WPF resolves App.xaml's StartupUri="MainWindow.xaml" to this entry of the program's resources.
+            using (var resources = new ResourceReader(typeof(MainViewModel).Assembly.GetManifestResourceStream("Cryo_Data_Monitor.g.resources")))
+                Assert.Contains("mainwindow.baml", resources.Cast<DictionaryEntry>().Select(e => (string)e.Key));
         }
 
         // A device of another kind: it echoes each command.
