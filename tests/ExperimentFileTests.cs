@@ -49,12 +49,13 @@ namespace MiteRex.Tests
         }
 
         [Fact]
-        public void CollectOfAFileThatIsNoExperimentReturnsOne()
+        public void CollectOfAFileThatIsNoExperimentOrIsMissingReturnsOne()
         {
             string path = Path.GetTempFileName();
             File.WriteAllText(path, "{ \"not\": \"an experiment\" }");
 
             Assert.Equal(1, new ImagePropertiesArray().CollectJSON(path));
+            Assert.Equal(1, new ImagePropertiesArray().CollectJSON(path + ".missing"));
         }
     }
 }

@@ -66,6 +66,26 @@ class Program
         if (!ok)
             return 1;
 
+        // The set-up's part for a Montage file: the XY montage grid from the profile, and the stitching parameters measured when the file has none.
+        var setup = experiment.ApplicationSetup.Experiment;
+        if (setup.XYMode == ExperimentProperties.Experiment.XYMode.Montage)
+        {
+            var grid = experiment.ImageProps[0].XYStageImageProperties;
+            xy.CalculateMontagePositions(grid.StartPostion, (int)grid.XImages, (int)grid.YImages, new[] { grid.StepSizeX, grid.StepSizeY });
+            if (setup.StitchingParameters.Count == 0)
+            {
+                var compensation = new MiteRex.StitchingCompensation();
+                var measured = new ManualResetEventSlim();
+                compensation.StitchingCompensationComplete += (s, e) => { Console.WriteLine("Stitching compensation: " + e); measured.Set(); };
+                var variables = new MiteRex.StitchingCompensatorVariables();
+                variables.SetVariables(setup.FramesPerAE, setup.MaxAEExposure, setup.MaxAEGainExposure, setup.UseAE, new[] { lens.Properties.MinPosition, lens.Properties.MaxPosition }, 100, true);
+                compensation.SetInputs(camera, lens, xy, variables);
+                compensation.BeginCompensation();
+                measured.Wait();
+                setup.StitchingParameters = compensation.stitchingParameters;
+            }
+        }
+
         var run = new MiteRex.Experiment.ExperimentLogic();
         var ended = new ManualResetEventSlim();
         bool failed = false;

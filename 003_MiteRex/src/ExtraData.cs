@@ -132,13 +132,13 @@ namespace MiteRex.Properties
         {
             int Success = 0;
 
-            string jsonText = File.ReadAllText(ReadPath);
             var wrapper = new imgProps();
             var ser = new DataContractSerializer(typeof(imgProps));
 
             bool isXml = false;
             try
             {
+                string jsonText = File.ReadAllText(ReadPath);
                 using (XmlTextReader _ = new XmlTextReader(ReadPath))
                 {
                     isXml = true;

@@ -24,7 +24,9 @@ namespace MiteRex.Tests
         private void FeedStitcher(Rig rig)
         {
             var stitcher = new RealTimeStitcher();
-            stitcher.Init(rig.Dir, new StitcherIndigo());
+            var grid = new StitcherIndigo(); // two tiles a row, edge to edge
+            grid.CreateFromCustom(0, 0, 2, 2, 100, false, false, false, false, false, new[] { 0, 0 }, IndigoStitcher.Enums.GrayColours.Off, new System.Drawing.Point[0], new System.Drawing.Point[0], 0);
+            stitcher.Init(rig.Dir, grid);
             rig.Devices.Stitcher = stitcher;
             rig.Devices.Misc.AttemptStitch = true;
         }
@@ -53,7 +55,7 @@ namespace MiteRex.Tests
         [Fact]
         public void MontageRunShootsEveryProfileAtEveryGridPositionAndFeedsTheStitcher()
         {
-            var rig = new Rig(XYMode.Montage, 2, 2);
+            var rig = new Rig(XYMode.Montage, 2, 3);
             rig.XY.CalculateMontagePositions(new decimal[] { 100, 100 }, 2, 1, new decimal[] { 50, 50 });
             rig.File.ApplicationSetup.Experiment.StitchingParameters = new List<StitchingParameters> { new StitchingParameters(), new StitchingParameters { FocusCompensation = 7 } };
             FeedStitcher(rig);
@@ -66,14 +68,15 @@ namespace MiteRex.Tests
 
             Assert.False(complete(20000));
             var expected = new List<string>();
-            for (int section = 0; section < 2; section++)
+            for (int section = 0; section < 3; section++)
                 for (int position = 0; position < 2; position++)
                     foreach (string p in new[] { "P0", "P1" })
                         expected.Add(rig.Expect("Run", p, p + "_00000" + section, p + "_00000" + section + "_00000" + position));
             Assert.Equal(expected, rig.Saved);
-            Assert.Equal(new[] { "100/0", "100/10", "150/7", "150/17", "100/0", "100/10", "150/7", "150/17" }, at);
-            Assert.Contains("[STITCHER]Added Folder :" + System.IO.Path.Combine(rig.Dir, "Run", "P0", "P0_000000") + System.IO.Path.DirectorySeparatorChar, info);
-            Assert.Contains("[STITCHER]Added Folder :" + System.IO.Path.Combine(rig.Dir, "Run", "P1", "P1_000000") + System.IO.Path.DirectorySeparatorChar, info);
+            Assert.Equal(Enumerable.Repeat(new[] { "100/0", "100/10", "150/7", "150/17" }, 3).SelectMany(a => a), at);
+            foreach (string p in new[] { "P0", "P1" })
+                for (int section = 0; section < 3; section++)
+                    Assert.True(Rig.WaitFor(() => System.IO.File.Exists(rig.Expect("Montage", p, p + "_00000" + section)), 30000), p + " section " + section + " not stitched");
         }
 
         [Fact]
@@ -96,6 +99,7 @@ namespace MiteRex.Tests
         public void MultiPositionMontageRunShootsAGridPerProfileAndFeedsTheStitcher()
         {
             var rig = new Rig(XYMode.MultiPositionMontage, 2, 2);
+            rig.File.ApplicationSetup.Experiment.FileFormat = FileFormat.png;
             FeedStitcher(rig);
             var at = new List<decimal>();
             rig.Camera.Events.ImageSavedEvent += (s, e) => at.Add(rig.XY.Properties.Position[0]);
@@ -109,10 +113,10 @@ namespace MiteRex.Tests
             for (int section = 0; section < 2; section++)
                 foreach (string p in new[] { "P0", "P1" })
                     for (int position = 0; position < 2; position++)
-                        expected.Add(rig.Expect("Run", p, p + "_00000" + section, p + "_00000" + section + "_00000" + position));
+                        expected.Add(System.IO.Path.ChangeExtension(rig.Expect("Run", p, p + "_00000" + section, p + "_00000" + section + "_00000" + position), "png"));
             Assert.Equal(expected, rig.Saved);
             Assert.Equal(new decimal[] { 0, 1, 30, 31, 0, 1, 30, 31 }, at);
-            Assert.Contains("[STITCHER]Added Folder :" + System.IO.Path.Combine(rig.Dir, "Run", "P1", "P1_000000") + System.IO.Path.DirectorySeparatorChar, info);
+            Assert.True(Rig.WaitFor(() => System.IO.File.Exists(rig.Expect("Montage", "P1", "P1_000000")), 30000));
         }
 
         [Fact]
@@ -152,6 +156,28 @@ namespace MiteRex.Tests
         {
             bool once = false;
             run.ExperimentEvents.ExperimentStatusUpdate += (s, e) => { if (e == status && !once) { once = true; action(); } };
+        }
+
+        [Fact]
+        public void AutoPauseEveryTwoSectionsPausesAfterTheSecondAndTheFourthCompletes()
+        {
+            var rig = new Rig(XYMode.Still, 1, 4);
+            rig.File.ApplicationSetup.Experiment.UseAutoPause = true;
+            rig.File.ApplicationSetup.Experiment.AutoPauseValue = 2;
+            var paused = new ManualResetEventSlim();
+            run.ExperimentEvents.ExperimentPaused += (s, e) => paused.Set();
+
+            var complete = Rig.Completion(run.ExperimentEvents);
+
+            run.StartExperiment(rig.File, rig.Devices, false, 0);
+            Assert.True(paused.Wait(10000));
+            Assert.Equal(2, rig.Saved.Count);
+            paused.Reset();
+            run.Resume(rig.File, rig.Devices);
+
+            Assert.False(complete(20000));
+            Assert.False(paused.IsSet);
+            Assert.Equal(Enumerable.Range(0, 4).Select(i => rig.Expect("Run", "Run_00000" + i)), rig.Saved);
         }
 
         [Fact]

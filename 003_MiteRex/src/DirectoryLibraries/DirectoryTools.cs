@@ -106,7 +106,7 @@ namespace SeldeTia.Util
 
 
             var result = Directory.EnumerateFiles(Folder, "*.*", SearchOption.AllDirectories).
-                Where(s => s.EndsWith(".jpg") || s.EndsWith(".bmp") || s.EndsWith(".tif") || s.EndsWith(".jpeg")); return result.Count();
+                Where(s => s.EndsWith(".jpg") || s.EndsWith(".bmp") || s.EndsWith(".tif") || s.EndsWith(".jpeg") || s.EndsWith(".png") || s.EndsWith(".tiff")); return result.Count();
 
         }
 
@@ -114,7 +114,7 @@ namespace SeldeTia.Util
         public static List<string> GetImageFiles(string Folder)
         {
             var result = Directory.EnumerateFiles(Folder, "*.*", SearchOption.TopDirectoryOnly).
-              Where(s => s.EndsWith(".jpg") || s.EndsWith(".bmp") || s.EndsWith(".tif") || s.EndsWith(".jpeg")); return result.ToList();
+              Where(s => s.EndsWith(".jpg") || s.EndsWith(".bmp") || s.EndsWith(".tif") || s.EndsWith(".jpeg") || s.EndsWith(".png") || s.EndsWith(".tiff")); return result.ToList();
 
         }
 

@@ -544,10 +544,6 @@ namespace MiteRex.Experiment
             }
             else
             {
-                bool status = CheckStatus();
-                if (status)
-                {
-
                     if(ExperimentDeviceProperties.Stitcher != null && ExperimentDeviceProperties.Misc.AttemptStitch)
                     {
                         if (ImagePropertiesArray.ApplicationSetup.Experiment.XYMode == ExperimentProperties.Experiment.XYMode.Montage || ImagePropertiesArray.ApplicationSetup.Experiment.XYMode == ExperimentProperties.Experiment.XYMode.MultiPositionMontage)
@@ -556,6 +552,10 @@ namespace MiteRex.Experiment
                             GetCurretStitchDirectory();
                         }
                     }
+                bool status = CheckStatus();
+                if (status)
+                {
+
 
                     //Goes to Position 2 if compound
                     if (ExperimentDeviceProperties.TurretChanger.CheckIfConnected() && ExperimentDeviceProperties.OpticalProperties.OpticType == OpticTypes.Compound)
@@ -1300,7 +1300,7 @@ namespace MiteRex.Experiment
         public bool CheckStatus()
         {
             bool isPaused = true;
-            if (ImagePropertiesArray.ApplicationSetup.Experiment.AutoPauseValue - 1 == SectionInformation.AutoPauseCounter && ImagePropertiesArray.ApplicationSetup.Experiment.UseAutoPause && SectionInformation.isPrepare == false) // If Auto Pause is enabled for every x sections        
+            if (ImagePropertiesArray.ApplicationSetup.Experiment.AutoPauseValue - 1 == SectionInformation.AutoPauseCounter && ImagePropertiesArray.ApplicationSetup.Experiment.UseAutoPause && SectionInformation.isPrepare == false && SectionInformation.SectionNumber != GetMaxSections() - 1) // If Auto Pause is enabled for every x sections        
             {
                 if (ExperimentDeviceProperties.XYStage.CheckIfConnected())
                     ExperimentDeviceProperties.XYStage.Lock(false);
@@ -1362,7 +1362,7 @@ namespace MiteRex.Experiment
             }
             else if (AbortRequested)
             {
-                if (ExperimentDeviceProperties.Stitcher != null)
+                if (ExperimentDeviceProperties.Stitcher != null && SectionInformation.SectionNumber != GetMaxSections() - 1)
                     ExperimentDeviceProperties.Stitcher.ClearPath();
                 if (ExperimentDeviceProperties.XYStage.CheckIfConnected())
                     ExperimentDeviceProperties.XYStage.Lock(false);
