@@ -1,4 +1,5 @@
 using CameraLib;
+using AForge.Video.DirectShow;
 using System;
 using System.Timers;
 using System.Windows.Controls;

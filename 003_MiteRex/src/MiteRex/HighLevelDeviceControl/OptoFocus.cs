@@ -1,3 +1,4 @@
+using AForge.Video.DirectShow;
 using Emgu.CV;
 using Emgu.CV.CvEnum;
 using Emgu.CV.Structure;

@@ -1,5 +1,7 @@
 using System;
 using System.Linq;
+using AForge.Video.DirectShow;
+using AForge.Video;
 using System.IO.Ports;
 using System.Windows.Forms;
 using System.Threading;
