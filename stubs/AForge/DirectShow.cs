@@ -70,7 +70,7 @@ namespace AForge.Video.DirectShow
         {
             if (moniker != FilterInfoCollection.Webcam.MonikerString)
             {
-                VideoSourceError?.Invoke(this, new VideoSourceErrorEventArgs("No video device with moniker " + moniker));
+                VideoSourceError?.Invoke(this, new VideoSourceErrorEventArgs());
                 return;
             }
             for (int n = 0; !stop; n++)

@@ -14,9 +14,5 @@ namespace AForge.Video
         public Bitmap Frame { get; }
     }
 
-    public class VideoSourceErrorEventArgs : EventArgs
-    {
-        public VideoSourceErrorEventArgs(string description) { Description = description; }
-        public string Description { get; }
-    }
+    public class VideoSourceErrorEventArgs : EventArgs { }
 }

@@ -62,8 +62,6 @@ namespace Kitware.VTK
         double azimuth, elevation, thickness = 1000;
         public void SetPosition(double x, double y, double z) { position = new[] { x, y, z }; }
         public void SetFocalPoint(double x, double y, double z) { focalPoint = new[] { x, y, z }; }
-        /// <summary>Not called by the code: what a host (or a test) reads back of where the camera looks.</summary>
-        public double[] GetFocalPoint() { return focalPoint; }
         public void SetViewUp(double x, double y, double z) { viewUp = new[] { x, y, z }; }
         public void Azimuth(double angle) { azimuth += angle; }
         public void Elevation(double angle) { elevation += angle; }

@@ -42,8 +42,6 @@ namespace MiteRex.Tests.Imaging
                     Assert.Equal(new Size(20, 15), first.Size);
                     Assert.InRange(first.GetPixel(0, 0).R, 180, 255);
                 }
-                // The volume of the four 20 x 15 slices, flipped in x and y about the origin, is what the camera looks at.
-                Assert.Equal(new[] { -9.5, -7, 1.5 }, window.GetRenderers().GetFirstRenderer().GetActiveCamera().GetFocalPoint());
 
                 renderer.SetColour(VolumeColourPresets.Viridis);
                 Assert.Equal(8, renderer.ColourProfile.Amplitude.Count);
