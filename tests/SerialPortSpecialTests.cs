@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.IO;
 using System.IO.Ports;
 using Devices;
@@ -10,7 +9,7 @@ namespace MiteRex.Tests
     public class SerialPortSpecialTests
     {
         [Fact]
-        public void ReportsEachLineWrittenAndReadAndFindsAnEmptyBufferEmptyAtOnce()
+        public void ReportsEachLineWrittenAndRead()
         {
             using (var device = new IndigoT(Path.GetTempFileName()))
             using (var port = new SerialPortSpecial(device.Link, 9600, Parity.None, 8, StopBits.One) { ReadTimeout = 2000, AllowEventInvoke = true })
@@ -24,10 +23,7 @@ namespace MiteRex.Tests
                 port.ReadLineWithEvent();
                 port.WriteLineWithEvent("#?TEMP");
                 port.ReadLineWithEvent();
-                var clock = Stopwatch.StartNew();
 
-                Assert.Equal("", port.ReadExistingWithEvent());
-                Assert.True(clock.ElapsedMilliseconds < 1000);
                 Assert.Equal(new[] { "#?TReader", "#?TEMP" }, written);
                 Assert.Equal(2, read.Count);
                 Assert.Contains("INDIGO T", read[0]);

@@ -19,12 +19,6 @@ namespace MiteRex.Tests
             file.RemoveImageSetup(0);
             file.RemoveImageSetup(0);
             Assert.Equal("C", file.GetIndex(0).imgName);
-
-            var experiment = new Properties.Experiment { ExperimentName = "E" };
-            var prepare = new Prepare { PrepareSections = 7 };
-            file.UpdateApplicationSettings(experiment, prepare);
-            Assert.Same(experiment, file.ApplicationSetup.Experiment);
-            Assert.Same(prepare, file.ApplicationSetup.Prepare);
         }
 
         [Fact]

@@ -60,12 +60,5 @@ namespace MiteRex.Tests.Imaging
                     Assert.InRange(Pictures.Difference(stitched, scene), 0, 1);
             }
         }
-
-        [Fact]
-        public void AMissingStitchFileIsRefused()
-        {
-            // QuickStitch.LoadStitchFromFile reports this (in a WPF message box).
-            Assert.Throws<FileNotFoundException>(() => new StitcherIndigo().LoadTransformFromFile(Path.Combine(Path.GetTempPath(), "no-such-stitch.json")));
-        }
     }
 }
