@@ -34,17 +34,20 @@ namespace MiteRex.Tests
                 var z = Connect(ZStage.ZType.LinR256, device.Link, startPosition: 100);
                 Assert.Equal(100, z.Properties.StepPosition);
                 z.SetVelocity(1000);
-                z.SetCurrents(40, 60);
-                Assert.Equal(new[] { 1000, 40, 60 }, new[] { "V", "h", "m" }.Select(k => device.Settings[k]));
 
                 Moves(() => z.Move(500, isAbsolute: true));
+                z.SetCurrents(40, 60);
+                Assert.Equal(new[] { 1000, 40, 60 }, new[] { "V", "h", "m" }.Select(k => device.Settings[k]));
                 Assert.Equal(500, z.Properties.StepPosition);
                 Assert.Equal(0.5m, z.Properties.RealPosition);
                 Moves(() => z.MoveMM(-0.2m));
+                z.SetCurrents(30, 55);
                 Assert.Equal(300, z.Properties.StepPosition);
                 Moves(() => z.Home(1));
+                z.SetCurrents(12, 50);
                 Assert.Equal(0, z.Properties.StepPosition);
                 Assert.Equal(0m, z.Properties.RealPosition);
+                Assert.Equal(new[] { "/1h40R", "/1m60R", "/1h30R", "/1m55R", "/1h12R", "/1m50R" }, device.Commands.Where(c => c.StartsWith("/1h") || c.StartsWith("/1m")).Skip(2));
 
                 string error = "";
                 z.Disconnect(ref error);

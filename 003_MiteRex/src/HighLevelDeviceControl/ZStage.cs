@@ -123,7 +123,7 @@ namespace MiteRex.HighLevelDeviceControl
                         if (Ok == 0)
                         {
                             GetPositionInLine();
-                            zStagePort.DataReceived += DataRecieved;
+                            AttachReadEvent();
                             this.Properties.isConnected = true;
                             timerPosition.Elapsed += TimerPosition_Elapsed;
                             StopMovingTimer();
@@ -273,6 +273,7 @@ namespace MiteRex.HighLevelDeviceControl
         /// </summary>
         private void AttachReadEvent()
         {
+            zStagePort.DataReceived -= DataRecieved;
             zStagePort.DataReceived += DataRecieved;
         }
         /// <summary>
