@@ -11,14 +11,14 @@ namespace MiteRex.Tests
     {
         private int inPosition, originFound, sequencesDone;
 
-        private XStage Connect(MotorTypes type, string port)
+        private XStage Connect(MotorTypes type, string port, decimal stepSize = 1)
         {
             var x = new XStage();
             x.XinPosition += () => inPosition++;
             x.OriginSearchFinnishedEvent += () => originFound++;
             x.XSequenceDone += () => sequencesDone++;
             string id = "";
-            Assert.Equal(0, x.Init(type, ref id, port, 1));
+            Assert.Equal(0, x.Init(type, ref id, port, stepSize));
             Assert.True(x.CheckIfConnected());
             return x;
         }
@@ -43,7 +43,7 @@ namespace MiteRex.Tests
         {
             using (var motors = new Devices.CoolMuscle(Wait.Link()))
             {
-                var x = Connect(MotorTypes.CoolMuscleMotorTwoAxis, motors.Link);
+                var x = Connect(MotorTypes.CoolMuscleMotorTwoAxis, motors.Link, 0.5m);
                 bool error = false;
                 x.motorError += () => error = true;
                 x.SetOriginParams(50, 0, 30);
@@ -53,10 +53,12 @@ namespace MiteRex.Tests
                 x.OriginSearch(0, 10, 30, 20);
                 Assert.True(Wait.For(() => originFound == 1));
                 Assert.True(x.isOriginComplete);
+                MovesTo(x, 301);
+                Assert.Equal(new double[] { 150, 150 }, motors.Motors.Select(m => m.Position));
                 RunsSequence(x);
-                Assert.Equal(100, motors.Motors[0].Position);
+                Assert.Equal(50, motors.Motors[0].Position);
                 x.MoveXSequencePosition(1);
-                Assert.True(Wait.For(() => x.RealMotorPositions.All(p => p == 300)));
+                Assert.True(Wait.For(() => x.RealMotorPositions.All(p => p == 150)));
 
                 x.STOP();
                 Assert.True(error);

@@ -10,13 +10,13 @@ namespace MiteRex.Tests
     {
         private int inPosition, originFound;
 
-        private XYStage Connect(XYStage.XYType type, string port, decimal stepSize = 1)
+        private XYStage Connect(XYStage.XYType type, string port, decimal stepSize = 1, bool swapMotors = false)
         {
             var xy = new XYStage();
             xy.XYinPosition += () => inPosition++;
             xy.OriginSearchComplete += (s, e) => originFound++;
             string id = "";
-            Assert.Equal(0, xy.Init(ref id, port, stepSize, type));
+            Assert.Equal(0, xy.Init(ref id, port, stepSize, type, swapMotors));
             Assert.True(xy.CheckIfConnected());
             return xy;
         }
@@ -33,7 +33,7 @@ namespace MiteRex.Tests
         {
             using (var motors = new Devices.CoolMuscle(Wait.Link()))
             {
-                var xy = Connect(XYStage.XYType.CM, motors.Link);
+                var xy = Connect(XYStage.XYType.CM, motors.Link, 0.5m, swapMotors: true);
                 bool error = false;
                 xy.motorError += () => error = true;
                 xy.SetOriginParams(50, 0);
@@ -42,8 +42,8 @@ namespace MiteRex.Tests
                 xy.OriginSearch();
                 Assert.True(Wait.For(() => originFound == 1));
                 Assert.True(xy.isOriginComplete);
-                Moves(() => xy.Move(new decimal[] { 100, 200 }));
-                Assert.Equal(new double[] { 100, 200 }, motors.Motors.Select(m => m.Position));
+                Moves(() => xy.Move(new decimal[] { 301, 400 }));
+                Assert.Equal(new double[] { 200, 150 }, motors.Motors.Select(m => m.Position));
                 Assert.Equal(new[] { "50", "100", "20", "30", "40" }, new[] { "K42.1", "K43.2", "S0.1", "A0.2", "M0.1" }.Select(k => motors.Registers[k]));
 
                 xy.STOP();

@@ -758,7 +758,7 @@ namespace MiteRex.HighLevelDeviceControl
                     }
                     xi++;
                 }
-                DesiredPositions = TestPosition;
+                DesiredPositions = TestPosition.Select(p => Math.Round(p)).ToArray();
                 if (WithinMax)
                 {
                     if (!(Position == Properties.Position))

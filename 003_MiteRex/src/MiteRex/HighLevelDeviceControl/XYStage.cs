@@ -551,7 +551,7 @@ namespace MiteRex.HighLevelDeviceControl
                             }
                             i++;
                         }
-                        DesiredPositions = MotorsPositions;
+                        DesiredPositions = (MotorsInverted ? Enumerable.Reverse(MotorsPositions) : MotorsPositions).Select(p => Math.Round(p)).ToArray();
                         if (valid)
                         {
 
