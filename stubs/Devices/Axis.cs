@@ -7,10 +7,12 @@ namespace Devices
     /// <summary>
     /// One motor axis: MoveTo starts a move from where the axis is; Position follows linearly until the target is
     /// reached after MoveTime, when the arrival action (the device's in-position report) runs. Stop halts it where it is.
+    /// A move past Limit (an end stop) ends short, at the limit.
     /// </summary>
     public class Axis
     {
         public TimeSpan MoveTime = TimeSpan.FromMilliseconds(100);
+        public double Limit = double.MaxValue;
         private double from, to;
         private DateTime start = DateTime.MinValue;
         private Timer arrival;
@@ -36,7 +38,7 @@ namespace Devices
             lock (this)
             {
                 from = Position;
-                to = target;
+                to = Math.Min(target, Limit);
                 start = DateTime.UtcNow;
                 arrival?.Dispose();
                 arrival = arrived == null ? null : new Timer(_ => arrived(), null, MoveTime, Timeout.InfiniteTimeSpan);

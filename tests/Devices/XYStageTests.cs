@@ -45,6 +45,11 @@ namespace MiteRex.Tests
                 Moves(() => xy.Move(new decimal[] { 301, 400 }));
                 Assert.Equal(new double[] { 200, 150 }, motors.Motors.Select(m => m.Position));
                 Assert.Equal(new[] { "50", "100", "20", "30", "40" }, new[] { "K42.1", "K43.2", "S0.1", "A0.2", "M0.1" }.Select(k => motors.Registers[k]));
+                int reported = inPosition;
+                motors.Motors[1].Limit = 180;
+                xy.Move(new decimal[] { 400, 600 });
+                Assert.False(Wait.For(() => inPosition > reported, 1500), "in position with motor 2 short of its target");
+                Assert.Equal(new double[] { 300, 180 }, motors.Motors.Select(m => m.Position));
 
                 xy.STOP();
                 Assert.True(error);

@@ -966,7 +966,7 @@ namespace MiteRex.HighLevelDeviceControl
                     }
                     if (Properties.Moving)
                     {
-                        if (RealMotorPositions[0] == DesiredPositions[0] && RealMotorPositions[1] == RealMotorPositions[1] && MovingMotor1 == false && MovingMotor2 == false)
+                        if (RealMotorPositions[0] == DesiredPositions[0] && RealMotorPositions[1] == DesiredPositions[1] && MovingMotor1 == false && MovingMotor2 == false)
                         {
                             Properties.Moving = false;
                             MovingMotor1 = MovingMotor2 = false;
