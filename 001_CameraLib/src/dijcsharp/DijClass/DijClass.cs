@@ -55,7 +55,7 @@ namespace DijLibCSharp
         private static extern int DijSDK_GetIntParameter(IntPtr imageHandle, IntPtr pImageHandle, [Out] int[] ImageDimensions, UInt32 num, UInt32 Eparam);
 
         [DllImport("DijSDK.dll", CallingConvention = CallingConvention.Cdecl)]
-        private static extern int DijSDK_GetParameterSpec(IntPtr Handle, IntPtr EParamId, [Out] int DijSDK_EParamType, [Out] int DijSDK_EParamAccess, [Out] int ParamDimension, [Out] int DijSDK_EParamValueType, [Out] int[] pValue, ref int pValueAllocation);
+        private static extern int DijSDK_GetParameterSpec(IntPtr Handle, IntPtr EParamId, ref int DijSDK_EParamType, ref int DijSDK_EParamAccess, ref int ParamDimension, ref int DijSDK_EParamValueType, [Out] int[] pValue, ref int pValueAllocation);
 
         [DllImport("DijSDK.dll", CallingConvention = CallingConvention.Cdecl)]
         private static extern int DijSDK_HasParameter(IntPtr Handle, IntPtr EParamId);
@@ -643,7 +643,7 @@ namespace DijLibCSharp
             PValueType = 0;
             PNumValues = 32;
             PValues = new int[PNumValues]; //idea to keep track we keep intsize the same as enum size (an int)
-            int Response = DijSDK_GetParameterSpec(CameraProperties.CameraHandle, EParam, ParamType, ParamAccess, PnumDim, PValueType, PValues, ref PNumValues);//PValueAllocation - the "size" of the int array
+            int Response = DijSDK_GetParameterSpec(CameraProperties.CameraHandle, EParam, ref ParamType, ref ParamAccess, ref PnumDim, ref PValueType, PValues, ref PNumValues);//PValueAllocation - the "size" of the int array
 
             Console.WriteLine("DijC#: " + ParamType + "," + ParamAccess + "," + PnumDim + "," + PValueType + "," + PValues + "," + PNumValues);
             if (Response != 0)
@@ -776,7 +776,7 @@ namespace DijLibCSharp
             liveImageSampler.DoWork -= LiveFeedSample_DoWork;//prevent multiple subs
 
             int passes = 0;
-            while (CameraProperties.isLive && passes < Temp_Frames && CameraProperties.Connected)
+            while (CameraProperties.isLive && passes < Temp_Frames && CameraProperties.Connected && !((BackgroundWorker)sender).CancellationPending)
             {
                 UpdateParamaterstoCamera();
                 passes++;
@@ -863,7 +863,8 @@ namespace DijLibCSharp
 
             }
 
-            StopLiveFeed();
+            if (!((BackgroundWorker)sender).CancellationPending) //stopped already when cancelled, maybe for a new live feed
+                StopLiveFeed();
             events.LiveFramesCompleteInvoke(true); //tell program worker has completed
 
             if (AE) //auto exposure required for hdr
@@ -887,7 +888,7 @@ namespace DijLibCSharp
         private void LiveImageSampler_DoWork(object sender, System.ComponentModel.DoWorkEventArgs e)
         {
 
-            while (CameraProperties.isLive && CameraProperties.Connected)
+            while (CameraProperties.isLive && CameraProperties.Connected && !((BackgroundWorker)sender).CancellationPending)
             {
                 UpdateParamaterstoCamera();
 
@@ -975,7 +976,8 @@ namespace DijLibCSharp
                 }
             }
 
-            StopLiveFeed();
+            if (!((BackgroundWorker)sender).CancellationPending) //stopped already when cancelled, maybe for a new live feed
+                StopLiveFeed();
         }
 
         public int BlackBalance(double value)

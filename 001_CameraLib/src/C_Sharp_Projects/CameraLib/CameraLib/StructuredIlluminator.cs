@@ -146,7 +146,7 @@ namespace CameraLib
             byte[] byData;
             byData = new byte[szData[0] * szData[1]];
             byData = new byte[szData[0] * szData[1]];
-            Marshal.Copy(gimg.Ptr, byData, 0, (szData[0] * szData[1]));
+            byData = gimg.Bytes; // the pixel rows as the image holds them, row padding included
             Image<Gray, byte> gimgc2 = new Image<Gray, byte>(szData[0], szData[1]);
             gimgc2.Bytes = byData; img2 = gimgc2.Clone();
             CaptureReady = true;
