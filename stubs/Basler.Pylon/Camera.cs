@@ -104,6 +104,7 @@ namespace Basler.Pylon
         DateTime next = DateTime.MinValue;
         internal StreamGrabber(Camera camera) { this.camera = camera; }
         volatile bool grabbing;
+        int grabs;
         public bool IsGrabbing { get => grabbing; private set => grabbing = value; }
         public event EventHandler<GrabStopEventArgs> GrabStopped;
 
@@ -113,11 +114,18 @@ namespace Basler.Pylon
         }
 
         // Grabs one frame: starts grabbing, takes the next frame and stops (a stand-in frame always comes before any timeout).
+        // A grab that is stopped, or that another grab replaces, before its frame comes gives none: null, or an exception.
         public IGrabResult GrabOne(int timeoutMs, TimeoutHandling timeoutHandling)
         {
+            int grab = Interlocked.Increment(ref grabs);
             IsGrabbing = true;
-            try { return camera.Grab(ref next); }
-            finally { Stop(); }
+            IGrabResult result;
+            try { result = camera.Grab(ref next); }
+            catch { if (grab == grabs) Stop(); throw; }
+            if (IsGrabbing && grab == grabs) { Stop(); return result; }
+            result.Dispose();
+            if (timeoutHandling == TimeoutHandling.Return) return null;
+            throw new TimeoutException("The grab was stopped before its frame came.");
         }
     }
 }

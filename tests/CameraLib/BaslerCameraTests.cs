@@ -78,6 +78,15 @@ namespace MiteRex.Tests.CameraLibTests
             Assert.Equal(300, img.Height);
             Assert.Equal("400 x 300, ROI Center", camera.CurrentResolution);
             Assert.False(rec.Images.TryTake(out _, 300));
+
+            // Taken during the live feed (long frames: the live worker is waiting for one): the ended live worker leaves the shot's grab alone.
+            camera.SetParamter(Enums.Parameters.EXPOSURE, 50000);
+            camera.StartLiveFeed();
+            Assert.Equal(800, rec.NextImage(camera).Width);
+            System.Threading.Thread.Sleep(20);
+            camera.GetShot();
+            while ((img = rec.NextImage(camera)).Width == 800) { }
+            Assert.Equal((400, 300), (img.Width, img.Height));
         }
 
         [Fact]

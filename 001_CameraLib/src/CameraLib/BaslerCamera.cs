@@ -310,7 +310,8 @@ namespace CameraLib
                 System.Console.WriteLine("Error taking image :" + e.ToString());
 
             }
-            AbortLiveFeed();
+            if (GenericCameraProperties.isLive) // not aborted already: an abort stopped it, and a shot may be grabbing now
+                AbortLiveFeed();
         }
         private async void BwImageHandlerFrames_DoWork(object sender, System.ComponentModel.DoWorkEventArgs e)
         {
@@ -360,11 +361,14 @@ namespace CameraLib
                         Out++;
                     }
                 }
-                Camera.StreamGrabber.Stop();
-                CheckStreamGrabber();
+                if (GenericCameraProperties.isLive) // not aborted already: an abort stopped it, and a shot may be grabbing now
+                {
+                    Camera.StreamGrabber.Stop();
+                    CheckStreamGrabber();
 
 
-                AbortLiveFeed();
+                    AbortLiveFeed();
+                }
 
                 if (AEInvoked)
                 {
