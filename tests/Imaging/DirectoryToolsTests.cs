@@ -19,7 +19,7 @@ namespace MiteRex.Tests.Imaging
                 string section = dir["section"];
                 Assert.Equal(Path.Combine(section, "S000012.tiff"), DirectoryTools.ImageSavePathCreator(section, "S", 12, ImgType.tiff, true));
                 Assert.True(Directory.Exists(section));
-                foreach (string f in new[] { "a.jpg", "b.bmp", "c.txt", "sub/d.tif" })
+                foreach (string f in new[] { "a.jpg", "b.BMP", "c.txt", "sub/d.tif" }) // extensions in any case
                 {
                     Directory.CreateDirectory(Path.GetDirectoryName(Path.Combine(section, f)));
                     File.WriteAllText(Path.Combine(section, f), "");

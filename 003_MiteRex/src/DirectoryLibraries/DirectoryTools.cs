@@ -21,7 +21,7 @@ namespace SeldeTia.Util
             long memory = Process.GetCurrentProcess().PrivateMemorySize64;
             Console.WriteLine(memory/(1024.0*1024*1024));
           
-            return memory * (long) Math.Pow(10,-10);
+            return (long)(memory * Math.Pow(10,-10));
 
         }
         public static long GetHardDriveFreeSpace(string FilePath)
@@ -106,7 +106,7 @@ namespace SeldeTia.Util
 
 
             var result = Directory.EnumerateFiles(Folder, "*.*", SearchOption.AllDirectories).
-                Where(s => s.EndsWith(".jpg") || s.EndsWith(".bmp") || s.EndsWith(".tif") || s.EndsWith(".jpeg") || s.EndsWith(".png") || s.EndsWith(".tiff")); return result.Count();
+                Where(s => s.EndsWith(".jpg", StringComparison.OrdinalIgnoreCase) || s.EndsWith(".bmp", StringComparison.OrdinalIgnoreCase) || s.EndsWith(".tif", StringComparison.OrdinalIgnoreCase) || s.EndsWith(".jpeg", StringComparison.OrdinalIgnoreCase) || s.EndsWith(".png", StringComparison.OrdinalIgnoreCase) || s.EndsWith(".tiff", StringComparison.OrdinalIgnoreCase)); return result.Count();
 
         }
 
@@ -114,7 +114,7 @@ namespace SeldeTia.Util
         public static List<string> GetImageFiles(string Folder)
         {
             var result = Directory.EnumerateFiles(Folder, "*.*", SearchOption.TopDirectoryOnly).
-              Where(s => s.EndsWith(".jpg") || s.EndsWith(".bmp") || s.EndsWith(".tif") || s.EndsWith(".jpeg") || s.EndsWith(".png") || s.EndsWith(".tiff")); return result.ToList();
+              Where(s => s.EndsWith(".jpg", StringComparison.OrdinalIgnoreCase) || s.EndsWith(".bmp", StringComparison.OrdinalIgnoreCase) || s.EndsWith(".tif", StringComparison.OrdinalIgnoreCase) || s.EndsWith(".jpeg", StringComparison.OrdinalIgnoreCase) || s.EndsWith(".png", StringComparison.OrdinalIgnoreCase) || s.EndsWith(".tiff", StringComparison.OrdinalIgnoreCase)); return result.ToList();
 
         }
 
