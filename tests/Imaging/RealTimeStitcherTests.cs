@@ -52,11 +52,11 @@ namespace MiteRex.Tests.Imaging
                 var indigo = Profile(dir);
                 Directory.CreateDirectory(dir["section"]);
                 var rts = new HighLevel.RealTimeStitcher();
-                string report = null;
-                rts.ExperimentInfoUpdate += (s, e) => { if (e.StartsWith("Found")) report = e; };
+                string report = null, notSaved = null;
+                rts.ExperimentInfoUpdate += (s, e) => { if (e.StartsWith("Found")) report = e; if (e.StartsWith("[STITCHER] Montage not saved")) notSaved = e; };
                 rts.Init(dir["save"], indigo);
                 rts.AddFolder(new HighLevel.StitcherSaveProperties(dir["section"], "P", 1));
-                Pictures.WaitFor(() => report != null);
+                Pictures.WaitFor(() => report != null && notSaved != null);
                 Assert.Equal("Found 0 images in " + dir["section"] + ", the stitch takes 6", report);
                 Assert.False(Directory.Exists(Path.Combine(dir["save"], "Montage", "P")) && Directory.GetFiles(Path.Combine(dir["save"], "Montage", "P")).Length > 0);
             }

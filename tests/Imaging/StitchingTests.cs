@@ -66,6 +66,15 @@ namespace MiteRex.Tests.Imaging
                 Pictures.WaitFor(() => result != null);
                 Assert.Equal("Ok", result);
                 AssertPanorama(Path.Combine(dir["stitched"], "One000007.jpg"));
+
+                // Files that are no images: the stitcher's error is the result, not the last one's Ok.
+                Directory.CreateDirectory(dir["broken"]);
+                File.WriteAllText(Path.Combine(dir["broken"], "a.jpg"), "not an image");
+                File.WriteAllText(Path.Combine(dir["broken"], "b.jpg"), "not an image");
+                result = null;
+                stitching.StitchIndividualFolder(dir["broken"], new ImageSavingInformation { FolderPath = dir["stitched"], ImagePrefix = "One", ImgType = ImgType.jpg }, 8, false);
+                Pictures.WaitFor(() => result != null);
+                Assert.StartsWith("Stitch Error:", result);
             }
         }
     }

@@ -53,7 +53,7 @@ namespace MiteRex.HighLevelDeviceControl.Stitcher
         public void ClearPath()
         {
             InvokeExperimentInfoUpdate("[STITCHER]Removing existing files, will finnish stitching final files...");
-            FoldersToStitch.Clear();
+            lock (FoldersToStitch) FoldersToStitch.Clear();
         }
 
         public void Init(string SaveFolder, StitcherIndigo stitcherIndigo)
@@ -72,6 +72,7 @@ namespace MiteRex.HighLevelDeviceControl.Stitcher
 
         private void StitchChecker_Elapsed(object sender, ElapsedEventArgs e)
         {
+            lock (FoldersToStitch) // AddFolder and ClearPath change it on their callers' threads
             if (!stitchBW.IsBusy)
             {
                 if (FoldersToStitch.Count != 0)
@@ -97,7 +98,7 @@ namespace MiteRex.HighLevelDeviceControl.Stitcher
             {
                 if (DirectoryTools.CheckIfFolderExists(Selection.FetchPath, false))
                 {
-                    FoldersToStitch.Add(Selection);
+                    lock (FoldersToStitch) FoldersToStitch.Add(Selection);
                     InvokeExperimentInfoUpdate("[STITCHER]Added Folder :" + Selection.FetchPath);
                 }
                 else
@@ -149,9 +150,10 @@ namespace MiteRex.HighLevelDeviceControl.Stitcher
                         indigoStitcher.CurrentImage.Save(System.IO.Path.Combine(SaveFolder, "Montage", CurrentStitchFolder.ProfileName, CurrentStitchFolder.ProfileName + "_" + CurrentStitchFolder.BatchNumber.ToString().PadLeft(6, '0') + ".jpg"));
                     }
                 }
-                catch (Exception)
+                catch (Exception ex)
                 {
                     InvokeExperimentInfoUpdate(e);
+                    InvokeExperimentInfoUpdate("[STITCHER] Montage not saved :" + ex.Message);
                 }
 
             }

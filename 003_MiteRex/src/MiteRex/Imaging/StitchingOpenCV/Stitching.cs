@@ -375,6 +375,7 @@ namespace SeldeTia.Imaging.StitchingOpenCV
                     catch (Exception ex)
                     {
                         Console.WriteLine("Stitch Error:" + ex.ToString());
+                        LastStitchResult = "Stitch Error:" + ex.Message;
                     }
                 }
             }

@@ -37,6 +37,7 @@ namespace MiteRex.Stitcher
 
         private void StitchChecker_Elapsed(object sender, ElapsedEventArgs e)
         {
+            lock (FoldersToStitch) // AddFolder changes it on its caller's thread
             if (!stitchBW.IsBusy)
             {
                 if (FoldersToStitch.Count != 0)
@@ -62,7 +63,7 @@ namespace MiteRex.Stitcher
             {
                 if (DirectoryTools.CheckIfFolderExists(Selection.FetchPath, true))
                 {
-                    FoldersToStitch.Add(Selection);
+                    lock (FoldersToStitch) FoldersToStitch.Add(Selection);
                     Console.WriteLine("[STITCHER]Added Folder :" + Selection.FetchPath);
                 }
                 else
