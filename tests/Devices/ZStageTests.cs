@@ -43,6 +43,9 @@ namespace MiteRex.Tests
                 Moves(() => z.MoveMM(-0.2m));
                 z.SetCurrents(30, 55);
                 Assert.Equal(300, z.Properties.StepPosition);
+                Moves(() => z.MoveMM(-0.5m)); // below 0: one home command, of the distance asked
+                Assert.Equal(new[] { "/1Z500R" }, device.Commands.Where(c => c.StartsWith("/1Z")));
+                Assert.Equal(0, z.Properties.StepPosition);
                 Moves(() => z.Home(1));
                 z.SetCurrents(12, 50);
                 Assert.Equal(0, z.Properties.StepPosition);
@@ -67,8 +70,15 @@ namespace MiteRex.Tests
                 Assert.Equal(1, z.Move(1500, isAbsolute: true));
                 Assert.True(error);
                 Assert.Contains("out of range", z.ZErrorString);
-                Assert.DoesNotContain(device.Commands, c => c.StartsWith("/1A"));
                 Assert.False(z.CheckIfConnected());
+
+                error = false;
+                z = Connect(ZStage.ZType.LinR256, device.Link, maxHeight: 1);
+                z.ZError += () => error = true;
+                Assert.Equal(1, z.MoveMM(1.5m, isAbsolute: true));
+                Assert.True(error);
+                Assert.False(z.CheckIfConnected());
+                Assert.DoesNotContain(device.Commands, c => c.StartsWith("/1A"));
             }
         }
 

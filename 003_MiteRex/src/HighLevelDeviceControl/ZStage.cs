@@ -1094,6 +1094,11 @@ namespace MiteRex.HighLevelDeviceControl
                                     desiredPosition = GetSteps(Height);
                                     R256.MoveAbsolute(GetSteps(Height), zStagePort);
                                 }
+                                else
+                                {
+                                    InvokeZError("Failed moving Z out of range.");
+                                    ok = 1;
+                                }
                             }
                             else
                             {
@@ -1106,7 +1111,7 @@ namespace MiteRex.HighLevelDeviceControl
                                     if ((this.Properties.RealPosition + Height < 0) && (Height < 0))
                                     {
                                         desiredPosition = 0;
-                                        R256.Home(GetSteps(Home(Math.Abs(Height))), zStagePort);
+                                        R256.Home(GetSteps(Math.Abs(Height)), zStagePort);
 
                                     }
                                     else
@@ -1114,6 +1119,11 @@ namespace MiteRex.HighLevelDeviceControl
                                         desiredPosition = this.Properties.StepPosition + GetSteps(Height);
                                         R256.MoveRelative(GetSteps(Height), zStagePort);
                                     }
+                                }
+                                else
+                                {
+                                    InvokeZError("Failed moving Z out of range.");
+                                    ok = 1;
                                 }
                             }
                             AttachReadEvent();
