@@ -67,8 +67,8 @@ namespace MiteRex.LowLevelDeviceControl
         public void SetOriginOffset(SerialPortSpecial motorPort, int OriginOffset)
         {
             Console.WriteLine("Setting Cool Muscle offset = " + OriginOffset.ToString());
-            motorPort.WriteLine("K48.1=" + ((int)(1000)).ToString() + "\r");
-            motorPort.WriteLine("K48.2=" + ((int)(1000)).ToString() + "\r");
+            motorPort.WriteLine("K48.1=" + OriginOffset.ToString() + "\r");
+            motorPort.WriteLine("K48.2=" + OriginOffset.ToString() + "\r");
         }
         private void QueryCoolMuscle(SerialPortSpecial motorPort, ref string ID_ERROR)
         {
