@@ -36,6 +36,47 @@ namespace MiteRex.Tests
         }
 
         [Fact]
+        public void WithoutTheFocusLensAutoFocusIsSkippedAndEachSectionShot()
+        {
+            var rig = new Rig(sections: 2);
+            rig.File.ImageProps[0].AutoFocus = true;
+            string id = "";
+            rig.Lens.Disconnect(ref id);
+            var run = new OlderExperiment(10000);
+            var finished = new ManualResetEventSlim();
+            run.ExperimentFinnished += finished.Set;
+
+            run.RunExperiment(rig.File, rig.Devices, false, 0);
+
+            Assert.True(finished.Wait(20000));
+            Assert.True(Rig.WaitFor(() => rig.Saved.Count == 2));
+        }
+
+        [Fact]
+        public void AZStageThatDoesNotMoveStopsTheRunWhenTheStepIsChecked()
+        {
+            using (var readout = new Devices.ND280(Wait.Link()) { ScaleMM = () => 0 })
+            {
+                var rig = new Rig(sections: 2);
+                rig.File.ApplicationSetup.Experiment.UseMaxVariance = true;
+                rig.File.ApplicationSetup.Experiment.MaxZVariance = 2; // um, of a 5 um step
+                string id = "";
+                Assert.Equal(0, rig.Devices.ZEncoder.Init(ref id, readout.Link));
+                var run = new OlderExperiment(10000);
+                var error = new ManualResetEventSlim();
+                int cuts = 0;
+                run.ExperimentError += error.Set;
+                run.SectionCut += () => cuts++;
+
+                run.RunExperiment(rig.File, rig.Devices, false, 0);
+
+                Assert.True(error.Wait(20000));
+                Assert.Equal(0, cuts);
+                rig.Devices.ZEncoder.Disconnect(ref id);
+            }
+        }
+
+        [Fact]
         public void PauseWaitsForResumeAndAbortStopsTheRun()
         {
             var rig = new Rig(sections: 3);

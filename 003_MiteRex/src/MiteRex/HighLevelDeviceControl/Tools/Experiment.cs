@@ -1209,7 +1209,7 @@ namespace MiteRex.HighLevelDeviceControl
             if (ImagePropertiesArray.ImageProps[ImageNumberPosition].AutoFocus == true)
             {
                
-                if (experimentDeviceProperties.OptoFocus != null)
+                if (experimentDeviceProperties.OptoFocus != null && experimentDeviceProperties.OptoFocus.Properties.isConnected == true)
                 {
                    
                     if (experimentDeviceProperties.OptoFocus.Properties.isConnected == true)
@@ -1231,6 +1231,7 @@ namespace MiteRex.HighLevelDeviceControl
                             experimentDeviceProperties.OptoFocus.Move(ImagePropertiesArray.ImageProps[ImageNumberPosition].FocusValue);
                         }
                     }
+                    AutoFocus_AutoFocusComplete(); // carry on unfocused, as after a focus
                 }
             }
             else // as above but no autofocus
@@ -1942,7 +1943,7 @@ namespace MiteRex.HighLevelDeviceControl
 
 
             //if z movement is within a variance allowed. Move ahead the cut.
-            if ((Math.Abs(StepSize * 1000.0d) - (double)GetStepSizeFromImagePropetiesArray() < ImagePropertiesArray.ApplicationSetup.Experiment.MaxZVariance) || ImagePropertiesArray.ApplicationSetup.Experiment.UseMaxVariance == false)
+            if ((Math.Abs(StepSize * 1000.0d - (double)GetStepSizeFromImagePropetiesArray() * 1000.0d) < ImagePropertiesArray.ApplicationSetup.Experiment.MaxZVariance) || ImagePropertiesArray.ApplicationSetup.Experiment.UseMaxVariance == false)
             {
                 SectionCutInvoke();
                 currentDevice = CurrentDeviceControl.XStage;
