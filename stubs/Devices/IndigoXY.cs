@@ -16,9 +16,9 @@ namespace Devices
         public readonly Axis X = new Axis(), Y = new Axis();
         public bool OriginFound, Locked;
         public int JoystickSpeed;
-        public readonly Dictionary<string, int> Eeprom = new Dictionary<string, int> { { "ZMode", 0 }, { "AxisMode", 0 }, { "AlarmMode", 0 } };
+        public readonly Dictionary<string, int> Eeprom = new Dictionary<string, int> { { "ZMode", 0 }, { "AxisMode", 0 }, { "AlarmMode", 0 }, { "RestrictedMode", 0 } };
         public readonly Dictionary<string, int> Settings = new Dictionary<string, int>();
-        private static readonly Dictionary<string, string> EepromNames = new Dictionary<string, string> { { "ZMode", "ZMODE" }, { "AxisMode", "AXIS" }, { "AlarmMode", "ALARM" } };
+        private static readonly Dictionary<string, string> EepromNames = new Dictionary<string, string> { { "ZMode", "ZMODE" }, { "AxisMode", "AXIS" }, { "AlarmMode", "ALARM" }, { "RestrictedMode", "RESTRICTED" } };
 
         public IndigoXY(string link) : base(link) { }
 

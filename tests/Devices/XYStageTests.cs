@@ -113,9 +113,10 @@ namespace MiteRex.Tests
                 xy.SetJoystickSpeed(5);
                 xy.WriteEEPROM(XYStage.EEPROMTYPE.ZMODE, 1);
                 xy.WriteEEPROM(XYStage.EEPROMTYPE.ALARM, 1);
+                xy.WriteEEPROM(XYStage.EEPROMTYPE.RESTRICTED, 1);
                 xy.GetEEPROM();
                 Assert.True(Wait.For(() => eeprom.Count == 4));
-                Assert.Equal(new[] { "ALARM=1", "AXIS=0", "AXIS=0", "ZMODE=1" }, eeprom);
+                Assert.Equal(new[] { "ALARM=1", "AXIS=0", "RESTRICTED=1", "ZMODE=1" }, eeprom);
                 Assert.Equal(5, stage.JoystickSpeed);
 
                 xy.OriginSearch();

@@ -41,7 +41,7 @@ namespace MiteRex.LowLevelDeviceControl
         // Toggle restrict limits ON(1) or OFF(0)
         public void WriteEEPROM_RestrictedMode(SerialPortSpecial XYPort, int Status)
         {
-            XYPort.WriteLineWithEvent("#EEPRPOM.AxisMode=" + Status.ToString()+"\r\n");
+            XYPort.WriteLineWithEvent("#EEPRPOM.RestrictedMode=" + Status.ToString()+"\r\n");
         }
 
         // Read the joystyck Z-Mode status
@@ -65,7 +65,7 @@ namespace MiteRex.LowLevelDeviceControl
         // Read the relay restriction status
         public void ReadEEPROM_RestrictedMode(SerialPortSpecial XYPort)
         {
-            XYPort.WriteLineWithEvent("#?EEPRPOM.AxisMode\r\n");
+            XYPort.WriteLineWithEvent("#?EEPRPOM.RestrictedMode\r\n");
         }
 
         // Initialize the XY stage
