@@ -64,6 +64,12 @@ namespace MiteRex.Tests
                 string error = "";
                 encoder.Disconnect(ref error);
                 Assert.False(encoder.EncoderPort.IsOpen);
+
+                // Connected again, its feed reads again.
+                Assert.Equal(0, encoder.Init(ref error, reader.Link, ZEncoder.ZEncoderTypes.IndigoZEncoder));
+                int before = updates;
+                Assert.True(Wait.For(() => updates > before));
+                encoder.Disconnect(ref error);
             }
         }
 

@@ -113,6 +113,8 @@ namespace MiteRex.HighLevelDeviceControl
         }
         public void StartEncoderFeed()
         {
+            CallBackTimer.Elapsed -= CallBackTimer_Elapsed; // Disconnect removes it
+            CallBackTimer.Elapsed += CallBackTimer_Elapsed;
             CallBackTimer.Enabled = true;
             CallBackTimer.Start();
         }
