@@ -54,6 +54,10 @@ namespace MiteRex.Tests.Imaging
             Assert.InRange(model.RotationAngle, -0.2, 0.2);
             Assert.InRange(model.Translation.X, 11, 13);
             Assert.InRange(model.Translation.Y, -8, -6);
+
+            model.Dispose();
+            camera.Events.CameraImageEventInvoke(moving.ToImage<Gray, byte>(), 0, false);
+            Assert.Equal(1, completed);
         }
     }
 }

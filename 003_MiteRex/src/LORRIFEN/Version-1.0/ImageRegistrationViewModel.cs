@@ -6,7 +6,7 @@ using System.Drawing;
 using System.Runtime.CompilerServices;
 using System.Text;
 
-public class ImageRegistrationViewModel
+public class ImageRegistrationViewModel : IDisposable
 {
     private Mat stationaryImage;
     private Mat movingImage;
@@ -25,6 +25,12 @@ public class ImageRegistrationViewModel
         camera.Events.CameraImageEvent += Events_CameraImageEvent; ;
 
         RegisterImages();
+    }
+
+    // Stops registering the camera's frames: the camera no longer holds this model.
+    public void Dispose()
+    {
+        Camera.Events.CameraImageEvent -= Events_CameraImageEvent;
     }
 
     private void Events_CameraImageEvent(object sender, IInputArray e)
