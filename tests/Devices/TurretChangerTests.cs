@@ -34,6 +34,14 @@ namespace MiteRex.Tests
                 Assert.Equal(TurretChangerPositions.POS2, MoveAndWait(turret, TurretChangerPositions.POS2));
                 Assert.Equal((2, TurretChangerPositions.POS2, false), (device.Position, turret.Properties.CurrentPosition, turret.Properties.isMoving));
                 turret.Disconnect();
+
+                // Connected again, one reader takes each answer: none is left waiting past the port's read time-out (1 s).
+                int errors = 0;
+                turret.ErrorInvoked += (s, e) => errors++;
+                Assert.Equal(0, turret.Init(ref id, device.Link, TurretChanger.ChangerType.INDIGO));
+                Assert.Equal(TurretChangerPositions.POS1, MoveAndWait(turret, TurretChangerPositions.POS1));
+                Assert.False(Wait.For(() => errors > 0, 1500));
+                turret.Disconnect();
             }
         }
 

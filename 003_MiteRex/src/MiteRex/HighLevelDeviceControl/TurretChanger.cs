@@ -71,6 +71,7 @@ namespace MiteRex.HighLevelDeviceControl
                         ERROR = IndigoTurretController.Init(ref ID_ERROR, turretPort);
                         if (ERROR == 0)
                         {
+                            turretPort.DataReceived -= DataRecieved; // once, however often Init runs
                             turretPort.DataReceived += DataRecieved;
                             Properties.isConnected = true;
                         }
