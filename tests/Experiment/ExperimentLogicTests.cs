@@ -158,10 +158,18 @@ namespace MiteRex.Tests
             run.ExperimentEvents.ExperimentStatusUpdate += (s, e) => { if (e == status && !once) { once = true; action(); } };
         }
 
-        [Fact]
-        public void AutoPauseEveryTwoSectionsPausesAfterTheSecondAndTheFourthCompletes()
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)] // compound optics: the turret goes to its clearance position between sections
+        public void AutoPauseEveryTwoSectionsPausesAfterTheSecondAndTheFourthCompletes(bool compound)
         {
             var rig = new Rig(XYMode.Still, 1, 4);
+            if (compound)
+            {
+                string id = "";
+                rig.Devices.TurretChanger.Init(ref id, "", HighLevelDeviceControl.TurretChanger.ChangerType.SIMULATION);
+                rig.Devices.OpticalProperties = new OpticalProperties(OpticTypes.Compound, 0, new decimal[2]);
+            }
             rig.File.ApplicationSetup.Experiment.UseAutoPause = true;
             rig.File.ApplicationSetup.Experiment.AutoPauseValue = 2;
             var paused = new ManualResetEventSlim();

@@ -595,6 +595,7 @@ namespace MiteRex.Experiment
             SectionInformation.ImageProfileIndex = 0;
             SectionInformation.AbsoluteImgProfile = 0;
             SectionInformation.AutoExposureCounter++;
+            SectionInformation.AutoPauseCounter++;
             AbsoluteSectiionNumber++;
             SectionInformation.SectionNumber++;
             SectionInformation.SectionsRemaining = SectionInformation.SectionMax - (SectionInformation.SectionNumber + 1);
