@@ -123,6 +123,7 @@ namespace Kitware.VTK
         public void SetGradientOpacity(vtkPiecewiseFunction value) { gradientOpacity = value; }
         public void SetDisableGradientOpacity(int value) { disableGradientOpacity = value; }
         public void DisableGradientOpacityOff() { disableGradientOpacity = 0; }
+        public void DisableGradientOpacityOn() { disableGradientOpacity = 1; }
         public void IndependentComponentsOff() { independentComponents = false; }
         public void SetColor(vtkColorTransferFunction value) { color = value; }
         public void SetScalarOpacity(vtkPiecewiseFunction value) { scalarOpacity = value; }

@@ -306,7 +306,7 @@ namespace SeldeTia.Imaging.VolumeRendering
 
             else
             {
-                tempVolume.GetProperty().DisableGradientOpacityOff();
+                tempVolume.GetProperty().DisableGradientOpacityOn();
             }
 
             RenderWindow.Render();
