@@ -90,6 +90,9 @@ namespace MiteRex.Tests
             Assert.Equal(0, Connect());
             cryo.SetCallerTime(100);
             Assert.True(PumpUntil(() => device.Commands.Count(c => c == "#?TEMP") >= 3));
+            device.Unanswered = 1; // a missed answer costs a tick, not the polling
+            int before = device.Commands.Count(c => c == "#?TEMP");
+            Assert.True(PumpUntil(() => device.Commands.Count(c => c == "#?TEMP") >= before + 3));
 
             string error = null;
             cryo.Error += (s, e) => error = e;
@@ -101,6 +104,18 @@ namespace MiteRex.Tests
             Assert.Equal(asked, device.Commands.Length);
             Assert.Null(error);
             Assert.False(cryo.CryoPort.IsOpen);
+
+            // Connected again (to a reader the last answer did not go to), one handler takes each answer: none is left
+            // waiting past the port's read time-out (2 s).
+            using (var again = new IndigoT(Path.GetTempFileName()))
+            {
+                string id = "";
+                Assert.Equal(0, cryo.Init(ref id, again.Link));
+                cryo.SetCallerTime(5000);
+                PumpUntil(() => error != null, 2500);
+                Assert.Null(error);
+                Assert.True(cryo.properties.isConnected);
+            }
         }
 
         [Fact]

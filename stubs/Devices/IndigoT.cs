@@ -14,6 +14,7 @@ namespace Devices
         public double[] Temperatures = { 21, 21, 21 };
         public double[] SetPoints = { -190, -150, -10 };
         public TimeSpan Tau = TimeSpan.FromSeconds(60);
+        public int Unanswered; // the next so many #?TEMP go unanswered, as by a device that misses a request
         private DateTime last = DateTime.UtcNow;
 
         public IndigoT(string link) : base(link) { }
@@ -23,6 +24,7 @@ namespace Devices
             switch (command)
             {
                 case "#?TReader": return "INDIGO T Reader v1.0";
+                case "#?TEMP" when Unanswered > 0: Unanswered--; return null;
                 case "#?TEMP": return "TEMP " + string.Join(" ", Read().Select(t => "(" + t.ToString("F2", CultureInfo.InvariantCulture) + ")"));
                 default: return null;
             }

@@ -186,6 +186,7 @@ namespace MiteRex.HighLevelDeviceControl
 
                     IndigoTController.AskForTemperature(CryoPort);
                     Start();
+                    CryoPort.DataReceived -= DataRecieved; // once, however often Init runs
                     CryoPort.DataReceived += DataRecieved;
                 }
                 else
@@ -228,6 +229,10 @@ namespace MiteRex.HighLevelDeviceControl
                     Console.WriteLine("Asking for temp...");
 
                         IndigoTController.AskForTemperature(CryoPort);
+                    }
+                    else
+                    {
+                        ReadingTemp = false; // no answer for a whole tick: ask again on the next
                     }
                 }
             }
