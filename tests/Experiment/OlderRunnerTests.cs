@@ -36,6 +36,27 @@ namespace MiteRex.Tests
         }
 
         [Fact]
+        public void AutoExposureEachSectionShootsEachSectionOnceWithinTheExposureLimit()
+        {
+            var rig = new Rig(sections: 3);
+            rig.File.ApplicationSetup.Experiment.UseAE = true;
+            rig.File.ApplicationSetup.Experiment.MaxAEExposure = 0.5; // s
+            var run = new OlderExperiment(10000);
+            var finished = new ManualResetEventSlim();
+            run.ExperimentFinnished += finished.Set;
+            var exposures = new System.Collections.Generic.List<double>();
+            rig.Camera.Events.ImageSavedEvent += (s, e) => exposures.Add(rig.Camera.GenericCameraProperties.ActualVals.ExposureTime);
+
+            run.RunExperiment(rig.File, rig.Devices, false, 0);
+
+            Assert.True(finished.Wait(30000));
+            Assert.True(Rig.WaitFor(() => rig.Saved.Count == 3));
+            Assert.False(Rig.WaitFor(() => rig.Saved.Count > 3, 500));
+            Assert.Equal(new[] { rig.Expect("Run", "Run_000001"), rig.Expect("Run", "Run_000002"), rig.Expect("Run", "Run_000003") }, rig.Saved);
+            Assert.All(exposures, us => Assert.InRange(us, 5000, 500000));
+        }
+
+        [Fact]
         public void WithoutTheFocusLensAutoFocusIsSkippedAndEachSectionShot()
         {
             var rig = new Rig(sections: 2);

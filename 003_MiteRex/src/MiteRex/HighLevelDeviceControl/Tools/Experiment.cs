@@ -1561,7 +1561,7 @@ namespace MiteRex.HighLevelDeviceControl
                                 CurrentStatus = "Adjusting Exposure" + ImagePropertiesArray.ImageProps[ImageNumberPosition].imgName;
                                 ExperimentUpdateInvoke();
                                 experimentDeviceProperties.Camera.Events.AECompleteEvent += AutoExposure_AutoExposureCompleteInvoked;
-                                experimentDeviceProperties.Camera.AutoExposeWrap(GetAEValues(), (uint)ImagePropertiesArray.ImageProps[ImageNumberPosition].camProperties.AutoExpBrightness, (uint)ImagePropertiesArray.ApplicationSetup.Experiment.MaxAEExposure * 1000000, ImagePropertiesArray.ApplicationSetup.Experiment.MaxAEGainExposure);
+                                experimentDeviceProperties.Camera.AutoExposeWrap(GetAEValues(), (uint)ImagePropertiesArray.ImageProps[ImageNumberPosition].camProperties.AutoExpBrightness, (uint)(ImagePropertiesArray.ApplicationSetup.Experiment.MaxAEExposure * 1000000), ImagePropertiesArray.ApplicationSetup.Experiment.MaxAEGainExposure);
                             }
                             else
                             {
@@ -1601,7 +1601,7 @@ namespace MiteRex.HighLevelDeviceControl
                                 CurrentStatus = "Adjusting Exposure" + ImagePropertiesArray.ImageProps[ImageNumberPosition].imgName;
                                 ExperimentUpdateInvoke();
                                 experimentDeviceProperties.Camera.Events.AECompleteEvent += AutoExposure_AutoExposureCompleteInvoked;
-                                experimentDeviceProperties.Camera.AutoExposeWrap(GetAEValues(), (uint)ImagePropertiesArray.ImageProps[ImageNumberPosition].camProperties.AutoExpBrightness, (uint)ImagePropertiesArray.ApplicationSetup.Experiment.MaxAEExposure * 1000000, ImagePropertiesArray.ApplicationSetup.Experiment.MaxAEGainExposure);
+                                experimentDeviceProperties.Camera.AutoExposeWrap(GetAEValues(), (uint)ImagePropertiesArray.ImageProps[ImageNumberPosition].camProperties.AutoExpBrightness, (uint)(ImagePropertiesArray.ApplicationSetup.Experiment.MaxAEExposure * 1000000), ImagePropertiesArray.ApplicationSetup.Experiment.MaxAEGainExposure);
                             }
                             else
                             {
@@ -1640,7 +1640,7 @@ namespace MiteRex.HighLevelDeviceControl
                                 CurrentStatus = "Adjusting Exposure" + ImagePropertiesArray.ImageProps[ImageNumberPosition].imgName;
                                 ExperimentUpdateInvoke();
                                 experimentDeviceProperties.Camera.Events.AECompleteEvent += AutoExposure_AutoExposureCompleteInvoked;
-                                experimentDeviceProperties.Camera.AutoExposeWrap(GetAEValues(), (uint)ImagePropertiesArray.ImageProps[ImageNumberPosition].camProperties.AutoExpBrightness, (uint)ImagePropertiesArray.ApplicationSetup.Experiment.MaxAEExposure*1000000, ImagePropertiesArray.ApplicationSetup.Experiment.MaxAEGainExposure);
+                                experimentDeviceProperties.Camera.AutoExposeWrap(GetAEValues(), (uint)ImagePropertiesArray.ImageProps[ImageNumberPosition].camProperties.AutoExpBrightness, (uint)(ImagePropertiesArray.ApplicationSetup.Experiment.MaxAEExposure * 1000000), ImagePropertiesArray.ApplicationSetup.Experiment.MaxAEGainExposure);
                             }
                             else
                             {
@@ -1754,7 +1754,7 @@ namespace MiteRex.HighLevelDeviceControl
         /// </summary>
         private void AutoExposure_AutoExposureCompleteInvoked(object sender, bool e)
         {
-            
+            experimentDeviceProperties.Camera.Events.AECompleteEvent -= AutoExposure_AutoExposureCompleteInvoked;
             experimentDeviceProperties.Camera.Events.CameraImageEvent -= Camera_ImageCapturedEvent1;
             experimentDeviceProperties.Camera.Events.CameraImageEvent += Camera_ImageCapturedEvent;
             experimentDeviceProperties.Camera.AutoExposureToggleOff();
