@@ -189,6 +189,22 @@ namespace MiteRex.Tests
         }
 
         [Fact]
+        public void APauseOnceAtTheLastSectionLetsTheRunComplete()
+        {
+            var rig = new Rig(XYMode.Still, 1, 2);
+            rig.File.ApplicationSetup.Experiment.UseAutoPause_Once = 1;
+            rig.File.ApplicationSetup.Experiment.AutoPauseValue_Once = 2;
+            var paused = new ManualResetEventSlim();
+            run.ExperimentEvents.ExperimentPaused += (s, e) => paused.Set();
+
+            var complete = Rig.Completion(run.ExperimentEvents);
+
+            run.StartExperiment(rig.File, rig.Devices, false, 0);
+            Assert.False(complete(20000));
+            Assert.False(paused.IsSet);
+        }
+
+        [Fact]
         public void PauseStopsAtTheSectionEndAndResumeGoesOnWithTheNextSection()
         {
             var rig = new Rig(XYMode.Still, 1, 3);

@@ -1319,7 +1319,7 @@ namespace MiteRex.Experiment
                 StatusUpdate("Paused");
 
             }
-            if (ImagePropertiesArray.ApplicationSetup.Experiment.AutoPauseValue_Once - 1 == SectionInformation.SectionNumber && ImagePropertiesArray.ApplicationSetup.Experiment.UseAutoPause_Once == 1 && SectionInformation.isPrepare == false) // If Auto Pause is enabled once at section x
+            if (ImagePropertiesArray.ApplicationSetup.Experiment.AutoPauseValue_Once - 1 == SectionInformation.SectionNumber && ImagePropertiesArray.ApplicationSetup.Experiment.UseAutoPause_Once == 1 && SectionInformation.isPrepare == false && SectionInformation.SectionNumber != GetMaxSections() - 1) // If Auto Pause is enabled once at section x
             {
                 if (ExperimentDeviceProperties.XYStage.CheckIfConnected())
                     ExperimentDeviceProperties.XYStage.Lock(false);
