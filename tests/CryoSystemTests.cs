@@ -1,6 +1,7 @@
 using System;
 using System.Collections;
 using System.Diagnostics;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Resources;
@@ -27,6 +28,7 @@ namespace MiteRex.Tests
         {
             cryo.Disconnect();
             device.Dispose();
+            CultureInfo.DefaultThreadCurrentCulture = null;
         }
 
         // CryoSystem's Windows Forms timer ticks only while this thread pumps messages.
@@ -62,6 +64,8 @@ namespace MiteRex.Tests
         [Fact]
         public void ReadingsArriveAndAreLoggedAtTheIntervalSet()
         {
+            // The port's reading thread in a decimal-comma culture (reset by Dispose): the device's decimal points still read as such.
+            CultureInfo.DefaultThreadCurrentCulture = new CultureInfo("de-DE");
             Assert.Equal(0, Connect());
             cryo.SetLogger(true);
             cryo.SetCallerTime(200);

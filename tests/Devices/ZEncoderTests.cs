@@ -27,7 +27,10 @@ namespace MiteRex.Tests
                 var encoder = Connect(ZEncoder.ZEncoderTypes.ND280, readout.Link);
                 Assert.True(readout.KeysLocked);
 
-                encoder.TryGetMeasurement();
+                var culture = System.Threading.Thread.CurrentThread.CurrentCulture;
+                System.Threading.Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo("de-DE"); // a decimal comma
+                try { encoder.TryGetMeasurement(); }
+                finally { System.Threading.Thread.CurrentThread.CurrentCulture = culture; }
                 Assert.Equal(12.3456m, encoder.properties.PositionMM);
                 Assert.Equal(12345, encoder.properties.CurrentPositionUM);
                 encoder.ZeroEncoder();

@@ -279,7 +279,7 @@ namespace MiteRex.HighLevelDeviceControl
         {
             float Out = 0;
 
-            float.TryParse(Val, out Out);
+            float.TryParse(Val, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out Out); // the device's decimal point
 
             return Out;
         }

@@ -303,7 +303,7 @@ namespace MiteRex.HighLevelDeviceControl
                 String dataRead = IndigoZEncoderReader.GetMeasurement(EncoderPort);
                 dataRead = dataRead.Split('=')[1];
                 dataRead = dataRead.Split('*')[0];
-                if (double.TryParse(dataRead, out retVal))
+                if (double.TryParse(dataRead, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out retVal))
                 {
                     properties.PositionMM = Convert.ToDecimal((retVal / 1000));
                     properties.CurrentPositionUM = (int)retVal;
@@ -376,7 +376,7 @@ namespace MiteRex.HighLevelDeviceControl
                 }
                 if (Result)
                 {
-                    properties.PositionMM = Convert.ToDecimal(valString);
+                    properties.PositionMM = Convert.ToDecimal(valString, System.Globalization.CultureInfo.InvariantCulture);
                     properties.CurrentPositionUM = (int)(properties.PositionMM * 1000);
                     InvokeEncoderUpdate();
                 }
