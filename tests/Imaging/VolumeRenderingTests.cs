@@ -23,7 +23,7 @@ namespace MiteRex.Tests.Imaging
                         using (var g = Graphics.FromImage(slice))
                         {
                             g.Clear(Color.Black);
-                            g.FillRectangle(Brushes.White, 10 + i, 8, 12, 10);
+                            g.FillRectangle(Brushes.White, 1 + 10 * i, 8, 8, 10); // each slice marked in its own place
                         }
                         slice.Save(Path.Combine(dir["slices"], "slice_" + i + ".jpg"), ImageFormat.Jpeg);
                     }
@@ -42,6 +42,11 @@ namespace MiteRex.Tests.Imaging
                     Assert.Equal(new Size(20, 15), first.Size);
                     Assert.InRange(first.GetPixel(0, 0).R, 180, 255);
                 }
+                // Stacked in the slices' order, whatever order the folder lists them in.
+                System.Array.Sort(temp, System.StringComparer.Ordinal);
+                for (int i = 0; i < 4; i++)
+                    using (var slice = Pictures.Load(temp[i]))
+                        Assert.InRange(slice.GetPixel(2 + 5 * i, 6).R, 0, 100);
 
                 renderer.SetColour(VolumeColourPresets.Viridis);
                 Assert.Equal(8, renderer.ColourProfile.Amplitude.Count);

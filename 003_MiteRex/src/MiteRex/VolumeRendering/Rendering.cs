@@ -550,7 +550,7 @@ namespace SeldeTia.Imaging.VolumeRendering
             if (!imgprocessorWorker.IsBusy)
             {
                 ContinueProcess = false;
-                List<string> Sorted = DirectoryTools.GetImageFiles(renderingInformation.FilePath);
+                List<string> Sorted = DirectoryTools.GetImageFiles(renderingInformation.FilePath).OrderBy(f => f, StringComparer.Ordinal).ToList();
                 List<string> Diff = DirectoryTools.CompareLists(Sorted, FileList);
                 if (Diff.Count() != 0 && Sorted.Count() != 0)
                 {
