@@ -24,7 +24,7 @@ namespace CameraLib
         VectorOfMat Captures = new VectorOfMat();
         int Width = 0;
         int Height = 0;
-        bool CaptureReady = false;
+        volatile bool CaptureReady = false; // set by the camera's thread while GetImage waits
         Mat tempImage = new Mat();
         public Camera Camera = null;
         Dispatcher Dispatcher = null;
