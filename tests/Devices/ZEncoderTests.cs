@@ -86,6 +86,7 @@ namespace MiteRex.Tests
                 Assert.Equal(1, encoder.Init(ref id, device.Link, ZEncoder.ZEncoderTypes.IndigoZEncoder));
                 Assert.Contains("not found", id);
                 Assert.False(encoder.CheckIfConnected());
+                Assert.False(encoder.EncoderPort.IsOpen);
                 encoder.Disconnect(ref id);
             }
         }

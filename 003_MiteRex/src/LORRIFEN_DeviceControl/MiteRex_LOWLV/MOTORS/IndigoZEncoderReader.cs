@@ -64,6 +64,7 @@ namespace MiteRex.LowLevelDeviceControl
                 }
                 catch
                 {
+                    EncoderPort.Close();
                     ID_ERROR = "Indigo Encoder not found on selected port.";
                     Result = 1;
                 }
