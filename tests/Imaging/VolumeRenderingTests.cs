@@ -54,5 +54,24 @@ namespace MiteRex.Tests.Imaging
                 Assert.Equal(new double[] { 100, 80, 2 }, renderer.GetVolumeDimensions());
             }
         }
+
+        [Fact]
+        public void ASingleSliceWithALargerSkipIsStillStackedAtItsOwnSpacing()
+        {
+            using (var dir = new TempFolder())
+            {
+                Directory.CreateDirectory(dir["slices"]);
+                Directory.CreateDirectory(dir["temp"]);
+                using (var slice = new Bitmap(40, 30, PixelFormat.Format24bppRgb))
+                    slice.Save(Path.Combine(dir["slices"], "slice_0.jpg"), ImageFormat.Jpeg);
+                var renderer = new Renderer(vtkRenderWindow.New());
+                renderer.init();
+
+                renderer.NewRender(new VolumeRendering.RenderingInformation { FilePath = dir["slices"], TempSaveFolder = dir["temp"], ImageSkip = 5 }, 0.5m);
+                Pictures.WaitFor(() => renderer.Status == "Images processed");
+                renderer.AddMeasuringTool(new[] { true, true, true }, 100, 80);
+                Assert.Equal(0.5, renderer.GetVolumeDimensions()[2]);
+            }
+        }
     }
 }

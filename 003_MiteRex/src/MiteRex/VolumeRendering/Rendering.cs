@@ -349,14 +349,14 @@ namespace SeldeTia.Imaging.VolumeRendering
         private void ProcessImagestoStack(bool camera, bool clear)
         {
             Status = "Making Volume";
-            Scale = (renderingInformation.ImageSkip * ScaleFactor * renderingInformation.SliceSize);
 
             int FileNumber = DirectoryTools.GetImageFiles(renderingInformation.TempSaveFolder + Path.DirectorySeparatorChar).Count();
 
             if (renderingInformation.ImageSkip > FileNumber)
             {
-                renderingInformation.ImageSkip = FileNumber - 1;
+                renderingInformation.ImageSkip = Math.Max(FileNumber - 1, 1);
             }
+            Scale = (renderingInformation.ImageSkip * ScaleFactor * renderingInformation.SliceSize);
             Reader.SetFileNames(GetVtkStringArray(renderingInformation.TempSaveFolder + Path.DirectorySeparatorChar, renderingInformation.ImageSkip));
             Reader.SetDataSpacing(1,1, (double) (decimal) Scale);
             Reader.Update();
