@@ -342,6 +342,10 @@ namespace SeldeTia.Imaging.StitchingOpenCV
             }
 
             StichImages(matLocal, SavePath);
+            foreach (Mat m in matLocal)
+            {
+                m.Dispose();
+            }
         }
 
 
