@@ -294,22 +294,22 @@ namespace MiteRex.HighLevelDeviceControl
             timer.Interval = ms;
         }
 
-        private void LineRecieved(string v)
+        private void LineRecieved(string line)
         {
             try { 
-            if (v.Contains("TEMP"))
+            if (line.Contains("TEMP"))
             {
-                if (v.Split(new[] { '(' }).Count() > 3)
+                if (line.Split(new[] { '(' }).Count() > 3)
                 {
-                    string temp1 = v.Split(new[] { '(' })[1].Split(new[] { ')' })[0];
+                    string temp1 = line.Split(new[] { '(' })[1].Split(new[] { ')' })[0];
 
                     sensorViewModel.SensorValue1 = GetValue(temp1);
 
-                    string temp2 = v.Split(new[] { '(' })[2].Split(new[] { ')' })[0];
+                    string temp2 = line.Split(new[] { '(' })[2].Split(new[] { ')' })[0];
 
                     sensorViewModel.SensorValue2 = GetValue(temp2);
 
-                    string temp3 = v.Split(new[] { '(' })[3].Split(new[] { ')' })[0];
+                    string temp3 = line.Split(new[] { '(' })[3].Split(new[] { ')' })[0];
 
                     sensorViewModel.SensorValue3 = GetValue(temp3);
 

@@ -92,7 +92,7 @@ namespace MiteRex.HighLevelDeviceControl
 
         }
 
-        private void LineRecieved(string v)
+        private void LineRecieved(string line)
         {
             switch (GPIOControlType)
             {
@@ -100,9 +100,9 @@ namespace MiteRex.HighLevelDeviceControl
                 case GPIOType.IndigoGPIO:
 
 
-                    if (v.Contains("BT"))
+                    if (line.Contains("BT"))
                     {
-                        InvokeBTEvent(v);
+                        InvokeBTEvent(line);
                     }
                     break;
 

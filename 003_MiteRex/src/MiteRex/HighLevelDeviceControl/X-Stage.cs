@@ -597,23 +597,23 @@ namespace MiteRex.HighLevelDeviceControl
         }
 
 
-        public int Init(MiteRex.Properties.MotorTypes XStage, ref string ID_ERROR, string COMPORT, decimal StepSize, decimal operationalSpeed = 10)
+        public int Init(MiteRex.Properties.MotorTypes xMotorType, ref string ID_ERROR, string COMPORT, decimal StepSize, decimal operationalSpeed = 10)
         {
             Console.WriteLine("X Stage V1");
             isOriginComplete = false;
             CompletingShuffle = false;
-            int MotorType = (int)XStage;
+            int MotorType = (int)xMotorType;
             CMAllowStatusQuery = true;
             Properties = new MiteRex.Properties.MotorProperties(MotorType, COMPORT);
             MovingMotor1 = MovingMotor2 = false;
             Aborted = false;
             timerPosition = new System.Timers.Timer();
-            int CallBack = 0;
+            int Result = 0;
 
             if (Properties.isConnected == false)
             {
                 STOPX = false;
-                switch (XStage)
+                switch (xMotorType)
                 {
                     case MiteRex.Properties.MotorTypes.CoolMuscleMotorTwoAxis:
 
@@ -621,8 +621,8 @@ namespace MiteRex.HighLevelDeviceControl
                         xStagePort.SetSerialPortSpecial(COMPORT, 38400, System.IO.Ports.Parity.None, 8, System.IO.Ports.StopBits.One);
                         xStagePort.ReadTimeout = 300;
                         xStagePort.WriteTimeout = 300;
-                        CallBack = CM.init(ref ID_ERROR, xStagePort);
-                        if (CallBack == 0)
+                        Result = CM.init(ref ID_ERROR, xStagePort);
+                        if (Result == 0)
                         {
                             isOriginSearching = false;
                             Properties.StepSize = StepSize;
@@ -647,11 +647,11 @@ namespace MiteRex.HighLevelDeviceControl
                         xStagePort.WriteTimeout = 3000;
 
                         //initiates the low level comms library that talks directly to the controller.
-                        CallBack = FH.init(ref ID_ERROR, xStagePort);
+                        Result = FH.init(ref ID_ERROR, xStagePort);
                         Properties = new MiteRex.Properties.MotorProperties(MotorType, COMPORT);
 
                         //return only happens if the stage is found to be connected.
-                        if (CallBack == 0)
+                        if (Result == 0)
                         {
                             Properties.StepSize = StepSize;
                             xStagePort.DataReceived += DataRecieved;
@@ -671,11 +671,11 @@ namespace MiteRex.HighLevelDeviceControl
                         xStagePort.WriteTimeout = 3000;
 
                         //initiates the low level comms library that talks directly to the controller.
-                        CallBack = IndigoXController.Init(ref ID_ERROR, xStagePort);
+                        Result = IndigoXController.Init(ref ID_ERROR, xStagePort);
                         Properties = new MiteRex.Properties.MotorProperties(MotorType, COMPORT);
 
                         //return only happens if the stage is found to be connected.
-                        if (CallBack == 0)
+                        if (Result == 0)
                         {
                             Properties.StepSize = StepSize;
                             xStagePort.DataReceived += DataRecieved;
@@ -690,7 +690,7 @@ namespace MiteRex.HighLevelDeviceControl
 
 
 
-                if (CallBack == 0)
+                if (Result == 0)
                 {
                     Properties.Moving = false;
                     MovingMotor1 = MovingMotor2 = false;
@@ -705,7 +705,7 @@ namespace MiteRex.HighLevelDeviceControl
                 }
             }
 
-            return CallBack;
+            return Result;
         }
 
         public void SetMotorPropertiesCM(decimal Torque, decimal Acceleration)

@@ -192,7 +192,7 @@ namespace MiteRex.HighLevelDeviceControl
 
             int Error = 0;
 
-            Properties = new Properties.MotorProperties(0, COMPORT);
+            Properties = new Properties.MotorProperties((int)MiteRex.Properties.MotorTypes.CoolMuscleMotorTwoAxis, COMPORT);
             switch (XYControlType)
             {
                 case XYType.CM:
@@ -496,7 +496,7 @@ namespace MiteRex.HighLevelDeviceControl
             {
                 switch (this.Properties.MotorType)
                 {
-                    case 0:
+                    case MiteRex.Properties.MotorTypes.CoolMuscleMotorTwoAxis:
                         if (CM != null)
                         {
                             if (Properties != null)

@@ -390,42 +390,42 @@ namespace MiteRex.HighLevelDeviceControl
         {
             public static CmdResponses CheckResponse(string line, ref bool Ok, ref string Response)
             {
-                CmdResponses Response1 = CmdResponses.NotFound;
+                CmdResponses result = CmdResponses.NotFound;
                 Ok = false;
                 if (line.Contains("0`"))
                 {
                     if (line.Contains("0`a"))
                     {
-                        Response1 = CmdResponses.CmdOverflow;
+                        result = CmdResponses.CmdOverflow;
                         Response = "Cmd Overflow";
                         Ok = false;
                     }
                     else
                     {
-                        Response1 = CmdResponses.CmdTerminated;
+                        result = CmdResponses.CmdTerminated;
                         Response = "Cmd Terminated";
                         Ok = true;
                     }
                 }
                 else if (line.Contains("0@"))
                 {
-                    Response1 = CmdResponses.GoodCmd;
+                    result = CmdResponses.GoodCmd;
                     Response = "Cmd Ok";
                     Ok = true;
                 }
                 else if (line.Contains("0b"))
                 {
-                    Response1 = CmdResponses.BadCmd;
+                    result = CmdResponses.BadCmd;
                     Response = "Cmd Bad";
                     Ok = false;
                 }
                 else if (line.Contains("0C"))
                 {
-                    Response1 = CmdResponses.CmdOutOfRange;
+                    result = CmdResponses.CmdOutOfRange;
                     Response = "Cmd Out of range";
                     Ok = false;
                 }
-                return Response1;
+                return result;
             }
         }
         //Events
@@ -502,8 +502,8 @@ namespace MiteRex.HighLevelDeviceControl
         {
             try
             {
-                string ref1 = "";
-                Disconnect(ref ref1);
+                string disconnectError = "";
+                Disconnect(ref disconnectError);
             }
             catch
             {
@@ -619,7 +619,7 @@ namespace MiteRex.HighLevelDeviceControl
             {
                 Steps = 1;
             }
-            return (int)Steps; //Divide mm by step size to get steps.
+            return Steps; //Divide mm by step size to get steps.
         }
         /// <summary>
         /// This function Gets the current Z height in mm
@@ -627,8 +627,7 @@ namespace MiteRex.HighLevelDeviceControl
         /// <returns></returns>
         public decimal Getmm(int steps)
         {
-            decimal data = (decimal)steps * this.Properties.ZStepSize;
-            return data;
+            return steps * this.Properties.ZStepSize;
         }
         /// <summary>
         /// THis function will cause the Z stage to go to the home position, if using the 256 this should then reset the steps value to 0.
