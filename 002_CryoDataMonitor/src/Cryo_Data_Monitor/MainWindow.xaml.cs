@@ -111,9 +111,8 @@ namespace Cryo_Data_Monitor
             try
             {
                 EnableConnected(false);
-                string errStr = "";
                 cryoSystem.Disconnect();
-                MainViewModel.Status = "Disconnected" + errStr;
+                MainViewModel.Status = "Disconnected";
             }
             catch { }
         }
