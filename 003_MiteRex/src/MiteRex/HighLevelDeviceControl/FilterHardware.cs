@@ -135,7 +135,7 @@ namespace MiteRex.HighLevelDeviceControl
                             this.InvokeFilterInPosition();
                         }else if(line.Contains("0GS"))
                 {
-                            int code = 14;
+                            int code = (int)FilterSliderErrors.CouldNotConvert;
                             try
                             {
                                 string errorString = line.Split('S')[1];

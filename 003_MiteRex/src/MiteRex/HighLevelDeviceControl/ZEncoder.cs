@@ -243,7 +243,7 @@ namespace MiteRex.HighLevelDeviceControl
                     case ZEncoderTypes.Simulation:
                         ZEncoderSimValue = 0;
                         properties.PositionMM = Convert.ToDecimal(0);
-                        properties.CurrentPositionUM = (int)0;
+                        properties.CurrentPositionUM = 0;
                         InvokeEncoderUpdate();
                         break;
                     case ZEncoderTypes.IndigoZEncoder:

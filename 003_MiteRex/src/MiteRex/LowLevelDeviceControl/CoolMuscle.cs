@@ -59,10 +59,10 @@ namespace MiteRex.LowLevelDeviceControl
         }
         public void SetOriginSpeed(SerialPortSpecial motorPort, double Speed)
         {
-            int t = (int)Math.Round((double)Speed, 0);
-            motorPort.WriteLineWithEvent("K42.1=" + ((int)t).ToString() + "\r");
+            int t = (int)Math.Round(Speed, 0);
+            motorPort.WriteLineWithEvent("K42.1=" + t.ToString() + "\r");
 
-            motorPort.WriteLineWithEvent("K42.2=" + ((int)t).ToString() + "\r");
+            motorPort.WriteLineWithEvent("K42.2=" + t.ToString() + "\r");
         }
         public void SetOriginOffset(SerialPortSpecial motorPort, int OriginOffset)
         {

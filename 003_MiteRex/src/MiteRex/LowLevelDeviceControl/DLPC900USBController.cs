@@ -29,7 +29,7 @@ namespace MiteRex.LowLevelDeviceControl
             List<byte[]> usb_transfers = new List<byte[]>();
             int payload_length = payload.Length;
             int remaining_data_transfers = (int)Math.Ceiling((double)payload_length / 64);
-            usb_transfers.Add(GenerateUSBTransaction(ReportID, FlagByte, SequenceByte, (int)(ushort)payload_length, payload.Take(64).ToArray()));
+            usb_transfers.Add(GenerateUSBTransaction(ReportID, FlagByte, SequenceByte, (ushort)payload_length, payload.Take(64).ToArray()));
             for (int i = 1; i < remaining_data_transfers; i++)
             {
 

@@ -41,12 +41,10 @@ namespace MiteRex.LowLevelDeviceControl
                 MotorPort.WriteLineWithEvent("0DI");
             }
         }
-        private string DoubleToBinaryString(Int32 val)
+        private string IntToBinaryString(Int32 val)
         {
 
-            string s = Convert.ToString(val, 2);
-
-            return s;
+            return Convert.ToString(val, 2);
         }
         public bool CheckString(string Input, Status Check)
         {
@@ -59,7 +57,7 @@ namespace MiteRex.LowLevelDeviceControl
             {
                 Console.WriteLine(Input);
 
-                string strBin = DoubleToBinaryString(val);
+                string strBin = IntToBinaryString(val);
                 Console.WriteLine(strBin);
                 try
                 {
@@ -87,13 +85,13 @@ namespace MiteRex.LowLevelDeviceControl
             MotorPort.WriteLineWithEvent("0LCC" + (12000).ToString());
             MotorPort.WriteLineWithEvent("0AC" + Acceleration.ToString());
             MotorPort.WriteLineWithEvent("0DEC" + Acceleration.ToString());
-            if (Convert.ToInt32(Position) > 0)
+            if (Position > 0)
             {
                 MotorPort.WriteLineWithEvent("0LA-" + Position.ToString());
             }
             else
             {
-                MotorPort.WriteLineWithEvent("0LA" + Math.Abs(Convert.ToInt32(Position)).ToString());
+                MotorPort.WriteLineWithEvent("0LA" + Math.Abs(Position).ToString());
             }
             MotorPort.WriteLineWithEvent("0M");
 

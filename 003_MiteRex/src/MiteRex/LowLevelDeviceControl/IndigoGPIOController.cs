@@ -17,7 +17,7 @@ namespace MiteRex.LowLevelDeviceControl
             try
             {
                 GPIOPort.Open();
-                QueryIndigoXY(ref ID_ERROR, GPIOPort);
+                QueryIndigoGPIO(ref ID_ERROR, GPIOPort);
 
             }
             catch (Exception ex)
@@ -32,7 +32,7 @@ namespace MiteRex.LowLevelDeviceControl
             return Success;
         }
 
-        private void QueryIndigoXY(ref string ID_ERROR, SerialPortSpecial GPIOPort)
+        private void QueryIndigoGPIO(ref string ID_ERROR, SerialPortSpecial GPIOPort)
         {
             try
             {

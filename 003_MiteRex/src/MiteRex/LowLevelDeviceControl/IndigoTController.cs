@@ -20,9 +20,9 @@ namespace MiteRex.LowLevelDeviceControl
         /// Initializes the T-axis (Tempeature probe)
         /// </summary>
         /// <param name="ID_ERROR"></param>
-        /// <param name="ZPort"></param>
+        /// <param name="TPort"></param>
         /// <returns></returns>
-        public int Init(ref string ID_ERROR, SerialPortSpecial ZPort)
+        public int Init(ref string ID_ERROR, SerialPortSpecial TPort)
         {
 
             int Success = 0;
@@ -30,17 +30,17 @@ namespace MiteRex.LowLevelDeviceControl
 
             try
             {
-                ZPort.Open();
-                QueryTPort(ref ID_ERROR, ZPort);
-                SerialPortSpecial = ZPort;
+                TPort.Open();
+                QueryTPort(ref ID_ERROR, TPort);
+                SerialPortSpecial = TPort;
             }
             catch (Exception ex)
             {
                 Success = 1;
                 ID_ERROR = ex.ToString();
-                if (ZPort.IsOpen == true)
+                if (TPort.IsOpen == true)
                 {
-                    ZPort.Close();
+                    TPort.Close();
                 }
             }
             return Success;
@@ -59,32 +59,32 @@ namespace MiteRex.LowLevelDeviceControl
         /// Write commands to the T-axis (Tempeature probe)
         /// </summary>
         /// <param name="CMD"></param>
-        /// <param name="ZPort"></param>
-        private void WriteIndigoTPortCmd(string CMD, SerialPortSpecial ZPort)
+        /// <param name="TPort"></param>
+        private void WriteIndigoTPortCmd(string CMD, SerialPortSpecial TPort)
         {
-            ZPort.WriteLineWithEvent("#" + CMD + "\r\n");
+            TPort.WriteLineWithEvent("#" + CMD + "\r\n");
         }
         
         /// <summary>
         /// Terminates a command to the T-axis
         /// </summary>
-        /// <param name="ZPort"></param>
-        public void TeminateCMD(SerialPortSpecial ZPort)
+        /// <param name="TPort"></param>
+        public void TeminateCMD(SerialPortSpecial TPort)
         {
-            WriteIndigoTPortCmd("Term", ZPort);
+            WriteIndigoTPortCmd("Term", TPort);
         }
 
         /// <summary>
         /// Check for a response from the T-axis
         /// </summary>
         /// <param name="ID_ERROR"></param>
-        /// <param name="ZPort"></param>
-        private void QueryTPort(ref string ID_ERROR, SerialPortSpecial ZPort)
+        /// <param name="TPort"></param>
+        private void QueryTPort(ref string ID_ERROR, SerialPortSpecial TPort)
         {
             try
             {
-                WriteIndigoTPortCmd("?TReader", ZPort);
-                ID_ERROR = ZPort.ReadLineWithEvent();
+                WriteIndigoTPortCmd("?TReader", TPort);
+                ID_ERROR = TPort.ReadLineWithEvent();
                 if (ID_ERROR.Contains("INDIGO T") == false)
                 {
                     throw new Exception("T invalid response");
@@ -99,12 +99,12 @@ namespace MiteRex.LowLevelDeviceControl
         /// <summary>
         /// Disconnects the T-axis
         /// </summary>
-        /// <param name="ZPort"></param>
-        public void Disconnect(SerialPortSpecial ZPort)
+        /// <param name="TPort"></param>
+        public void Disconnect(SerialPortSpecial TPort)
         {
             try
             {
-                ZPort.Close();
+                TPort.Close();
             }
             catch
             {

@@ -9,42 +9,42 @@ namespace MiteRex.LowLevelDeviceControl
     internal class IndigoXController
     {
         // Resets the fitted X stage
-        public void Reset(SerialPortSpecial XYPort)
+        public void Reset(SerialPortSpecial XPort)
         {
-            XYPort.WriteLineWithEvent("#RESET\r\n");
+            XPort.WriteLineWithEvent("#RESET\r\n");
         }
 
         // Initializes the X stage Axis
-        public int Init(ref string ID_ERROR, SerialPortSpecial XYPort)
+        public int Init(ref string ID_ERROR, SerialPortSpecial XPort)
         {
             int Success = 0;
             ID_ERROR = "";
 
             try
             {
-                XYPort.Open();
-                QueryIndigoX(ref ID_ERROR, XYPort);
+                XPort.Open();
+                QueryIndigoX(ref ID_ERROR, XPort);
 
             }
             catch (Exception ex)
             {
                 Success = 1;
                 ID_ERROR = ex.ToString();
-                if (XYPort.IsOpen == true)
+                if (XPort.IsOpen == true)
                 {
-                    XYPort.Close();
+                    XPort.Close();
                 }
             }
             return Success;
         }
 
         // Check for a defined response from the fitted X stage
-        private void QueryIndigoX(ref string ID_ERROR, SerialPortSpecial XYPort)
+        private void QueryIndigoX(ref string ID_ERROR, SerialPortSpecial XPort)
         {
             try
             {
-                XYPort.WriteLineWithEvent("#?XStage\r\n");
-                ID_ERROR = XYPort.ReadLineWithEvent();
+                XPort.WriteLineWithEvent("#?XStage\r\n");
+                ID_ERROR = XPort.ReadLineWithEvent();
                 if (ID_ERROR.Contains("INDIGO X") == false)
                 {
                     throw new Exception("X invalid response");
@@ -57,24 +57,24 @@ namespace MiteRex.LowLevelDeviceControl
         }
 
         // Initializes the origin search of the fitted X stage
-        public void OriginSearch(SerialPortSpecial XYPort)
+        public void OriginSearch(SerialPortSpecial XPort)
         {
-            XYPort.WriteLineWithEvent("#OS\r\n");
+            XPort.WriteLineWithEvent("#OS\r\n");
         }
 
         // Sets the accelleration and speed of the X stage during the normal function mode
-        public void SetNormalParameters(int Speed, int Acceleration, SerialPortSpecial XYStage)
+        public void SetNormalParameters(int Speed, int Acceleration, SerialPortSpecial XPort)
         {
-            XYStage.WriteLineWithEvent("#Speed.Normal=" + Speed.ToString() + "\r\n");
-            XYStage.WriteLineWithEvent("#Accel.Normal=" + Acceleration.ToString() + "\r\n");
+            XPort.WriteLineWithEvent("#Speed.Normal=" + Speed.ToString() + "\r\n");
+            XPort.WriteLineWithEvent("#Accel.Normal=" + Acceleration.ToString() + "\r\n");
             
         }
 
         // Set the accelleration and speed of the X stage during the homing function mode
-        public void SetOriginParameters(int Speed, int Acceleration, SerialPortSpecial XYStage)
+        public void SetOriginParameters(int Speed, int Acceleration, SerialPortSpecial XPort)
         {
-            XYStage.WriteLineWithEvent("#Speed.Origin=" + Speed.ToString() + "\r\n");
-            XYStage.WriteLineWithEvent("#Accel.Origin=" + Acceleration.ToString() + "\r\n");
+            XPort.WriteLineWithEvent("#Speed.Origin=" + Speed.ToString() + "\r\n");
+            XPort.WriteLineWithEvent("#Accel.Origin=" + Acceleration.ToString() + "\r\n");
 
         }
 
@@ -85,17 +85,17 @@ namespace MiteRex.LowLevelDeviceControl
         }
 
         // Move the X stage using absolute positioning
-        public void Move(int Position, int Speed, int Accel, SerialPortSpecial XYPort)
+        public void Move(int Position, int Speed, int Accel, SerialPortSpecial XPort)
         {
-            XYPort.WriteLineWithEvent("#PSA=" + Position.ToString() + "=" + Speed.ToString() + "=" + Accel.ToString() + "\r\n");
+            XPort.WriteLineWithEvent("#PSA=" + Position.ToString() + "=" + Speed.ToString() + "=" + Accel.ToString() + "\r\n");
         }
 
         // Disconnects the fitted X stage
-        public void Disconnect(SerialPortSpecial XYPort)
+        public void Disconnect(SerialPortSpecial XPort)
         {
-            if (XYPort.IsOpen)
+            if (XPort.IsOpen)
             {
-                XYPort.Close();
+                XPort.Close();
             }
         }
     }

@@ -116,30 +116,30 @@ namespace MiteRex.LowLevelDeviceControl
             XYPort.WriteLineWithEvent("#OS\r\n");
         }
 
-        public void Lock(bool isLocked,SerialPortSpecial XYStage)
+        public void Lock(bool isLocked,SerialPortSpecial XYPort)
         {
             if(isLocked)
             {
-                XYStage.WriteLineWithEvent("#Lock\r\n");
+                XYPort.WriteLineWithEvent("#Lock\r\n");
             }
             else
             {
-                XYStage.WriteLineWithEvent("#Unlock\r\n");
+                XYPort.WriteLineWithEvent("#Unlock\r\n");
             }
         }
 
         // Sets the accelleration and speed of the XY stage during the normal function mode
-        public void SetNormalParameters(int Speed, int Acceleration, SerialPortSpecial XYStage)
+        public void SetNormalParameters(int Speed, int Acceleration, SerialPortSpecial XYPort)
         {
-            XYStage.WriteLineWithEvent("#Speed.Normal=" + Speed.ToString() + "\r\n");
-            XYStage.WriteLineWithEvent("#Accel.Normal=" + Acceleration.ToString() + "\r\n");
+            XYPort.WriteLineWithEvent("#Speed.Normal=" + Speed.ToString() + "\r\n");
+            XYPort.WriteLineWithEvent("#Accel.Normal=" + Acceleration.ToString() + "\r\n");
         }
 
         // Set the accelleration and speed of the XY stage during the homing function mode
-        public void SetOriginParameters(int Speed, int Acceleration, SerialPortSpecial XYStage)
+        public void SetOriginParameters(int Speed, int Acceleration, SerialPortSpecial XYPort)
         {
-            XYStage.WriteLineWithEvent("#Speed.Origin=" + Speed.ToString() + "\r\n");
-            XYStage.WriteLineWithEvent("#Accel.Origin=" + Acceleration.ToString() + "\r\n");
+            XYPort.WriteLineWithEvent("#Speed.Origin=" + Speed.ToString() + "\r\n");
+            XYPort.WriteLineWithEvent("#Accel.Origin=" + Acceleration.ToString() + "\r\n");
         }
 
         // Move the XY stage using absolute positioning in the X axis

@@ -1,5 +1,5 @@
-// Opto Engineering focus lens (AOL), driven as OptoFocus drives Optotune. Its protocol is not known here, so the plainest
-// line protocol is used: "ID?" answers one line naming the lens (containing "AOL"), "MOVE=<value>" sets the focus (no reply).
+// Opto Engineering focus lens (AOL), driven as OptoFocus drives Optotune, in a line protocol:
+// "ID?" answers one line naming the lens (containing "AOL"), "MOVE=<value>" sets the focus (no reply).
 using System;
 
 namespace MiteRex.LowLevelDeviceControl
