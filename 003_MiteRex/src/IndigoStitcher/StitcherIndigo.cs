@@ -1,4 +1,4 @@
-// The in-house IndigoStitcher library (absent from the repository), written here: stitches a montage's grid of tiles by
+// The in-house IndigoStitcher library: stitches a montage's grid of tiles by
 // placing each tile at the offsets between neighbours (found by matching, loaded from a file or given), blending overlaps.
 using System;
 using System.Collections.Generic;

@@ -51,7 +51,7 @@ namespace MiteRex
             Bitmap printscreen = new Bitmap(Screen.PrimaryScreen.Bounds.Width, Screen.PrimaryScreen.Bounds.Height, PixelFormat.Format32bppArgb);
 
             {
-                Graphics graphics = Graphics.FromImage(printscreen as Image);
+                Graphics graphics = Graphics.FromImage(printscreen);
                 graphics.CopyFromScreen(Screen.PrimaryScreen.Bounds.X, Screen.PrimaryScreen.Bounds.Y, 0, 0, Screen.PrimaryScreen.Bounds.Size, CopyPixelOperation.SourceCopy);
             }
 
@@ -87,17 +87,14 @@ namespace MiteRex
         {
             ImageConverter converter = new System.Drawing.ImageConverter();
             byte[] imageBytes = (byte[])converter.ConvertTo(image, typeof(byte[]));
-            System.IO.Stream imageStream = new System.IO.MemoryStream(imageBytes);
-            return imageStream;
+            return new System.IO.MemoryStream(imageBytes);
 
         }
         Stream GetBitmapImageStream(Bitmap bitmap)
         {
-            Bitmap myBitmap = bitmap;
             ImageConverter converter = new System.Drawing.ImageConverter();
             byte[] imageBytes = (byte[])converter.ConvertTo(bitmap, typeof(byte[]));
-            System.IO.Stream imageStream = new System.IO.MemoryStream(imageBytes);
-            return imageStream;
+            return new System.IO.MemoryStream(imageBytes);
            
         }
         public void SendEmail()

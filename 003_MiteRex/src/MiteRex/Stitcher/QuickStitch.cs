@@ -29,15 +29,15 @@ namespace MiteRex.Stitcher
             Update?.Invoke(this, UpdateText);
         }
         public event EventHandler<string> Complete;
-        public virtual void InvokeCompleteUpdate(string UpdateImg)
+        public virtual void InvokeCompleteUpdate(string UpdateText)
         {
-            Complete?.Invoke(this, UpdateImg);
+            Complete?.Invoke(this, UpdateText);
         }
 
         public event EventHandler<string> Error;
-        public virtual void InvokeErrorUpdate(string UpdateImg)
+        public virtual void InvokeErrorUpdate(string UpdateText)
         {
-            Error?.Invoke(this, UpdateImg);
+            Error?.Invoke(this, UpdateText);
         }
         public event EventHandler<Image<Bgr, byte>> ImageUpdate;
         public virtual void InvokeImageUpdate(Image<Bgr, byte> UpdateImg)

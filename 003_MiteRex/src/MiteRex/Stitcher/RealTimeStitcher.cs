@@ -115,9 +115,9 @@ namespace MiteRex.Stitcher
                 {
 
                 }
-                catch (Exception sixe)
+                catch (Exception ex)
                 {
-                    Console.WriteLine(sixe);
+                    Console.WriteLine(ex);
                 }
             }
         }

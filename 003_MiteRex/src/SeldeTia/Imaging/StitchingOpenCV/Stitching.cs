@@ -201,7 +201,7 @@ namespace SeldeTia.Imaging.StitchingOpenCV
 
         public void StitchIndividualFolder(string FolderPath, MiteRex.Properties.ImageSavingInformation savingInformation, int numbering, bool UseOpenCL)
         {
-            StitchInputs stitchIned = new StitchInputs();
+            StitchInputs inputs = new StitchInputs();
             string SavePath = "";
 
             try
@@ -216,9 +216,9 @@ namespace SeldeTia.Imaging.StitchingOpenCV
              catch { throw new Exception("Error creating save path"); }
             try
             {
-                stitchIned.SetValues(FolderPath, SavePath);
+                inputs.SetValues(FolderPath, SavePath);
 
-                Stitch(stitchIned);
+                Stitch(inputs);
             }
             catch { throw new Exception("Error stitching folder"); }
 

@@ -110,8 +110,7 @@ namespace SeldeTia.Imaging.VolumeRendering
             ImgProcessorInputs RunningInformation = e.Argument as ImgProcessorInputs;
             foreach (var imgs in RunningInformation.ImgDifference)
             {
-                Mat src = CvInvoke.Imread(imgs, ImreadModes.Grayscale);
-                using (Mat resultingImage = src)
+                using (Mat resultingImage = CvInvoke.Imread(imgs, ImreadModes.Grayscale))
                 using (Mat hyst = new Mat())
                 using (Mat finalimage = new Mat())
                 using (Mat tempimage = new Mat())
@@ -358,7 +357,7 @@ namespace SeldeTia.Imaging.VolumeRendering
             }
             Scale = (renderingInformation.ImageSkip * ScaleFactor * renderingInformation.SliceSize);
             Reader.SetFileNames(GetVtkStringArray(renderingInformation.TempSaveFolder + Path.DirectorySeparatorChar, renderingInformation.ImageSkip));
-            Reader.SetDataSpacing(1,1, (double) (decimal) Scale);
+            Reader.SetDataSpacing(1,1, (double)Scale);
             Reader.Update();
             imageData = Reader.GetOutput();
             imageData.SetNumberOfScalarComponents(1);
@@ -425,20 +424,20 @@ namespace SeldeTia.Imaging.VolumeRendering
             }
 
             vtkCubeAxesAct.SetXAxisRange(0, XAXIS_MAX);
-            VolumeDIMENSIONS[0] = (double) XAXIS_MAX;
+            VolumeDIMENSIONS[0] = XAXIS_MAX;
             if (ZAXIS_MAX == -1)
             {
                 vtkCubeAxesAct.SetZAxisRange(0, (double)Scale * CurrentImageCount / renderingInformation.ImageSkip);
-                VolumeDIMENSIONS[2] = (double)(decimal)Scale * CurrentImageCount / renderingInformation.ImageSkip;
+                VolumeDIMENSIONS[2] = (double)Scale * CurrentImageCount / renderingInformation.ImageSkip;
             }
             else
             {
-                vtkCubeAxesAct.SetZAxisRange(0, (double)ZAXIS_MAX);
-                VolumeDIMENSIONS[2] = (double)ZAXIS_MAX;
+                vtkCubeAxesAct.SetZAxisRange(0, ZAXIS_MAX);
+                VolumeDIMENSIONS[2] = ZAXIS_MAX;
             }
 
             vtkCubeAxesAct.SetYAxisRange(0, YAXIS_MAX);
-            VolumeDIMENSIONS[1] = (double)YAXIS_MAX;
+            VolumeDIMENSIONS[1] = YAXIS_MAX;
             vtkCubeAxesAct.SetZUnits("Microns");
             vtkCubeAxesAct.SetXUnits("Microns");
             vtkCubeAxesAct.SetYUnits("Microns");
@@ -585,10 +584,10 @@ namespace SeldeTia.Imaging.VolumeRendering
 
         public vtkPiecewiseFunction GetOpacityFromMaxMin(double Mininimum, double Maximum)
         {
-            vtkPiecewiseFunction truth = new vtkPiecewiseFunction();
-            truth.AddPoint(Mininimum, 0);
-            truth.AddPoint(Maximum, 1);
-            return truth;
+            vtkPiecewiseFunction opacity = new vtkPiecewiseFunction();
+            opacity.AddPoint(Mininimum, 0);
+            opacity.AddPoint(Maximum, 1);
+            return opacity;
         }
 
         public void SetModelOpacityFunction(vtkPiecewiseFunction OpacityFunction)
@@ -610,7 +609,7 @@ namespace SeldeTia.Imaging.VolumeRendering
 
         private vtkStringArray GetVtkStringArray(string path, double skip)
         {
-            vtkStringArray truth = vtkStringArray.New();
+            vtkStringArray fileNames = vtkStringArray.New();
             var Files = Directory.GetFiles(path, "*.jpg");
             Array.Sort(Files);
             int counter = 0;
@@ -619,12 +618,12 @@ namespace SeldeTia.Imaging.VolumeRendering
                 counter++;
                 if (counter == skip)
                 {
-                    truth.InsertNextValue(file);
+                    fileNames.InsertNextValue(file);
                     counter = 0;
                 }
             }
 
-            return truth;
+            return fileNames;
         }
 
         public void SetBackgroundColour(BackgroundColour backgroundColour)
