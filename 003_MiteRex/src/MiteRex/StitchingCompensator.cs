@@ -130,18 +130,18 @@ namespace MiteRex
             xyStage.XYinPosition -= XyStage_XYinPosition;
             if (UseExposure)
             {
-                JenoptikCamera.Events.AECompleteEvent += JenoptikCamera_CameraStillEvent;
+                JenoptikCamera.Events.AECompleteEvent += JenoptikCamera_AECompleteEvent;
                 StitchingCompensationUpdateInvoke("XY Position " + (xyStage.MontageSequenceProperties.position + 1).ToString() + " is auto exposing...");
                 JenoptikCamera.AutoExposeWrap(AEFrames, 100, (uint)ExposureLimitz, GainLimitz);
             }
             else
             {
-                JenoptikCamera_CameraStillEvent(null, true);
+                JenoptikCamera_AECompleteEvent(null, true);
             }
         }
-        private void JenoptikCamera_CameraStillEvent(object sender, bool e)
+        private void JenoptikCamera_AECompleteEvent(object sender, bool e)
         {
-            JenoptikCamera.Events.AECompleteEvent -= JenoptikCamera_CameraStillEvent;
+            JenoptikCamera.Events.AECompleteEvent -= JenoptikCamera_AECompleteEvent;
             if (UseAF)
             {
                 AF.StartAutoFocus(JenoptikCamera, OptoFocus, minFocus, maxFocus, focusStep);
@@ -204,7 +204,7 @@ namespace MiteRex
             xyStage.motorError -= XyStage_motorError;
             AF.AutoFocusUpdate -= AF_AutoFocusUpdate;
             AF.AutoFocusComplete -= AF_AutoFocusComplete;
-            JenoptikCamera.Events.AECompleteEvent -= JenoptikCamera_CameraStillEvent;
+            JenoptikCamera.Events.AECompleteEvent -= JenoptikCamera_AECompleteEvent;
             JenoptikCamera.Events.Error -= JenoptikCamera_CameraErrorEvent;
             if (AF.isRunning)
             {

@@ -20,9 +20,9 @@ namespace MiteRex
         {
             Prepare = new PrepareViewModel(imgProps.AppSetup.Prepare);
             Experiment = new ExperimentViewModel(imgProps.AppSetup.Experiment);
-            foreach (MiteRex.Properties.ImageProperties ss in imgProps.ImageProperties)
+            foreach (MiteRex.Properties.ImageProperties imageProperties in imgProps.ImageProperties)
             {
-                ImagePropertiesViews.Add(new ImagePropertiesViewModel(ss));
+                ImagePropertiesViews.Add(new ImagePropertiesViewModel(imageProperties));
             }
         }
         /// <summary>

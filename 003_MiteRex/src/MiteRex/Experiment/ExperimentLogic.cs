@@ -475,8 +475,8 @@ namespace MiteRex.Experiment
             }
             else
             {
-                SectionInformation.ZEncoderTotal += (decimal)((double)GetStepSize() / 1000);
-                SectionInformation.ZEncoderLastMeasuredStep = (double)GetStepSize() / 1000;                
+                SectionInformation.ZEncoderTotal += (decimal)(GetStepSize() / 1000);
+                SectionInformation.ZEncoderLastMeasuredStep = GetStepSize() / 1000;                
                 SectionInformation.ZEncoderPosition = ExperimentDeviceProperties.ZStage.Properties.RealPosition;
                 SectionInformation.ZEncoderAvgStep = (decimal)SectionInformation.ZEncoderLastMeasuredStep;
                 CycleXStage();
@@ -728,11 +728,11 @@ namespace MiteRex.Experiment
             }
             else
             {
-                System.Timers.Timer FirstPositionCheck = new System.Timers.Timer(ImagePropertiesArray.ApplicationSetup.Experiment.XYSettleTime);
-                FirstPositionCheck.Elapsed += Timer_XYSettleMontage;
-                FirstPositionCheck.AutoReset = false;
-                FirstPositionCheck.Enabled = true;
-                FirstPositionCheck.Start();
+                System.Timers.Timer xySettleTimer = new System.Timers.Timer(ImagePropertiesArray.ApplicationSetup.Experiment.XYSettleTime);
+                xySettleTimer.Elapsed += Timer_XYSettleMontage;
+                xySettleTimer.AutoReset = false;
+                xySettleTimer.Enabled = true;
+                xySettleTimer.Start();
             }
         }
 
@@ -840,12 +840,12 @@ namespace MiteRex.Experiment
                     if (ExperimentDeviceProperties.Misc.WaitIntervalPreCaptureNoPeripherals != 0)
                     {
                         StatusUpdate("Waiting " + ExperimentDeviceProperties.Misc.WaitIntervalPreCaptureNoPeripherals.ToString() + " ms...");
-                        System.Timers.Timer FirstPositionCheck = new System.Timers.Timer();
-                        FirstPositionCheck.Interval = ExperimentDeviceProperties.Misc.WaitIntervalPreCaptureNoPeripherals;
-                        FirstPositionCheck.Elapsed += Timer_InPositon;
-                        FirstPositionCheck.AutoReset = false;
-                        FirstPositionCheck.Enabled = true;
-                        FirstPositionCheck.Start();
+                        System.Timers.Timer preCaptureWaitTimer = new System.Timers.Timer();
+                        preCaptureWaitTimer.Interval = ExperimentDeviceProperties.Misc.WaitIntervalPreCaptureNoPeripherals;
+                        preCaptureWaitTimer.Elapsed += Timer_InPositon;
+                        preCaptureWaitTimer.AutoReset = false;
+                        preCaptureWaitTimer.Enabled = true;
+                        preCaptureWaitTimer.Start();
 
                     }
                     else
@@ -866,12 +866,12 @@ namespace MiteRex.Experiment
                 if (ImagePropertiesArray.ApplicationSetup.Experiment.XYSettleTime != 0)
                 {
                     StatusUpdate("Settling XY");
-                    System.Timers.Timer FirstPositionCheck = new System.Timers.Timer();
-                    FirstPositionCheck.Interval = ImagePropertiesArray.ApplicationSetup.Experiment.XYSettleTime;
-                    FirstPositionCheck.Elapsed += XY_InPosition;
-                    FirstPositionCheck.AutoReset = false;
-                    FirstPositionCheck.Enabled = true;
-                    FirstPositionCheck.Start();
+                    System.Timers.Timer xySettleTimer = new System.Timers.Timer();
+                    xySettleTimer.Interval = ImagePropertiesArray.ApplicationSetup.Experiment.XYSettleTime;
+                    xySettleTimer.Elapsed += XY_InPosition;
+                    xySettleTimer.AutoReset = false;
+                    xySettleTimer.Enabled = true;
+                    xySettleTimer.Start();
                 }
                 else
                 {
@@ -886,12 +886,12 @@ namespace MiteRex.Experiment
                 if (ImagePropertiesArray.ApplicationSetup.Experiment.XYSettleTime != 0)
                 {
                     StatusUpdate("Settling XY");
-                    System.Timers.Timer FirstPositionCheck = new System.Timers.Timer();
-                    FirstPositionCheck.Interval = ImagePropertiesArray.ApplicationSetup.Experiment.XYSettleTime;
-                    FirstPositionCheck.Elapsed += XY_InPosition_No_Filter;
-                    FirstPositionCheck.AutoReset = false;
-                    FirstPositionCheck.Enabled = true;
-                    FirstPositionCheck.Start();
+                    System.Timers.Timer xySettleTimer = new System.Timers.Timer();
+                    xySettleTimer.Interval = ImagePropertiesArray.ApplicationSetup.Experiment.XYSettleTime;
+                    xySettleTimer.Elapsed += XY_InPosition_No_Filter;
+                    xySettleTimer.AutoReset = false;
+                    xySettleTimer.Enabled = true;
+                    xySettleTimer.Start();
                 }
                 else
                 {
@@ -1028,13 +1028,13 @@ namespace MiteRex.Experiment
             else
             {
                 
-                System.Timers.Timer FirstPositionCheck = new System.Timers.Timer(ImagePropertiesArray.ApplicationSetup.Experiment.XYSettleTime);
+                System.Timers.Timer xySettleTimer = new System.Timers.Timer(ImagePropertiesArray.ApplicationSetup.Experiment.XYSettleTime);
 
-                FirstPositionCheck.AutoReset = false;
+                xySettleTimer.AutoReset = false;
 
-                FirstPositionCheck.Elapsed += Timer_XYSettleMulti;
-                FirstPositionCheck.Enabled = true;
-                FirstPositionCheck.Start();
+                xySettleTimer.Elapsed += Timer_XYSettleMulti;
+                xySettleTimer.Enabled = true;
+                xySettleTimer.Start();
             }
         }
         private void Timer_XYSettleMulti(object sender, ElapsedEventArgs e)
@@ -1055,10 +1055,10 @@ namespace MiteRex.Experiment
             else
             {
                 StatusUpdate("Waiting after shot " + ExperimentDeviceProperties.Misc.AfterShotWaitTime.ToString() + " ms...");
-                System.Timers.Timer FirstPositionCheck = new System.Timers.Timer(ExperimentDeviceProperties.Misc.AfterShotWaitTime);             
-                FirstPositionCheck.Elapsed += AfterShotWaitTimer;
-                FirstPositionCheck.AutoReset = false;
-                FirstPositionCheck.Start();
+                System.Timers.Timer afterShotTimer = new System.Timers.Timer(ExperimentDeviceProperties.Misc.AfterShotWaitTime);             
+                afterShotTimer.Elapsed += AfterShotWaitTimer;
+                afterShotTimer.AutoReset = false;
+                afterShotTimer.Start();
             }
         }
         private void AfterShotWaitTimer(object sender, ElapsedEventArgs e)
@@ -1130,11 +1130,11 @@ namespace MiteRex.Experiment
         {
             ExperimentDeviceProperties.Camera.Events.AECompleteEvent -= Events_AECompleteEvent;
             ExperimentDeviceProperties.Camera.UpdateCameraActualValues();
-            double expProperty = (double)(ImagePropertiesArray.ImageProps[SectionInformation.ImageProfileIndex].camProperties.CameraExposureTime * 1000000);
+            double expProperty = ImagePropertiesArray.ImageProps[SectionInformation.ImageProfileIndex].camProperties.CameraExposureTime * 1000000;
             Console.WriteLine("EXPOSURE ->" + expProperty.ToString() +"ms ACC EXPOSURE ->" + ExperimentDeviceProperties.Camera.GenericCameraProperties.ActualVals.ExposureTime.ToString());
             double diff = expProperty - ExperimentDeviceProperties.Camera.GenericCameraProperties.ActualVals.ExposureTime;            
-            ImagePropertiesArray.ImageProps[SectionInformation.ImageProfileIndex].camProperties.CameraExposureTime = (double)(ExperimentDeviceProperties.Camera.GenericCameraProperties.ActualVals.ExposureTime / 1000000);
-            ImagePropertiesArray.ImageProps[SectionInformation.ImageProfileIndex].camProperties.CameraGain = (double)ExperimentDeviceProperties.Camera.GenericCameraProperties.ActualVals.Gain;
+            ImagePropertiesArray.ImageProps[SectionInformation.ImageProfileIndex].camProperties.CameraExposureTime = ExperimentDeviceProperties.Camera.GenericCameraProperties.ActualVals.ExposureTime / 1000000;
+            ImagePropertiesArray.ImageProps[SectionInformation.ImageProfileIndex].camProperties.CameraGain = ExperimentDeviceProperties.Camera.GenericCameraProperties.ActualVals.Gain;
             CaptureAndSave();
         }
 
@@ -1153,8 +1153,8 @@ namespace MiteRex.Experiment
                 
 
                 StitchingParameters stitchingParameters = ImagePropertiesArray.ApplicationSetup.Experiment.StitchingParameters[XYPositionIndex];
-                double comp = (double)stitchingParameters.ExposureCompensation * 1000000;//Increase/Decrease this
-                double org = (double)cameraImageProperties.CameraExposureTime * 1000000;
+                double comp = stitchingParameters.ExposureCompensation * 1000000;//Increase/Decrease this
+                double org = cameraImageProperties.CameraExposureTime * 1000000;
                 double exposure = comp + org;
 
                 imageSaveCredentials.Exposure = (int)exposure;
@@ -1209,11 +1209,11 @@ namespace MiteRex.Experiment
             else
             {
                 StatusUpdate("Waiting before shot " + ImagePropertiesArray.ImageProps[SectionInformation.ImageProfileIndex].imgName + " for " + ExperimentDeviceProperties.Misc.BeforeShotWaitTime.ToString() + " ms...");
-                System.Timers.Timer FirstPositionCheck = new System.Timers.Timer(ExperimentDeviceProperties.Misc.BeforeShotWaitTime);
-                FirstPositionCheck.AutoReset = false;
-                FirstPositionCheck.Elapsed += BeforeShotTimerElapsed;
-                FirstPositionCheck.Enabled = true;
-                FirstPositionCheck.Start();
+                System.Timers.Timer beforeShotTimer = new System.Timers.Timer(ExperimentDeviceProperties.Misc.BeforeShotWaitTime);
+                beforeShotTimer.AutoReset = false;
+                beforeShotTimer.Elapsed += BeforeShotTimerElapsed;
+                beforeShotTimer.Enabled = true;
+                beforeShotTimer.Start();
             }
 
         }

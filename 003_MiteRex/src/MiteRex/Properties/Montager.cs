@@ -36,8 +36,8 @@ namespace MiteRex.Properties
                 for (int y = 0; y < Convert.ToDecimal(Y); y++)
                 {
                     A = new decimal[2];
-                    decimal tx = Home[0] + (Convert.ToDecimal(space[0]) * (decimal)x);
-                    decimal ty = Home[1] + (Convert.ToDecimal(space[1]) * (decimal)y);
+                    decimal tx = Home[0] + (space[0] * (decimal)x);
+                    decimal ty = Home[1] + (space[1] * (decimal)y);
 
                     A[0] = tx;
                     A[1] = ty;
@@ -66,8 +66,8 @@ namespace MiteRex.Properties
                 for (int y = 0; y < Convert.ToDecimal(Y); y++)
                 {
                     A = new decimal[2];
-                    decimal tx = Home[0] + (Convert.ToDecimal(Space[0]) * (decimal)x);
-                    decimal ty = Home[1] + (Convert.ToDecimal(Space[1]) * (decimal)y);
+                    decimal tx = Home[0] + (Space[0] * (decimal)x);
+                    decimal ty = Home[1] + (Space[1] * (decimal)y);
 
                     A[0] = tx;
                     A[1] = ty;
@@ -128,8 +128,7 @@ namespace MiteRex.Properties
         {
             Image2Pos = pos;
 
-            decimal Distance = CalculateDistance();
-            return Distance;
+            return CalculateDistance();
 
         }
         private decimal CalculateDistance()

@@ -628,11 +628,11 @@ namespace MiteRex.HighLevelDeviceControl
                     {
                         if(isPrepare == false)
                         {
-                            StepSize = (double)ImagePropertiesArray.ApplicationSetup.Experiment.ExperimentStepSize / 1000.0d;
+                            StepSize = ImagePropertiesArray.ApplicationSetup.Experiment.ExperimentStepSize / 1000.0d;
                         }
                         else
                         {
-                            StepSize = (double)ImagePropertiesArray.ApplicationSetup.Prepare.PrepareStepSize / 1000.0d;
+                            StepSize = ImagePropertiesArray.ApplicationSetup.Prepare.PrepareStepSize / 1000.0d;
                         }
 
                         LastZPosition = StepSize + LastZPosition;
@@ -643,11 +643,11 @@ namespace MiteRex.HighLevelDeviceControl
             {
                 if (isPrepare == false)
                 {
-                    StepSize = (double)ImagePropertiesArray.ApplicationSetup.Experiment.ExperimentStepSize / 1000.0d;
+                    StepSize = ImagePropertiesArray.ApplicationSetup.Experiment.ExperimentStepSize / 1000.0d;
                 }
                 else
                 {
-                    StepSize = (double)ImagePropertiesArray.ApplicationSetup.Prepare.PrepareStepSize / 1000.0d;
+                    StepSize = ImagePropertiesArray.ApplicationSetup.Prepare.PrepareStepSize / 1000.0d;
                 }
 
                 LastZPosition = StepSize + LastZPosition;
@@ -832,7 +832,7 @@ namespace MiteRex.HighLevelDeviceControl
                     if (ImagePropertiesArray.ApplicationSetup.Experiment.UseAutoPause)
                     {
 
-                        if (AutoPauseCount >= (double)ImagePropertiesArray.ApplicationSetup.Experiment.AutoPauseValue - 1)
+                        if (AutoPauseCount >= ImagePropertiesArray.ApplicationSetup.Experiment.AutoPauseValue - 1)
                         {
                             AutoPauseCount = 0;
                             PauseRequest = true;
@@ -1032,13 +1032,13 @@ namespace MiteRex.HighLevelDeviceControl
             System.Timers.Timer DelayTimer = new System.Timers.Timer();
             DelayTimer.AutoReset = false;
             DelayTimer.Interval = Timeoutms;
-            DelayTimer.Elapsed += Timer_Elapsed2;
+            DelayTimer.Elapsed += DelayTimer_Elapsed;
             DelayTimer.Enabled = true;
             DelayTimer.Start();
         }
 
         private Action CurrentAction;
-        private void Timer_Elapsed2(object sender, System.Timers.ElapsedEventArgs e)
+        private void DelayTimer_Elapsed(object sender, System.Timers.ElapsedEventArgs e)
         {
             CurrentAction.Invoke();
         }
@@ -1103,12 +1103,12 @@ namespace MiteRex.HighLevelDeviceControl
         {
             autoFocus.AutoFocusComplete -= AutoFocus_AutoFocusComplete;
             autoFocus.AutoFocusUpdate -= AutoFocus_AutoFocusUpdate;
-            System.Timers.Timer Write_16Bit = new System.Timers.Timer();
-            Write_16Bit.Interval = 300;
-            Write_16Bit.AutoReset = false;
-            Write_16Bit.Elapsed += LightOK;
-            Write_16Bit.Start();
-            Write_16Bit.Enabled = true;
+            System.Timers.Timer LightSettleTimer = new System.Timers.Timer();
+            LightSettleTimer.Interval = 300;
+            LightSettleTimer.AutoReset = false;
+            LightSettleTimer.Elapsed += LightOK;
+            LightSettleTimer.Start();
+            LightSettleTimer.Enabled = true;
         }
 
 
@@ -1182,12 +1182,12 @@ namespace MiteRex.HighLevelDeviceControl
             {
                 CurrentStatus = "Settling Before Shot " + ImagePropertiesArray.ImageProps[ImageNumberPosition].imgName;
                 ExperimentUpdateInvoke();
-                System.Timers.Timer Write_16Bit = new System.Timers.Timer();
-                Write_16Bit.Interval = experimentDeviceProperties.Misc.BeforeShotWaitTime;
-                Write_16Bit.AutoReset = false;
-                Write_16Bit.Elapsed += BeforeShotTimerComplete;
-                Write_16Bit.Start();
-                Write_16Bit.Enabled = true;
+                System.Timers.Timer BeforeShotTimer = new System.Timers.Timer();
+                BeforeShotTimer.Interval = experimentDeviceProperties.Misc.BeforeShotWaitTime;
+                BeforeShotTimer.AutoReset = false;
+                BeforeShotTimer.Elapsed += BeforeShotTimerComplete;
+                BeforeShotTimer.Start();
+                BeforeShotTimer.Enabled = true;
             }
             else
             {
@@ -1236,12 +1236,12 @@ namespace MiteRex.HighLevelDeviceControl
             }
             else // as above but no autofocus
             {
-                System.Timers.Timer Write_16Bit = new System.Timers.Timer();
-                Write_16Bit.Interval = 300;
-                Write_16Bit.AutoReset = false;
-                Write_16Bit.Elapsed += LightOK;
-                Write_16Bit.Start();
-                Write_16Bit.Enabled = true;
+                System.Timers.Timer LightSettleTimer = new System.Timers.Timer();
+                LightSettleTimer.Interval = 300;
+                LightSettleTimer.AutoReset = false;
+                LightSettleTimer.Elapsed += LightOK;
+                LightSettleTimer.Start();
+                LightSettleTimer.Enabled = true;
 
             }
         }
@@ -1284,10 +1284,7 @@ namespace MiteRex.HighLevelDeviceControl
 
             
 
-            string newTestPath = FilePath;
-
-
-            using (Tiff image = Tiff.Open(newTestPath, "w"))
+            using (Tiff image = Tiff.Open(FilePath, "w"))
             {
                 double[] Resolution = GetResolutionXYCentimeters();
 
@@ -1433,7 +1430,7 @@ namespace MiteRex.HighLevelDeviceControl
             int ImgNumberLocal = ImgNumber;
             int XYPosIndex = 0;
 
-            string ExperimentName = ImagePropertiesArray.ApplicationSetup.Experiment.Path;
+            string RootPath = ImagePropertiesArray.ApplicationSetup.Experiment.Path;
             string FileFormat = ImagePropertiesArray.ApplicationSetup.Experiment.FileFormat.ToString();
 
             switch (ImagePropertiesArray.ApplicationSetup.Experiment.XYMode)
@@ -1441,13 +1438,13 @@ namespace MiteRex.HighLevelDeviceControl
                 case MiteRex.Properties.ExperimentProperties.Experiment.XYMode.Still:
                     if (ImagePropertiesArray.ImageProps.Count == 1)
                     {
-                        Path = ExperimentName + "\\" + ImagePropertiesArray.ApplicationSetup.Experiment.ExperimentName + "\\" + ImagePropertiesArray.ApplicationSetup.Experiment.ExperimentName + "_" + ImgNumberLocal.ToString().PadLeft(6, '0');
-                        FolderPath = ExperimentName + "\\" + ImagePropertiesArray.ApplicationSetup.Experiment.ExperimentName + "\\";
+                        Path = RootPath + "\\" + ImagePropertiesArray.ApplicationSetup.Experiment.ExperimentName + "\\" + ImagePropertiesArray.ApplicationSetup.Experiment.ExperimentName + "_" + ImgNumberLocal.ToString().PadLeft(6, '0');
+                        FolderPath = RootPath + "\\" + ImagePropertiesArray.ApplicationSetup.Experiment.ExperimentName + "\\";
                     }
                     else
                     {
-                        Path = ExperimentName + "\\" + ImagePropertiesArray.ApplicationSetup.Experiment.ExperimentName + "\\" + ImgName + "\\" + ImgName + "_" + ImgNumberLocal.ToString().PadLeft(6, '0');
-                        FolderPath = ExperimentName + "\\" + ImagePropertiesArray.ApplicationSetup.Experiment.ExperimentName + "\\" + ImgName + "\\";
+                        Path = RootPath + "\\" + ImagePropertiesArray.ApplicationSetup.Experiment.ExperimentName + "\\" + ImgName + "\\" + ImgName + "_" + ImgNumberLocal.ToString().PadLeft(6, '0');
+                        FolderPath = RootPath + "\\" + ImagePropertiesArray.ApplicationSetup.Experiment.ExperimentName + "\\" + ImgName + "\\";
                     }
                     break;
 
@@ -1455,13 +1452,13 @@ namespace MiteRex.HighLevelDeviceControl
                     XYPosIndex = experimentDeviceProperties.XYStage.MontageSequenceProperties.position;
                     if (ImagePropertiesArray.ImageProps.Count == 1)
                     {
-                        Path = ExperimentName + "\\" + ImagePropertiesArray.ApplicationSetup.Experiment.ExperimentName + "\\" + ImagePropertiesArray.ApplicationSetup.Experiment.ExperimentName + "_" + ImgNumberLocal.ToString().PadLeft(6, '0') + "\\" + ImagePropertiesArray.ApplicationSetup.Experiment.ExperimentName + "_" + ImgNumberLocal.ToString().PadLeft(6, '0') + "_" + XYPosIndex.ToString().PadLeft(6, '0');
-                        FolderPath = ExperimentName + "\\" + ImagePropertiesArray.ApplicationSetup.Experiment.ExperimentName + "\\" + ImagePropertiesArray.ApplicationSetup.Experiment.ExperimentName + "_" + ImgNumberLocal.ToString().PadLeft(6, '0') + "\\";
+                        Path = RootPath + "\\" + ImagePropertiesArray.ApplicationSetup.Experiment.ExperimentName + "\\" + ImagePropertiesArray.ApplicationSetup.Experiment.ExperimentName + "_" + ImgNumberLocal.ToString().PadLeft(6, '0') + "\\" + ImagePropertiesArray.ApplicationSetup.Experiment.ExperimentName + "_" + ImgNumberLocal.ToString().PadLeft(6, '0') + "_" + XYPosIndex.ToString().PadLeft(6, '0');
+                        FolderPath = RootPath + "\\" + ImagePropertiesArray.ApplicationSetup.Experiment.ExperimentName + "\\" + ImagePropertiesArray.ApplicationSetup.Experiment.ExperimentName + "_" + ImgNumberLocal.ToString().PadLeft(6, '0') + "\\";
                     }
                     else
                     {
-                        Path = ExperimentName + "\\" + ImagePropertiesArray.ApplicationSetup.Experiment.ExperimentName + "\\" + ImgName + "\\" + ImgName + "_" + ImgNumberLocal.ToString().PadLeft(6, '0') + "\\" + ImgName + "_" + ImgNumberLocal.ToString().PadLeft(6, '0') + "_" + XYPosIndex.ToString().PadLeft(6, '0');
-                        FolderPath = ExperimentName + "\\" + ImagePropertiesArray.ApplicationSetup.Experiment.ExperimentName + "\\" + ImgName + "\\" + ImgName + "_" + ImgNumberLocal.ToString().PadLeft(6, '0') + "\\";
+                        Path = RootPath + "\\" + ImagePropertiesArray.ApplicationSetup.Experiment.ExperimentName + "\\" + ImgName + "\\" + ImgName + "_" + ImgNumberLocal.ToString().PadLeft(6, '0') + "\\" + ImgName + "_" + ImgNumberLocal.ToString().PadLeft(6, '0') + "_" + XYPosIndex.ToString().PadLeft(6, '0');
+                        FolderPath = RootPath + "\\" + ImagePropertiesArray.ApplicationSetup.Experiment.ExperimentName + "\\" + ImgName + "\\" + ImgName + "_" + ImgNumberLocal.ToString().PadLeft(6, '0') + "\\";
                     }
                     break;
 
@@ -1469,19 +1466,19 @@ namespace MiteRex.HighLevelDeviceControl
                     XYPosIndex = XYPositionIndex;
                     if (ImagePropertiesArray.ImageProps.Count == 1)
                     {
-                        Path = ExperimentName + "\\" + ImagePropertiesArray.ApplicationSetup.Experiment.ExperimentName + "\\" + ImagePropertiesArray.ApplicationSetup.Experiment.ExperimentName + "_" + ImgNumberLocal.ToString().PadLeft(6, '0');
-                        FolderPath = ExperimentName + "\\" + ImagePropertiesArray.ApplicationSetup.Experiment.ExperimentName + "\\";
+                        Path = RootPath + "\\" + ImagePropertiesArray.ApplicationSetup.Experiment.ExperimentName + "\\" + ImagePropertiesArray.ApplicationSetup.Experiment.ExperimentName + "_" + ImgNumberLocal.ToString().PadLeft(6, '0');
+                        FolderPath = RootPath + "\\" + ImagePropertiesArray.ApplicationSetup.Experiment.ExperimentName + "\\";
                     }
                     else
                     {
-                        Path = ExperimentName + "\\" + ImagePropertiesArray.ApplicationSetup.Experiment.ExperimentName + "\\" + ImgName + "\\" + ImgName + "_" + ImgNumberLocal.ToString().PadLeft(6, '0');
-                        FolderPath = ExperimentName + "\\" + ImagePropertiesArray.ApplicationSetup.Experiment.ExperimentName + "\\" + ImgName + "\\";
+                        Path = RootPath + "\\" + ImagePropertiesArray.ApplicationSetup.Experiment.ExperimentName + "\\" + ImgName + "\\" + ImgName + "_" + ImgNumberLocal.ToString().PadLeft(6, '0');
+                        FolderPath = RootPath + "\\" + ImagePropertiesArray.ApplicationSetup.Experiment.ExperimentName + "\\" + ImgName + "\\";
                     }
                     break;
             }
             Path = Path.Replace('\\', System.IO.Path.DirectorySeparatorChar);
             FolderPath = FolderPath.Replace('\\', System.IO.Path.DirectorySeparatorChar);
-            LastFolder = ExperimentName;
+            LastFolder = RootPath;
             LastPath = Path;
             SeldeTia.Util.DirectoryTools.CheckIfFolderExists(FolderPath, true);
             CurrentPath = Path;
@@ -1659,7 +1656,7 @@ namespace MiteRex.HighLevelDeviceControl
         private void Camera_ImageCapturedEvent1(object sender, IInputArray img)
         {
             
-            CurrentStatus = "Adjusting Exposure Frame".ToString();
+            CurrentStatus = "Adjusting Exposure Frame";
             ExperimentUpdateInvoke();
         }
 
@@ -1693,21 +1690,21 @@ namespace MiteRex.HighLevelDeviceControl
             else
             {
                 //Montage takes prescendence for autoexposure conmpenssation
-                MiteRex.Properties.StitchingParameters ImageCredentialsMont = ImagePropertiesArray.ApplicationSetup.Experiment.StitchingParameters[XYPositionIndex];
+                MiteRex.Properties.StitchingParameters stitchingParameters = ImagePropertiesArray.ApplicationSetup.Experiment.StitchingParameters[XYPositionIndex];
 
-                double ChangedExposureTime = ImageCredentialsMont.ExposureCompensation * 1000000;
+                double ChangedExposureTime = stitchingParameters.ExposureCompensation * 1000000;
                 double SetExposureTime = CameraParameters.CameraExposureTime * 1000000;
                 double FinalExposureTime = ChangedExposureTime + SetExposureTime;
 
                 ImageCredentials.Exposure = (int)FinalExposureTime;
-                ImageCredentials.Gain = CameraParameters.CameraGain + ImageCredentialsMont.GainCompensation;
+                ImageCredentials.Gain = CameraParameters.CameraGain + stitchingParameters.GainCompensation;
                 if (experimentDeviceProperties.OptoFocus != null)
                 {
                     if (experimentDeviceProperties.OptoFocus.Properties != null)
                     {
                         if (experimentDeviceProperties.OptoFocus.Properties.isConnected)
                         {
-                            experimentDeviceProperties.OptoFocus.Move(ImagePropertiesArray.ImageProps[ImageNumberPosition].FocusValue + ImageCredentialsMont.FocusCompensation);
+                            experimentDeviceProperties.OptoFocus.Move(ImagePropertiesArray.ImageProps[ImageNumberPosition].FocusValue + stitchingParameters.FocusCompensation);
                         }
                     }
                 }
@@ -1779,12 +1776,12 @@ namespace MiteRex.HighLevelDeviceControl
             ExperimentUpdateInvoke();
            if(ImagePropertiesArray.ApplicationSetup.Experiment.XYSettleTime > 0)
             {
-                System.Timers.Timer ExperimentTimeoutTimer = new System.Timers.Timer();
-                ExperimentTimeoutTimer.Interval = ImagePropertiesArray.ApplicationSetup.Experiment.XYSettleTime;
-                ExperimentTimeoutTimer.AutoReset = false;
-                ExperimentTimeoutTimer.Elapsed += XYSettleTimer_Elapsed;
-                ExperimentTimeoutTimer.Enabled = true;
-                ExperimentTimeoutTimer.Start();
+                System.Timers.Timer XYSettleTimer = new System.Timers.Timer();
+                XYSettleTimer.Interval = ImagePropertiesArray.ApplicationSetup.Experiment.XYSettleTime;
+                XYSettleTimer.AutoReset = false;
+                XYSettleTimer.Elapsed += XYSettleTimer_Elapsed;
+                XYSettleTimer.Enabled = true;
+                XYSettleTimer.Start();
             }
             else
             {
@@ -1895,11 +1892,11 @@ namespace MiteRex.HighLevelDeviceControl
 
                         if (isPrepare == false)
                         {
-                            StepSize = (double)ImagePropertiesArray.ApplicationSetup.Experiment.ExperimentStepSize / 1000.0d;
+                            StepSize = ImagePropertiesArray.ApplicationSetup.Experiment.ExperimentStepSize / 1000.0d;
                         }
                         else
                         {
-                            StepSize = (double)ImagePropertiesArray.ApplicationSetup.Prepare.PrepareStepSize / 1000.0d;
+                            StepSize = ImagePropertiesArray.ApplicationSetup.Prepare.PrepareStepSize / 1000.0d;
                         }
 
                         LastZPosition = StepSize + LastZPosition;
@@ -1910,11 +1907,11 @@ namespace MiteRex.HighLevelDeviceControl
                 {
                     if (isPrepare == false)
                     {
-                        StepSize = (double)ImagePropertiesArray.ApplicationSetup.Experiment.ExperimentStepSize / 1000.0d;
+                        StepSize = ImagePropertiesArray.ApplicationSetup.Experiment.ExperimentStepSize / 1000.0d;
                     }
                     else
                     {
-                        StepSize = (double)ImagePropertiesArray.ApplicationSetup.Prepare.PrepareStepSize / 1000.0d;
+                        StepSize = ImagePropertiesArray.ApplicationSetup.Prepare.PrepareStepSize / 1000.0d;
                     }
 
                     LastZPosition = StepSize + LastZPosition;
@@ -1925,11 +1922,11 @@ namespace MiteRex.HighLevelDeviceControl
             {
                 if (isPrepare == false)
                 {
-                    StepSize = (double)ImagePropertiesArray.ApplicationSetup.Experiment.ExperimentStepSize / 1000.0d;
+                    StepSize = ImagePropertiesArray.ApplicationSetup.Experiment.ExperimentStepSize / 1000.0d;
                 }
                 else
                 {
-                    StepSize = (double)ImagePropertiesArray.ApplicationSetup.Prepare.PrepareStepSize / 1000.0d;
+                    StepSize = ImagePropertiesArray.ApplicationSetup.Prepare.PrepareStepSize / 1000.0d;
                 }
 
                 LastZPosition = StepSize + LastZPosition;
