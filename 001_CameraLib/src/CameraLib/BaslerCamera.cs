@@ -10,7 +10,7 @@ namespace CameraLib
         private BaslerClass BaslerClass = new BaslerClass();
         private bool InvertImage = false;
         private System.ComponentModel.BackgroundWorker bwImageHandler = new System.ComponentModel.BackgroundWorker();
-        private int F = 0;
+        private int LiveFrameCount = 0;
         private bool InternalLive = false;
         private bool inShot = false;
         private double Sharpness = 0;
@@ -209,7 +209,7 @@ namespace CameraLib
 
         private void StartLiveFrames(int Frames)
         {
-            F = Frames;
+            LiveFrameCount = Frames;
             GenericCameraProperties.isLive = true;
             InternalLive = true;
             Events.CameraStatusChangeInvoke(Enums.CameraStatus.Live);
@@ -316,7 +316,7 @@ namespace CameraLib
         private async void BwImageHandlerFrames_DoWork(object sender, System.ComponentModel.DoWorkEventArgs e)
         {
 
-            RunFrame(F);
+            RunFrame(LiveFrameCount);
 
 
 
@@ -390,7 +390,7 @@ namespace CameraLib
         {
 
             Camera.StreamGrabber.GrabStopped -= StreamGrabber_GrabStopped4;
-            RunFrame(F);
+            RunFrame(LiveFrameCount);
         }
 
 

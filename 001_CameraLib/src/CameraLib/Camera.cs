@@ -362,12 +362,12 @@ namespace CameraLib
 
             using (Tiff image = Tiff.Open(FilePath, "a"))
             {
-                double DPI = this.ImageSaveCredentials.PixelsPerMicron;
+                double PixelsPerMicron = this.ImageSaveCredentials.PixelsPerMicron;
 
                 image.SetDirectory(0);
                 image.SetField(TiffTag.RESOLUTIONUNIT, ResUnit.CENTIMETER);
-                image.SetField(TiffTag.XRESOLUTION, DPI * 10000.0);
-                image.SetField(TiffTag.YRESOLUTION, DPI * 10000.0);
+                image.SetField(TiffTag.XRESOLUTION, PixelsPerMicron * 10000.0);
+                image.SetField(TiffTag.YRESOLUTION, PixelsPerMicron * 10000.0);
                 image.CheckpointDirectory();
             }
 
@@ -381,12 +381,12 @@ namespace CameraLib
 
             using (Tiff image = Tiff.Open(FilePath, "a"))
             {
-                double DPI = this.ImageSaveCredentials.PixelsPerMicron;
+                double PixelsPerMicron = this.ImageSaveCredentials.PixelsPerMicron;
 
                 image.SetDirectory(0);
                 image.SetField(TiffTag.RESOLUTIONUNIT, ResUnit.CENTIMETER);
-                image.SetField(TiffTag.XRESOLUTION, DPI * 10000.0);
-                image.SetField(TiffTag.YRESOLUTION, DPI * 10000.0);
+                image.SetField(TiffTag.XRESOLUTION, PixelsPerMicron * 10000.0);
+                image.SetField(TiffTag.YRESOLUTION, PixelsPerMicron * 10000.0);
                 image.CheckpointDirectory();
             }
 
@@ -501,19 +501,17 @@ namespace CameraLib
         public void Write16BitTif(string FilePath, Image<Gray, UInt16> Image16)
         {
 
-            int height = Image16.Width;
-            int width = Image16.Height;
+            int width = Image16.Width;
+            int height = Image16.Height;
 
-            string file = FilePath;
-
-            using (Tiff image = Tiff.Open(file, "w"))
+            using (Tiff image = Tiff.Open(FilePath, "w"))
             {
-                image.SetField(TiffTag.IMAGEWIDTH, height);
-                image.SetField(TiffTag.IMAGELENGTH, width);
+                image.SetField(TiffTag.IMAGEWIDTH, width);
+                image.SetField(TiffTag.IMAGELENGTH, height);
                 image.SetField(TiffTag.SAMPLESPERPIXEL, 1);
                 image.SetField(TiffTag.BITSPERSAMPLE, 16);
                 image.SetField(TiffTag.ORIENTATION, Orientation.TOPLEFT);
-                image.SetField(TiffTag.ROWSPERSTRIP, width);
+                image.SetField(TiffTag.ROWSPERSTRIP, height);
                 image.SetField(TiffTag.PLANARCONFIG, PlanarConfig.CONTIG);
                 image.SetField(TiffTag.PHOTOMETRIC, Photometric.MINISBLACK);
                 image.SetField(TiffTag.COMPRESSION, Compression.NONE);
@@ -523,11 +521,11 @@ namespace CameraLib
                 image.SetField(TiffTag.YRESOLUTION, this.ImageSaveCredentials.PixelsPerMicron * 10000.0);
 
 
-                for (int i = 0; i < width; i++)
+                for (int i = 0; i < height; i++)
                 {
-                    short[] row = new short[height];
+                    short[] row = new short[width];
 
-                    for (int j = 0; j < height; j++)
+                    for (int j = 0; j < width; j++)
                         row[j] = (short)Image16.Data[i, j, 0];
 
                     byte[] buffer = new byte[row.Length * 2];

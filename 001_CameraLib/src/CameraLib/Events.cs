@@ -63,9 +63,9 @@ namespace CameraLib
 
         public event EventHandler<string> Error;
 
-        public virtual void CameraErrorInvoke(string CurrentStatus)
+        public virtual void CameraErrorInvoke(string Message)
         {
-            Error?.Invoke(this, CurrentStatus);
+            Error?.Invoke(this, Message);
         }
 
         public event EventHandler<string> ImageSavedEvent;

@@ -113,7 +113,7 @@ namespace CameraLib
                 string res = "";
                 if (ShotResolutions[(uint)a] == index)
                 {
-                    ret = (int)a;
+                    ret = a;
                 }
             }
             return ret;
@@ -179,7 +179,7 @@ namespace CameraLib
             _gain = icImagingControl1.VCDPropertyItems.Find<VCDRangeProperty>(VCDGUIDs.VCDID_Gain, VCDGUIDs.VCDElement_Value);
             GenericCameraProperties.Limits.Contrast = _contrast.Value;
             GenericCameraProperties.Limits.ExposureTime = new double[] { _exposure.RangeMin, _exposure.RangeMax };
-            GenericCameraProperties.Limits.GainMax = (double)_gain.RangeMax;
+            GenericCameraProperties.Limits.GainMax = _gain.RangeMax;
             GenericCameraProperties.Limits.GainMin = _gain.RangeMin;
         }
         private void GetModes()
@@ -205,8 +205,8 @@ namespace CameraLib
             _contrast = icImagingControl1.VCDPropertyItems.Find<VCDRangeProperty>(VCDGUIDs.VCDID_Contrast, VCDGUIDs.VCDElement_Value);
             _gain = icImagingControl1.VCDPropertyItems.Find<VCDRangeProperty>(VCDGUIDs.VCDID_Gain, VCDGUIDs.VCDElement_Value);
             GenericCameraProperties.ActualVals.Contrast = _contrast.Value;
-            GenericCameraProperties.ActualVals.ExposureTime = (double)_exposure.Value;
-            GenericCameraProperties.ActualVals.Gain = (double)_gain.Value;
+            GenericCameraProperties.ActualVals.ExposureTime = _exposure.Value;
+            GenericCameraProperties.ActualVals.Gain = _gain.Value;
             GenericCameraProperties.CurrentResolution = new int[] { icImagingControl1.ImageWidth, icImagingControl1.ImageHeight };
             GenericCameraProperties.ActualVals.ImageHeight = icImagingControl1.ImageHeight;
             GenericCameraProperties.ActualVals.ImageWidth = icImagingControl1.ImageWidth;

@@ -44,15 +44,15 @@ namespace DijLibCSharp
         private static extern int DijSDK_GetImage(IntPtr cameraHandle, ref IntPtr pImageHandle, ref IntPtr pImageData, int timeout);
 
         [DllImport("DijSDK.dll", CallingConvention = CallingConvention.Cdecl)]
-        private static extern int DijSDK_GetIntParameter(IntPtr imageHandle, IntPtr pImageHandle, ref int[] ImageDimensions, int num, int Eparam);
+        private static extern int DijSDK_GetIntParameter(IntPtr Handle, IntPtr EParamId, ref int[] pValue, int num, int query);
         [DllImport("DijSDK.dll", CallingConvention = CallingConvention.Cdecl)]
-        private static extern int DijSDK_GetIntParameter(IntPtr imageHandle, IntPtr pImageHandle, [Out] int ImageDimensions, int num, int Eparam);
+        private static extern int DijSDK_GetIntParameter(IntPtr Handle, IntPtr EParamId, [Out] int pValue, int num, int query);
 
         [DllImport("DijSDK.dll", CallingConvention = CallingConvention.Cdecl)]
-        private static extern int DijSDK_GetIntParameter(IntPtr imageHandle, IntPtr pImageHandle, [Out] int[] ImageDimensions, int num);
+        private static extern int DijSDK_GetIntParameter(IntPtr Handle, IntPtr EParamId, [Out] int[] pValue, int num);
 
         [DllImport("DijSDK.dll", CallingConvention = CallingConvention.Cdecl)]
-        private static extern int DijSDK_GetIntParameter(IntPtr imageHandle, IntPtr pImageHandle, [Out] int[] ImageDimensions, UInt32 num, UInt32 Eparam);
+        private static extern int DijSDK_GetIntParameter(IntPtr Handle, IntPtr EParamId, [Out] int[] pValue, UInt32 num, UInt32 query);
 
         [DllImport("DijSDK.dll", CallingConvention = CallingConvention.Cdecl)]
         private static extern int DijSDK_GetParameterSpec(IntPtr Handle, IntPtr EParamId, ref int DijSDK_EParamType, ref int DijSDK_EParamAccess, ref int ParamDimension, ref int DijSDK_EParamValueType, [Out] int[] pValue, ref int pValueAllocation);
@@ -67,10 +67,10 @@ namespace DijLibCSharp
         private static extern int DijSDK_ReleaseImage(IntPtr imageHandle);
 
         [DllImport("DijSDK.dll", CallingConvention = CallingConvention.Cdecl)]
-        private static extern int DijSDK_SetIntParameter(IntPtr imageHandle, IntPtr pImageHandle, UInt32 param);
+        private static extern int DijSDK_SetIntParameter(IntPtr Handle, IntPtr EParamId, UInt32 value);
 
         [DllImport("DijSDK.dll", CallingConvention = CallingConvention.Cdecl)]
-        private static extern int DijSDK_GetIntParameter(IntPtr imageHandle, IntPtr pImageHandle, ref int ImageDimensions, int num, int Eparam);
+        private static extern int DijSDK_GetIntParameter(IntPtr Handle, IntPtr EParamId, ref int pValue, int num, int query);
 
         [DllImport("DijSDK.dll", CallingConvention = CallingConvention.Cdecl)]
         private static extern int DijSDK_CloseCamera(IntPtr cameraHandle);
@@ -82,22 +82,22 @@ namespace DijLibCSharp
         private static extern int DijSDK_Exit();
 
         [DllImport("DijSDK.dll", CallingConvention = CallingConvention.Cdecl)]
-        private static extern int DijSDK_GetDoubleParameter(IntPtr imageHandle, IntPtr pImageHandle, ref double ImageDimensions, UInt32 num, UInt32 Eparam);
+        private static extern int DijSDK_GetDoubleParameter(IntPtr Handle, IntPtr EParamId, ref double pValue, UInt32 num, UInt32 query);
 
         [DllImport("DijSDK.dll", CallingConvention = CallingConvention.Cdecl)]
-        private static extern int DijSDK_GetDoubleParameter(IntPtr imageHandle, IntPtr pImageHandle, [Out] double[] ImageDimensions, UInt32 num, UInt32 Eparam);
+        private static extern int DijSDK_GetDoubleParameter(IntPtr Handle, IntPtr EParamId, [Out] double[] pValue, UInt32 num, UInt32 query);
         [DllImport("DijSDK.dll", CallingConvention = CallingConvention.Cdecl)]
-        private static extern int DijSDK_GetDoubleParameter(IntPtr imageHandle, IntPtr pImageHandle, [Out] double[] ImageDimensions, UInt32 num);
+        private static extern int DijSDK_GetDoubleParameter(IntPtr Handle, IntPtr EParamId, [Out] double[] pValue, UInt32 num);
         //DLL_EXPORT DijSDK_Error_t DIJSDK_API DijSDK_SetDoubleParameter(DijSDK_Handle_t Handle,int Id,double val);
         [DllImport("DijSDK.dll", CallingConvention = CallingConvention.Cdecl)]
-        private static extern int DijSDK_SetDoubleParameter(IntPtr imageHandle, IntPtr pImageHandle, double param);
+        private static extern int DijSDK_SetDoubleParameter(IntPtr Handle, IntPtr EParamId, double value);
 
         [DllImport("DijSDK.dll", CallingConvention = CallingConvention.Cdecl)]
-        private static extern int DijSDK_SetDoubleParameter(IntPtr imageHandle, IntPtr pImageHandle, double[] param);
+        private static extern int DijSDK_SetDoubleParameter(IntPtr Handle, IntPtr EParamId, double[] pValue);
 
         //DLL_EXPORT DijSDK_Error_t DIJSDK_API DijSDK_SetDoubleParameterArray(DijSDK_Handle_t Handle,int Id,double *val,int num);
         [DllImport("DijSDK.dll", CallingConvention = CallingConvention.Cdecl)]
-        private static extern int DijSDK_SetDoubleParameterArray(IntPtr imageHandle, IntPtr pImageHandle, double[] param, UInt32 num);
+        private static extern int DijSDK_SetDoubleParameterArray(IntPtr Handle, IntPtr EParamId, double[] pValue, UInt32 num);
         #endregion
 
         public GenericCameraProperties CameraProperties = new GenericCameraProperties();
@@ -162,7 +162,7 @@ namespace DijLibCSharp
 
             //EXPOSURE
             int currentExposure = 0;
-            response = GetSingleIntParameter(ref currentExposure, DijSDK_EParamID.ParameterIdImageCaptureExposureTimeUsec, 1, 0);
+            response = GetSingleIntParameter(ref currentExposure, DijSDK_EParamID.ParameterIdImageCaptureExposureTimeUsec, 1, (uint)ParameterType.Current);
             if (IS_EOK(response, "Get current exposure"))
             {
                 CameraProperties.ActualVals.ExposureTime = currentExposure;
@@ -170,7 +170,7 @@ namespace DijLibCSharp
 
             //CONTRAST
             double curreContrast = 0;
-            response = DijSDK_GetDoubleParameter(CameraProperties.CameraHandle, new IntPtr(0x30000206), ref curreContrast, 1, 0);
+            response = DijSDK_GetDoubleParameter(CameraProperties.CameraHandle, (IntPtr)DijSDK_EParamID.ParameterIdImageProcessingContrast, ref curreContrast, 1, (uint)ParameterType.Current);
             if (IS_EOK(response, "Get current contrast"))
             {
                 CameraProperties.ActualVals.Contrast = curreContrast;
@@ -184,7 +184,7 @@ namespace DijLibCSharp
 
             //Sharpness
             double currentSharpness = 0;
-            response = DijSDK_GetDoubleParameter(CameraProperties.CameraHandle, new IntPtr(0x30000207), ref currentSharpness, 1, 0);
+            response = DijSDK_GetDoubleParameter(CameraProperties.CameraHandle, (IntPtr)DijSDK_EParamID.ParameterIdImageProcessingSharpness, ref currentSharpness, 1, (uint)ParameterType.Current);
             if (IS_EOK(response, "Get sharpness values"))
             {
                 CameraProperties.ActualVals.Sharpness = currentSharpness;
@@ -192,7 +192,7 @@ namespace DijLibCSharp
 
             //Noise level
             int noiseLevel = 0;
-            response = DijSDK_GetIntParameter(CameraProperties.CameraHandle, new IntPtr(0x20000216), ref noiseLevel, 1, 0);
+            response = DijSDK_GetIntParameter(CameraProperties.CameraHandle, (IntPtr)DijSDK_EParamID.ParameterIdImageProcessingContNoiseFilterLevel, ref noiseLevel, 1, (int)ParameterType.Current);
             if (IS_EOK(response, "Get noise level values"))
             {
                 CameraProperties.ActualVals.NoiseReduction = noiseLevel;
@@ -300,7 +300,7 @@ namespace DijLibCSharp
             {
                 if (Fatal)
                 {
-                    if (error_t != 11 && error_t != -100005 && error_t != -1503 && error_t != -1504) //non fatal errors for cam connection are skipped
+                    if (error_t != (int)EErrorCodeList.E_PROCESSING_WARNING_SECONDARY_ERROR_ && error_t != (int)EErrorCodeList.E_SYNTHCAM_ACQUISITION_ABORTED_ && error_t != (int)EErrorCodeList.E_CAMERA_IMAGE_FIFO_ALREADY_WAITING_ && error_t != (int)EErrorCodeList.E_CAMERA_IMAGE_FIFO_ABORTED_) //non fatal errors for cam connection are skipped
                     {
                         System.Console.WriteLine("[DIJSDK]E_OK FATAL ERROR at " + Process + " :" + Enums.DijError_t_toString(error_t) + "{" + error_t.ToString() + "}");
                         events.CameraErrorInvoke(Enums.DijError_t_toString(error_t) + "{ERR CODE:" + error_t.ToString() + "}");
@@ -323,7 +323,7 @@ namespace DijLibCSharp
 
         public void SetAutoExposureOff()
         {
-            int res = SetIntParameter(DijSDK_EParamID.ParameterIdExposureControlMode, 0);
+            int res = SetIntParameter(DijSDK_EParamID.ParameterIdExposureControlMode, (uint)DijSDK_EExposureControlMode.DijSDK_EExposureControlModeManual);
             IS_EOK(res, "Auto exposure off");
             CameraProperties.ActualVals.AutoExposureOn = false;
         }
@@ -368,10 +368,10 @@ namespace DijLibCSharp
             int response = 0;
             if (Auto)
             {
-                response = SetIntParameter(DijSDK_EParamID.ParameterIdImageProcessingWhiteBalanceUpdateMode, 2);
+                response = SetIntParameter(DijSDK_EParamID.ParameterIdImageProcessingWhiteBalanceUpdateMode, (uint)DijSDK_EWhiteBalanceUpdateMode.DijSDK_WhiteBalanceUpdateModeAlways);
                 if (IS_EOK(response, "Setting white balance update mode"))
                 {
-                    response = SetIntParameter(DijSDK_EParamID.ParameterIdImageProcessingWhiteBalanceMode, 4);
+                    response = SetIntParameter(DijSDK_EParamID.ParameterIdImageProcessingWhiteBalanceMode, (uint)DijSDK_EWhiteBalanceMode.DijSDK_WhiteBalanceModeAuto);
                     if (IS_EOK(response, "Setting white balance mode"))
                     {
                         GetWhiteBalanceValues();
@@ -413,20 +413,20 @@ namespace DijLibCSharp
         {
             int response = 0;
             double[] RGBvalues = { R, G, B };
-            response = SetIntParameter(DijSDK_EParamID.ParameterIdImageProcessingWhiteBalanceUpdateMode, 2); //manual mode
+            response = SetIntParameter(DijSDK_EParamID.ParameterIdImageProcessingWhiteBalanceUpdateMode, (uint)DijSDK_EWhiteBalanceUpdateMode.DijSDK_WhiteBalanceUpdateModeAlways); //manual mode
             if (IS_EOK(response, "set white balance update mode"))
             {
-                response = SetIntParameter(DijSDK_EParamID.ParameterIdImageProcessingWhiteBalanceMode, 2);
+                response = SetIntParameter(DijSDK_EParamID.ParameterIdImageProcessingWhiteBalanceMode, (uint)DijSDK_EWhiteBalanceMode.DijSDK_WhiteBalanceModeUser);
 
                 if (IS_EOK(response, "set white balance mode"))
                 {
                     // Sets the gain components
-                    response = DijSDK_SetDoubleParameterArray(CameraProperties.CameraHandle, new IntPtr(0x30000201), RGBvalues, 3);
+                    response = DijSDK_SetDoubleParameterArray(CameraProperties.CameraHandle, (IntPtr)DijSDK_EParamID.ParameterIdImageProcessingWhiteBalance, RGBvalues, 3);
 
                     // Set back in auto once
                     if (IS_EOK(response, "set white balance value"))
                     {
-                        response = SetIntParameter(DijSDK_EParamID.ParameterIdImageProcessingWhiteBalanceUpdateMode, 1);
+                        response = SetIntParameter(DijSDK_EParamID.ParameterIdImageProcessingWhiteBalanceUpdateMode, (uint)DijSDK_EWhiteBalanceUpdateMode.DijSDK_WhiteBalanceUpdateModeOnce);
                         if (IS_EOK(response, "set update mode"))
                         {
                             GetWhiteBalanceValues();
@@ -440,7 +440,7 @@ namespace DijLibCSharp
         {
             int response = 0;
             double[] WBRGB = new double[3];
-            response = DijSDK_GetDoubleParameter(CameraProperties.CameraHandle, new IntPtr(0x30000201), WBRGB, 3, 0);
+            response = DijSDK_GetDoubleParameter(CameraProperties.CameraHandle, (IntPtr)DijSDK_EParamID.ParameterIdImageProcessingWhiteBalance, WBRGB, 3, (uint)ParameterType.Current);
             IS_EOK(response, "Get white balance values");
             CameraProperties.ActualVals.WhiteBalanceR = WBRGB[0];
             CameraProperties.ActualVals.WhiteBalanceG = WBRGB[1];
@@ -452,7 +452,7 @@ namespace DijLibCSharp
             int response = 0;
             double blackbalance = 0;
 
-            response = DijSDK_GetDoubleParameter(CameraProperties.CameraHandle, new IntPtr(0x30000214), ref blackbalance, 1, 0);
+            response = DijSDK_GetDoubleParameter(CameraProperties.CameraHandle, (IntPtr)DijSDK_EParamID.ParameterIdImageProcessingBlackBalance, ref blackbalance, 1, (uint)ParameterType.Current);
 
             CameraProperties.BlackBalance = blackbalance;
             return response;
@@ -460,15 +460,15 @@ namespace DijLibCSharp
         public int WhiteBalance(double[] ROI)
         {
             int response = 0;
-            response = DijSDK_SetDoubleParameterArray(CameraProperties.CameraHandle, new IntPtr(0x30000204), ROI, 4);
+            response = DijSDK_SetDoubleParameterArray(CameraProperties.CameraHandle, (IntPtr)DijSDK_EParamID.ParameterIdImageProcessingWhiteBalanceRoi, ROI, 4);
 
             if (IS_EOK(response, "Set white balance double parameter"))
             {
-                response = SetIntParameter(DijSDK_EParamID.ParameterIdImageProcessingWhiteBalanceMode, 3);
+                response = SetIntParameter(DijSDK_EParamID.ParameterIdImageProcessingWhiteBalanceMode, (uint)DijSDK_EWhiteBalanceMode.DijSDK_WhiteBalanceModePipette);
 
                 if (IS_EOK(response, "Set white balance double parameter"))
                 {
-                    response = SetIntParameter(DijSDK_EParamID.ParameterIdImageProcessingWhiteBalanceUpdateMode, 1); //go back to auto
+                    response = SetIntParameter(DijSDK_EParamID.ParameterIdImageProcessingWhiteBalanceUpdateMode, (uint)DijSDK_EWhiteBalanceUpdateMode.DijSDK_WhiteBalanceUpdateModeOnce); //go back to auto
                     if (IS_EOK(response, "Set  white balance update mode"))
                     {
                         //to complete this we need to capture the image then read it in the event then clear the event (adding event after acquire)
@@ -660,14 +660,13 @@ namespace DijLibCSharp
         public int SetImageMode(DijSDK_EImageFormat index)
         {
             int response = 0;
-            response = DijSDK_SetIntParameter(CameraProperties.CameraHandle, new IntPtr(536871424), (UInt32)index);
+            response = DijSDK_SetIntParameter(CameraProperties.CameraHandle, (IntPtr)DijSDK_EParamID.ParameterIdImageProcessingOutputFormat, (UInt32)index);
             return response;
         }
 
         public int ChangeAvalibleModeCamProperties(int PropMode)
         {
-            int response = SetImageMode((DijSDK_EImageFormat)PropMode);
-            return response;
+            return SetImageMode((DijSDK_EImageFormat)PropMode);
         }
 
         public int StopLiveFeed()
@@ -788,11 +787,11 @@ namespace DijLibCSharp
                 if (IS_EOK(response, "Getting image live feed"))
                 {
                     int[] dims = new int[2];
-                    IntPtr realwidth = new IntPtr(536871171);
-                    response = DijSDK_GetIntParameter(imageHandle, realwidth, dims, 2, 0);
-                    int iframe = 0;
-                    IntPtr frame = new IntPtr(536871424);
-                    response = DijSDK_GetIntParameter(CameraProperties.CameraHandle, frame, ref iframe, 1, 0);
+                    IntPtr imageSizeId = (IntPtr)DijSDK_EParamID.ParameterIdImageModeSize;
+                    response = DijSDK_GetIntParameter(imageHandle, imageSizeId, dims, 2, (uint)ParameterType.Current);
+                    int outputFormat = 0;
+                    IntPtr outputFormatId = (IntPtr)DijSDK_EParamID.ParameterIdImageProcessingOutputFormat;
+                    response = DijSDK_GetIntParameter(CameraProperties.CameraHandle, outputFormatId, ref outputFormat, 1, (int)ParameterType.Current);
 
                     if (response == 0)
                     {
@@ -804,7 +803,7 @@ namespace DijLibCSharp
                         {
                             try
                             {
-                                switch (iframe)
+                                switch (outputFormat)
                                 {
 
                                     case (int)DijSDK_EImageFormat.DijSDK_EImageFormatGrey8:
@@ -879,8 +878,7 @@ namespace DijLibCSharp
         {
             if (CameraProperties.Channel != -1 && CameraProperties.Channel <= 2) //channel set
             {
-                var hyper = image[CameraProperties.Channel].Convert<Rgb, byte>();
-                return hyper;
+                return image[CameraProperties.Channel].Convert<Rgb, byte>();
             }
             else return image;
         }
@@ -900,11 +898,11 @@ namespace DijLibCSharp
                 if (IS_EOK(response, "Getting image live feed"))
                 {
                     int[] dims = new int[2];
-                    IntPtr realwidth = new IntPtr(536871171);
-                    response = DijSDK_GetIntParameter(imageHandle, realwidth, dims, 2, 0);
-                    int iframe = 0;
-                    IntPtr frame = new IntPtr(536871424);
-                    response = DijSDK_GetIntParameter(CameraProperties.CameraHandle, frame, ref iframe, 1, 0);
+                    IntPtr imageSizeId = (IntPtr)DijSDK_EParamID.ParameterIdImageModeSize;
+                    response = DijSDK_GetIntParameter(imageHandle, imageSizeId, dims, 2, (uint)ParameterType.Current);
+                    int outputFormat = 0;
+                    IntPtr outputFormatId = (IntPtr)DijSDK_EParamID.ParameterIdImageProcessingOutputFormat;
+                    response = DijSDK_GetIntParameter(CameraProperties.CameraHandle, outputFormatId, ref outputFormat, 1, (int)ParameterType.Current);
 
                     if (response == 0)
                     {
@@ -916,7 +914,7 @@ namespace DijLibCSharp
                         {
                             try
                             {
-                                switch (iframe)
+                                switch (outputFormat)
                                 {
 
                                     case (int)DijSDK_EImageFormat.DijSDK_EImageFormatGrey8:
@@ -1009,7 +1007,7 @@ namespace DijLibCSharp
             int PValueType = 0;
             int PNumValues = 32; //Will contain the number of values pointed to by the values array (if no values pointed to value = 0)
             int[] Values = new int[PNumValues];
-            IntPtr Param = new IntPtr(536871424);
+            IntPtr Param = (IntPtr)DijSDK_EParamID.ParameterIdImageProcessingOutputFormat;
             int response = GetParameterSpec(ref PType, ref PAccess, ref PnumDim, ref PValueType, ref Values, ref PNumValues, DijSDK_EParamID.ParameterIdImageProcessingOutputFormat);
 
             List<string> Descr = new List<string>();
@@ -1053,7 +1051,7 @@ namespace DijLibCSharp
             Console.WriteLine("Getting Formats...");
             int response = 0;
             int[] NumModes = new int[1];
-            response = GetIntParameter(ref NumModes, DijSDK_EParamID.ParameterIdImageModeVirtualIndex, 1, 2);
+            response = GetIntParameter(ref NumModes, DijSDK_EParamID.ParameterIdImageModeVirtualIndex, 1, (uint)ParameterType.Maximum);
             Console.WriteLine("DijC#: Found image modes ->" + NumModes[0]);
             if (response == 0)
             {
@@ -1064,22 +1062,22 @@ namespace DijLibCSharp
                 {
                     response = SetIntParameter(DijSDK_EParamID.ParameterIdImageModeVirtualIndex, i);
                     int[] prefmodes = new int[NumModes[0]];
-                    response = GetIntParameter(ref prefmodes, DijSDK_EParamID.ParameterIdImageModePreferredAcqMode, 1, 0);
+                    response = GetIntParameter(ref prefmodes, DijSDK_EParamID.ParameterIdImageModePreferredAcqMode, 1, (uint)ParameterType.Current);
                     if (response == 0)
                     {
                         response = GetStringParameter(ref value[i], DijSDK_EParamID.ParameterIdImageModeName);
 
-                        if (prefmodes[0] == 1)
+                        if (prefmodes[0] == (int)DijSDK_EPreferredAcqMode.DijSDK_EPreferredLive)
                         {
                             LiveResolutions.Add(i, value[i] + " (Live)");
                             Console.WriteLine("Live Added [" + i + "]" + value[i] + " " + "(Live)");
                         }
-                        else if (prefmodes[0] == 4 || prefmodes[0] == 2)
+                        else if (prefmodes[0] == (int)DijSDK_EPreferredAcqMode.DijSDK_EPreferredShotOnly || prefmodes[0] == (int)DijSDK_EPreferredAcqMode.DijSDK_EPreferredShot)
                         {
                             ShotResolutions.Add(i, value[i] + " (Shot)");
                             Console.WriteLine("Shot Added [" + i + "]" + value[i] + " " + "(Shot)");
                         }
-                        else if (prefmodes[0] == 3)
+                        else if (prefmodes[0] == (int)DijSDK_EPreferredAcqMode.DijSDK_EPreferredBoth)
                         {
                             LiveResolutions.Add(i, value[i] + " (Live/Shot)");
                             ShotResolutions.Add(i, value[i] + " (Live/Shot)");
@@ -1184,14 +1182,14 @@ namespace DijLibCSharp
                         if (IS_EOK(response, "Get image", true))
                         {
                             int[] dims = new int[2];
-                            IntPtr realwidth = new IntPtr(536871171);
-                            response = DijSDK_GetIntParameter(shotImageHandle, realwidth, dims, 2, 0);
+                            IntPtr imageSizeId = (IntPtr)DijSDK_EParamID.ParameterIdImageModeSize;
+                            response = DijSDK_GetIntParameter(shotImageHandle, imageSizeId, dims, 2, (uint)ParameterType.Current);
 
                             if (IS_EOK(response, "Get image size", true))
                             {
-                                int iframe = 0;
-                                IntPtr frame = new IntPtr(536871424);
-                                response = DijSDK_GetIntParameter(CameraProperties.CameraHandle, frame, ref iframe, 1, 0);
+                                int outputFormat = 0;
+                                IntPtr outputFormatId = (IntPtr)DijSDK_EParamID.ParameterIdImageProcessingOutputFormat;
+                                response = DijSDK_GetIntParameter(CameraProperties.CameraHandle, outputFormatId, ref outputFormat, 1, (int)ParameterType.Current);
 
                                 UpdateActualValues();
                                 if (IS_EOK(response, "Getting image frame", true))
@@ -1203,7 +1201,7 @@ namespace DijLibCSharp
 
                                     try
                                     {
-                                        switch (iframe)
+                                        switch (outputFormat)
                                         {
 
                                             case (int)DijSDK_EImageFormat.DijSDK_EImageFormatGrey8:
