@@ -8,7 +8,7 @@ namespace DijLibCSharp
         Current, Minimum, Maximum
     }
 
-    // Values of ParameterIdExposureControlMode (0 is manual: SetAutoExposureOff writes 0).
+    // Values of ParameterIdExposureControlMode (0 is manual).
     public enum DijSDK_EExposureControlMode
     {
         DijSDK_EExposureControlModeManual, DijSDK_EExposureControlModeNormalAuto
