@@ -563,7 +563,7 @@ namespace CameraLib
             if (GenericCameraProperties.Connected)
             {
                 if (Percentage > 99) { Percentage = 99; }
-                float normalised_val = Remap((float)Percentage, 0, 100, (float)Camera.Parameters[Basler.Pylon.PLCamera.AutoTargetBrightness].GetMinimum(), (float)Camera.Parameters[Basler.Pylon.PLCamera.AutoTargetBrightness].GetMaximum());
+                float normalised_val = Remap(Percentage, 0, 100, (float)Camera.Parameters[Basler.Pylon.PLCamera.AutoTargetBrightness].GetMinimum(), (float)Camera.Parameters[Basler.Pylon.PLCamera.AutoTargetBrightness].GetMaximum());
 
                 Camera.Parameters[Basler.Pylon.PLCamera.ExposureAuto].TrySetValue(Basler.Pylon.PLCamera.ExposureAuto.Continuous);
                 Camera.Parameters[Basler.Pylon.PLCamera.AutoFunctionProfile].TrySetValue(Basler.Pylon.PLCamera.AutoFunctionProfile.GainMinimum);
@@ -606,7 +606,7 @@ namespace CameraLib
                 if (on)
                 {
                     if (Percentage > 99) { Percentage = 99; }
-                    float normalised_val = Remap((float)Percentage, 0, 100, (float)Camera.Parameters[Basler.Pylon.PLCamera.AutoTargetBrightness].GetMinimum(), (float)Camera.Parameters[Basler.Pylon.PLCamera.AutoTargetBrightness].GetMaximum());
+                    float normalised_val = Remap(Percentage, 0, 100, (float)Camera.Parameters[Basler.Pylon.PLCamera.AutoTargetBrightness].GetMinimum(), (float)Camera.Parameters[Basler.Pylon.PLCamera.AutoTargetBrightness].GetMaximum());
 
                     Camera.Parameters[Basler.Pylon.PLCamera.ExposureAuto].TrySetValue(Basler.Pylon.PLCamera.ExposureAuto.Continuous);
                     Camera.Parameters[Basler.Pylon.PLCamera.AutoFunctionProfile].TrySetValue(Basler.Pylon.PLCamera.AutoFunctionProfile.GainMinimum);
