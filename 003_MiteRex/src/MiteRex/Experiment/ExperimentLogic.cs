@@ -425,12 +425,12 @@ namespace MiteRex.Experiment
             ExperimentDeviceProperties.ZStage.ZInPosition += ZStage_ZInPosition;
 
 
-            decimal steps = (decimal)ExperimentDeviceProperties.ZStage.GetSteps((decimal)GetStepSize() / 1000);
+            decimal steps = ExperimentDeviceProperties.ZStage.GetSteps((decimal)GetStepSize() / 1000);
 
             //Calculates Position
             var stepSizeVal = (decimal)GetStepSize();
             SectionInformation.ZCurrentCutPositionMM = SectionInformation.ZCurrentCutPositionMM + (stepSizeVal/1000);            
-            SectionInformation.ZCurrentCutPositionSteps = SectionInformation.ZCurrentCutPositionSteps + (decimal)ExperimentDeviceProperties.ZStage.GetSteps(stepSizeVal / 1000);
+            SectionInformation.ZCurrentCutPositionSteps = SectionInformation.ZCurrentCutPositionSteps + ExperimentDeviceProperties.ZStage.GetSteps(stepSizeVal / 1000);
 
             //Starts Motion
 
@@ -1244,7 +1244,7 @@ namespace MiteRex.Experiment
                 StatusUpdate("Moving Z To Focus");
                 ExperimentDeviceProperties.ZStage.ZInPosition += ZStage_ZInFocusPosition;
                 SectionInformation.ZCurrentFocusPositionMM = SectionInformation.ZCurrentCutPositionMM + (decimal)ExperimentDeviceProperties.OpticalProperties.ZOffsets;
-                SectionInformation.ZCurrentFocusPositionSteps = SectionInformation.ZCurrentCutPositionSteps + (decimal)ExperimentDeviceProperties.ZStage.GetSteps((decimal)ExperimentDeviceProperties.OpticalProperties.ZOffsets);
+                SectionInformation.ZCurrentFocusPositionSteps = SectionInformation.ZCurrentCutPositionSteps + ExperimentDeviceProperties.ZStage.GetSteps((decimal)ExperimentDeviceProperties.OpticalProperties.ZOffsets);
                 ExecuteFunction(() => ExperimentDeviceProperties.ZStage.Move((int)SectionInformation.ZCurrentFocusPositionSteps, isAbsolute: true, IgnoreHeightError: false, IgnoreInPosition: ExperimentDeviceProperties.Misc.FastZ));//Fast Z Wait Changed to silent
 
             }
@@ -1431,7 +1431,7 @@ namespace MiteRex.Experiment
                 TimeoutTimer = new System.Timers.Timer();
                 TimeoutTimer.Elapsed += TimeoutTimer_Elapsed;
                 TimeoutTimer.AutoReset = false;
-                TimeoutTimer.Interval = (double)ExperimentDeviceProperties.TimeoutSettings.Timeout_ms;
+                TimeoutTimer.Interval = ExperimentDeviceProperties.TimeoutSettings.Timeout_ms;
                 TimeoutTimer.Start();
             }
             else if (ExperimentDeviceProperties.TimeoutSettings.TimeoutType == TimeoutType.None)
@@ -1445,7 +1445,7 @@ namespace MiteRex.Experiment
                 TimeoutTimer = new System.Timers.Timer();
                 TimeoutTimer.Elapsed += TimeoutTimerRetry_Elapsed;
                 TimeoutTimer.AutoReset = false;
-                TimeoutTimer.Interval = (double)ExperimentDeviceProperties.TimeoutSettings.Timeout_ms;
+                TimeoutTimer.Interval = ExperimentDeviceProperties.TimeoutSettings.Timeout_ms;
                 TimeoutTimer.Start();
             }
         }

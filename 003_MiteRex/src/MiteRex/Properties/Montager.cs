@@ -36,14 +36,14 @@ namespace MiteRex.Properties
                 for (int y = 0; y < Convert.ToDecimal(Y); y++)
                 {
                     A = new decimal[2];
-                    decimal tx = Home[0] + (space[0] * (decimal)x);
-                    decimal ty = Home[1] + (space[1] * (decimal)y);
+                    decimal tx = Home[0] + (space[0] * x);
+                    decimal ty = Home[1] + (space[1] * y);
 
                     A[0] = tx;
                     A[1] = ty;
 
 
-                    dict.Add((decimal)p, A);
+                    dict.Add(p, A);
                     Console.WriteLine("Montage position added(" + p.ToString() + "," + A[0].ToString() + "/" + A[1].ToString() + ")");
                     p++;
                     maxPosition = p;
@@ -66,14 +66,14 @@ namespace MiteRex.Properties
                 for (int y = 0; y < Convert.ToDecimal(Y); y++)
                 {
                     A = new decimal[2];
-                    decimal tx = Home[0] + (Space[0] * (decimal)x);
-                    decimal ty = Home[1] + (Space[1] * (decimal)y);
+                    decimal tx = Home[0] + (Space[0] * x);
+                    decimal ty = Home[1] + (Space[1] * y);
 
                     A[0] = tx;
                     A[1] = ty;
 
 
-                    dict.Add((decimal)p, A);
+                    dict.Add(p, A);
                     Console.WriteLine("Montage position added(" + p.ToString() + "," + A[0].ToString() + "/" + A[1].ToString() + ")");
                     p++;
                     maxPosition = p;
@@ -100,7 +100,7 @@ namespace MiteRex.Properties
             foreach (var Position in Positions)
             {
 
-                dict.Add((decimal)p, Position);
+                dict.Add(p, Position);
                 Console.WriteLine("i=  " + Position[0] + "   " + Position[1]);
                 p++;
                 maxPosition = p;
@@ -110,9 +110,9 @@ namespace MiteRex.Properties
 
         public void UpdateSequencePosition(decimal[] Position, int Index)
         {
-            if (dict.ContainsKey((decimal)Index))
+            if (dict.ContainsKey(Index))
             {
-                dict[(decimal)Index] = Position;
+                dict[Index] = Position;
             }
         }
 
