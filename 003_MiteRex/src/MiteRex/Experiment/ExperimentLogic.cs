@@ -1231,7 +1231,7 @@ namespace MiteRex.Experiment
             ImageProperties imageProperties = ImagePropertiesArray.ImageProps[SectionInformation.ImageProfileIndex];
 
             double outputs = 0.0;
-            bool test = imageProperties.camProperties.CalibratedResolutionIndex.TryGetValue(imageProperties.camProperties.ShotResolution, out outputs);
+            bool found = imageProperties.camProperties.CalibratedResolutionIndex.TryGetValue(imageProperties.camProperties.ShotResolution, out outputs);
             return outputs;
 
         }
@@ -1560,7 +1560,7 @@ namespace MiteRex.Experiment
         private string SavePathCreator()
         {
             string savePath = "";
-            string savePath2 = "";
+            string folderPath = "";
             string imgName = ImagePropertiesArray.ImageProps[SectionInformation.ImageProfileIndex].imgName;
             int sectionNumber = SectionInformation.SectionNumber;
 
@@ -1576,12 +1576,12 @@ namespace MiteRex.Experiment
                         if (ImagePropertiesArray.ImageProps.Count() == 1)
                         {
                             savePath = path + "\\" + ImagePropertiesArray.ApplicationSetup.Experiment.ExperimentName + "\\" + ImagePropertiesArray.ApplicationSetup.Experiment.ExperimentName + "_" + sectionNumber.ToString().PadLeft(6, '0');
-                            savePath2 = path + "\\" + ImagePropertiesArray.ApplicationSetup.Experiment.ExperimentName + "\\";
+                            folderPath = path + "\\" + ImagePropertiesArray.ApplicationSetup.Experiment.ExperimentName + "\\";
                         }
                         else
                         {
                             savePath = path + "\\" + ImagePropertiesArray.ApplicationSetup.Experiment.ExperimentName + "\\" + imgName + "\\" + imgName +"_"+ sectionNumber.ToString().PadLeft(6, '0');
-                            savePath2 = path + "\\" + ImagePropertiesArray.ApplicationSetup.Experiment.ExperimentName + "\\" + imgName + "\\";
+                            folderPath = path + "\\" + ImagePropertiesArray.ApplicationSetup.Experiment.ExperimentName + "\\" + imgName + "\\";
                         }
                         break;
                     case ExperimentProperties.Experiment.XYMode.Montage:
@@ -1590,12 +1590,12 @@ namespace MiteRex.Experiment
                         if (ImagePropertiesArray.ImageProps.Count() == 1)
                         {
                             savePath = path + "\\" + ImagePropertiesArray.ApplicationSetup.Experiment.ExperimentName + "\\" + ImagePropertiesArray.ApplicationSetup.Experiment.ExperimentName + "_" + sectionNumber.ToString().PadLeft(6, '0') +"\\"+ ImagePropertiesArray.ApplicationSetup.Experiment.ExperimentName + "_" + sectionNumber.ToString().PadLeft(6, '0') + "_" + subsectionNumber.ToString().PadLeft(6, '0');
-                            savePath2 = path + "\\" + ImagePropertiesArray.ApplicationSetup.Experiment.ExperimentName + "\\" + ImagePropertiesArray.ApplicationSetup.Experiment.ExperimentName + "_" + sectionNumber.ToString().PadLeft(6, '0') + "\\";
+                            folderPath = path + "\\" + ImagePropertiesArray.ApplicationSetup.Experiment.ExperimentName + "\\" + ImagePropertiesArray.ApplicationSetup.Experiment.ExperimentName + "_" + sectionNumber.ToString().PadLeft(6, '0') + "\\";
                         }
                         else
                         {
                             savePath = path + "\\" + ImagePropertiesArray.ApplicationSetup.Experiment.ExperimentName + "\\" + imgName + "\\" + imgName + "_" + sectionNumber.ToString().PadLeft(6, '0') + "\\" + imgName + "_" + sectionNumber.ToString().PadLeft(6, '0') + "_" + subsectionNumber.ToString().PadLeft(6, '0');
-                            savePath2 = path + "\\" + ImagePropertiesArray.ApplicationSetup.Experiment.ExperimentName + "\\" + imgName + "\\" + imgName + "_" + sectionNumber.ToString().PadLeft(6, '0') + "\\"; 
+                            folderPath = path + "\\" + ImagePropertiesArray.ApplicationSetup.Experiment.ExperimentName + "\\" + imgName + "\\" + imgName + "_" + sectionNumber.ToString().PadLeft(6, '0') + "\\"; 
                         }
 
                         break;
@@ -1605,24 +1605,24 @@ namespace MiteRex.Experiment
                         if (ImagePropertiesArray.ImageProps.Count() == 1)
                         {
                             savePath = path + "\\" + ImagePropertiesArray.ApplicationSetup.Experiment.ExperimentName + "\\" + ImagePropertiesArray.ApplicationSetup.Experiment.ExperimentName + "_" + sectionNumber.ToString().PadLeft(6, '0');
-                            savePath2 = path + "\\" + ImagePropertiesArray.ApplicationSetup.Experiment.ExperimentName + "\\";
+                            folderPath = path + "\\" + ImagePropertiesArray.ApplicationSetup.Experiment.ExperimentName + "\\";
                         }
                         else
                         {
                             savePath = path + "\\" + ImagePropertiesArray.ApplicationSetup.Experiment.ExperimentName + "\\" + imgName + "\\" + imgName + "_" + sectionNumber.ToString().PadLeft(6, '0');
-                            savePath2 = path + "\\" + ImagePropertiesArray.ApplicationSetup.Experiment.ExperimentName + "\\" + imgName + "\\";
+                            folderPath = path + "\\" + ImagePropertiesArray.ApplicationSetup.Experiment.ExperimentName + "\\" + imgName + "\\";
                         }
 
                         break;
                     case ExperimentProperties.Experiment.XYMode.MultiPositionMontage:
                         subsectionNumber = ExperimentDeviceProperties.XYStage.MontageSequenceProperties.position;
                         savePath = path + "\\" + ImagePropertiesArray.ApplicationSetup.Experiment.ExperimentName + "\\" + imgName + "\\" + imgName + "_" + sectionNumber.ToString().PadLeft(6, '0') + "\\" + imgName + "_" + sectionNumber.ToString().PadLeft(6, '0') + "_" + subsectionNumber.ToString().PadLeft(6, '0');
-                        savePath2 = path + "\\" + ImagePropertiesArray.ApplicationSetup.Experiment.ExperimentName + "\\" + imgName + "\\" + imgName + "_" + sectionNumber.ToString().PadLeft(6, '0') + "\\"; 
+                        folderPath = path + "\\" + ImagePropertiesArray.ApplicationSetup.Experiment.ExperimentName + "\\" + imgName + "\\" + imgName + "_" + sectionNumber.ToString().PadLeft(6, '0') + "\\"; 
                         break;
                 }
                 savePath = savePath.Replace('\\', System.IO.Path.DirectorySeparatorChar);
-                savePath2 = savePath2.Replace('\\', System.IO.Path.DirectorySeparatorChar);
-                SeldeTia.Util.DirectoryTools.CheckIfFolderExists(savePath2, true);
+                folderPath = folderPath.Replace('\\', System.IO.Path.DirectorySeparatorChar);
+                SeldeTia.Util.DirectoryTools.CheckIfFolderExists(folderPath, true);
             }
             catch (Exception ex)
             {
