@@ -144,6 +144,27 @@ namespace MiteRex.Tests.CameraLibTests
         }
 
         [Fact]
+        public void AGrabThatFailsGivesNoImageAndEndsTheRun()
+        {
+            var errors = new System.Collections.Concurrent.BlockingCollection<string>();
+            camera.Events.Error += (s, e) => errors.Add(e);
+            camera.Open();
+            var device = (Basler.Pylon.Camera)typeof(BaslerCamera).GetField("Camera", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(camera);
+            device.Close();
+            camera.GetShot();
+            Recorder.Next(errors);
+            camera.AutoExposeWrap(4);
+            Recorder.Next(errors);
+            Assert.False(rec.Images.TryTake(out _, 300));
+            Assert.True(Wait.For(() => !camera.GenericCameraProperties.isLive, 1000));
+
+            device.Open();
+            camera.StartLiveFeed(1);
+            Assert.Equal(800, rec.NextImage(camera).Width);
+            Assert.False(rec.AEComplete.TryTake(out _, 300));
+        }
+
+        [Fact]
         public void AutoExposureReachesTheTargetBrightness()
         {
             camera.Open();

@@ -380,11 +380,14 @@ namespace CameraLib
             }
             catch (Exception e)
             {
+                AEInvoked = false;
                 Events.CameraStatusChangeInvoke(Enums.CameraStatus.Still);
                 Events.CameraErrorInvoke("Error taking image: " + e.ToString());
                 System.Console.WriteLine("Error taking image :" + e.ToString());
 
             }
+            if (GenericCameraProperties.isLive) // not aborted already: an abort stopped it, and a shot may be grabbing now
+                AbortLiveFeed();
         }
         private void StreamGrabber_GrabStopped4(object sender, Basler.Pylon.GrabStopEventArgs e) // Unused
         {
@@ -397,7 +400,7 @@ namespace CameraLib
         private void BwImageHandlerShot_DoWork(object sender, System.ComponentModel.DoWorkEventArgs e)
         {
             Emgu.CV.Image<Emgu.CV.Structure.Gray, byte> img = GetImage();
-            if (img != new Emgu.CV.Image<Emgu.CV.Structure.Gray, byte>(0, 0))
+            if (img.Width != 0)
             {
                 Events.CameraImageEventInvoke(img.Copy(), 0, InvertImage);
             }
