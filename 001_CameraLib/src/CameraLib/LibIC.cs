@@ -317,9 +317,9 @@ namespace CameraLib
             icImagingControl1.VideoFormat = ShotResolutions[(uint)GenericCameraProperties.SelectedShotMode];
             icImagingControl1.LiveStart();
             var Frame = snapSink.SnapSingle(TimeSpan.FromSeconds(10));
-            var bmp = FrameExtensions.CreateBitmapCopy(Frame);                     
-            var ret = bmp.ToImage<Bgr, byte>();
-            Events.CameraImageEventInvoke(ret.Convert<Rgb, byte>(), 0, false);
+            using (var bmp = FrameExtensions.CreateBitmapCopy(Frame))
+            using (var ret = bmp.ToImage<Bgr, byte>())
+                Events.CameraImageEventInvoke(ret.Convert<Rgb, byte>(), 0, false);
             icImagingControl1.LiveStop();
             icImagingControl1.Sink = oldsink;
             Events.CameraStatusChangeInvoke(Enums.CameraStatus.Still);
@@ -335,9 +335,9 @@ namespace CameraLib
             icImagingControl1.VideoFormat = LiveResolutions[(uint)GenericCameraProperties.SelectedLiveMode];
             icImagingControl1.LiveStart();
             var Frame = snapSink.SnapSequence(Frames, TimeSpan.FromSeconds(10));
-            var bmp = FrameExtensions.CreateBitmapCopy(Frame[Frames-1]);
-            var ret = bmp.ToImage<Bgr, byte>();
-            Events.CameraImageEventInvoke(ret.Convert<Rgb, byte>(), 0, false);
+            using (var bmp = FrameExtensions.CreateBitmapCopy(Frame[Frames-1]))
+            using (var ret = bmp.ToImage<Bgr, byte>())
+                Events.CameraImageEventInvoke(ret.Convert<Rgb, byte>(), 0, false);
             icImagingControl1.LiveStop();
             icImagingControl1.Sink = oldsink;
             Events.CameraStatusChangeInvoke(Enums.CameraStatus.Still);

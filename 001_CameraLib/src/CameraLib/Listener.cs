@@ -16,8 +16,9 @@ namespace CameraLib
         public void FrameReceived(IFrame frame)
         {
             using (var bmp = FrameExtensions.CreateBitmapCopy(frame))
+            using (var img = bmp.ToImage<Bgr, byte>())
             {
-                ICCamera?.Events.CameraImageEventInvoke(bmp.ToImage<Bgr, byte>().Convert<Rgb, byte>(), 0, false);
+                ICCamera?.Events.CameraImageEventInvoke(img.Convert<Rgb, byte>(), 0, false);
             }
             FrameRecieved?.Invoke(this, true);
         }
