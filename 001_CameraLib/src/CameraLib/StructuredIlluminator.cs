@@ -193,7 +193,7 @@ namespace CameraLib
                     sinusoidalPattern.ComputePhaseMap(projectorCameraSetup, wrappedPhaseMap, shadowMask);
                     sinusoidalPattern.UnwrapPhaseMap(wrappedPhaseMap, unwrappedPhaseMap, new Size(videoCapture.Width, videoCapture.Height));
                     CvInvoke.Imshow("Pattern ", wrappedPhaseMap);
-                    CvInvoke.Imshow("Pattern ", unwrappedPhaseMap);
+                    CvInvoke.Imshow("Unwrapped Pattern ", unwrappedPhaseMap);
                     CvInvoke.WaitKey(0);
                 }
             }
