@@ -494,7 +494,7 @@ namespace DijLibCSharp
             {
                 if (CameraProperties.isLive)
                 {
-                    AbortAcquisition();
+                    StopLiveFeed();
                 }
 
                 response = DijSDK_CloseCamera(CameraProperties.CameraHandle);
@@ -556,12 +556,12 @@ namespace DijLibCSharp
                             CameraProperties.Connected = false;
                         }
                     }
-                    else if (response != 0 & CamGuid.Count() > 0 & AllowSimulation && !CameraProperties.Connected)
+                    else if (response != 0 & NumGuids > 0 & AllowSimulation && !CameraProperties.Connected)
                     {
                         //Simulator Mode
                         response = OpenCamera(CamGuid[0]);//this will set the camera handle in the object structure // open previously found camera.
                         CameraProperties.ID = CamerasFound[0].Trim();
-                        CameraProperties.Connected = true;
+                        CameraProperties.Connected = response == 0;
                     }
                     else
                     {
