@@ -1,6 +1,7 @@
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
+using System.Reflection;
 using Kitware.VTK;
 using SeldeTia.Imaging.VolumeRendering;
 using SeldeTia.Properties;
@@ -72,6 +73,20 @@ namespace MiteRex.Tests.Imaging
                 renderer.AddMeasuringTool(new[] { true, true, true }, 100, 80);
                 Assert.Equal(0.5, renderer.GetVolumeDimensions()[2]);
             }
+        }
+
+        [Fact]
+        public void TheClipperTurnedOffNoLongerClipsOnInteractionUntilCroppingIsTurnedOnAgain()
+        {
+            var renderer = new Renderer(vtkRenderWindow.New());
+            renderer.init();
+            var widget = (vtkImplicitPlaneWidget)typeof(Renderer).GetField("planeWidget", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(renderer);
+            FieldInfo endInteraction = typeof(vtkImplicitPlaneWidget).GetField("EndInteractionEvt", BindingFlags.NonPublic | BindingFlags.Instance);
+
+            renderer.ClipperToggle(false, false);
+            Assert.Null(endInteraction.GetValue(widget));
+            renderer.ClipperToggle(true, true);
+            Assert.Single(((System.Delegate)endInteraction.GetValue(widget)).GetInvocationList());
         }
     }
 }

@@ -146,7 +146,6 @@ namespace SeldeTia.Imaging.VolumeRendering
             FileList = new List<string>();
             CurrentImageCount = 0;
             ScaleFactor = scaleFactor;
-            UpdateRender(renderingInformation.SliceSize, true, true);
             Kitware.VTK.vtkObject.GlobalWarningDisplayOff();
             if (Directory.Exists(renderingInformation.TempSaveFolder))
             {
@@ -159,6 +158,7 @@ namespace SeldeTia.Imaging.VolumeRendering
                     Console.WriteLine("Error removing files from directory: " + renderingInformation.TempSaveFolder);
                 }
             }
+            UpdateRender(renderingInformation.SliceSize, true, true);
         }
 
         public void ClipperToggle(bool Show, bool Crop)
@@ -172,6 +172,8 @@ namespace SeldeTia.Imaging.VolumeRendering
 
             if (Show == true & Crop == true)
             {
+                planeWidget.EndInteractionEvt -= this.alter; // once, however often cropping is turned on
+                planeWidget.EndInteractionEvt += this.alter;
                 planeWidget.On();
                 RenderWindow.Render();
             }
@@ -192,7 +194,7 @@ namespace SeldeTia.Imaging.VolumeRendering
                 planeWidget.Off();
                 tempVolume.GetMapper().RemoveAllClippingPlanes();
                 RenderWindow.Render();
-                planeWidget.EndInteractionEvt -= this.PlaneWidget_EndInteractionEvt;
+                planeWidget.EndInteractionEvt -= this.alter;
             }
         }
 
