@@ -17,6 +17,11 @@ namespace MiteRex.Tests.Imaging
         public sealed class Notifier : MarshalByRefObject
         {
             readonly EmailNotification notification = new EmailNotification();
+            readonly StringWriter output = new StringWriter();
+
+            public Notifier() { Console.SetOut(output); }
+
+            public string Output => output.ToString();
 
             /// <summary>Sends (in the background) and returns the size of the screen it shoots.</summary>
             public Size Email(int port, string password)
@@ -55,12 +60,13 @@ namespace MiteRex.Tests.Imaging
         }
 
         [Fact]
-        public void ARefusedSendIsDroppedAndTheNextNotificationGoesOut()
+        public void ARefusedSendIsReportedAndTheNextNotificationGoesOut()
         {
             using (var server = new Server("lab@mail.test", "secret"))
             {
                 notifier.Email(server.Port, "wrong");
                 Pictures.WaitFor(() => server.Refused == 1);
+                Pictures.WaitFor(() => notifier.Output.Contains("Error sending email"));
                 Pictures.WaitFor(() => { notifier.Email(server.Port, "secret"); return server.Received.Length == 1; });
             }
         }

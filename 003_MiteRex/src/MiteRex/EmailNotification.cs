@@ -50,8 +50,8 @@ namespace MiteRex
         {
             Bitmap printscreen = new Bitmap(Screen.PrimaryScreen.Bounds.Width, Screen.PrimaryScreen.Bounds.Height, PixelFormat.Format32bppArgb);
 
+            using (Graphics graphics = Graphics.FromImage(printscreen))
             {
-                Graphics graphics = Graphics.FromImage(printscreen);
                 graphics.CopyFromScreen(Screen.PrimaryScreen.Bounds.X, Screen.PrimaryScreen.Bounds.Y, 0, 0, Screen.PrimaryScreen.Bounds.Size, CopyPixelOperation.SourceCopy);
             }
 
@@ -68,6 +68,7 @@ namespace MiteRex
                     _EmailCredentials = emailCredentials;
                     backgroundWorker = new BackgroundWorker();
                     backgroundWorker.DoWork += BackgroundWorker_DoWork;
+                    backgroundWorker.RunWorkerCompleted += BackgroundWorker_RunWorkerCompleted;
                     backgroundWorker.RunWorkerAsync();
                 }
             }
@@ -79,8 +80,11 @@ namespace MiteRex
         }
         void AddImageToEmail(MailMessage mail)
         {
-            Stream stream = GetBitmapImageStream(GrabScreenshot());
-            mail.Attachments.Add(new Attachment(stream, "Screenshot.jpg"));
+            using (Bitmap screenshot = GrabScreenshot())
+            {
+                Stream stream = GetBitmapImageStream(screenshot);
+                mail.Attachments.Add(new Attachment(stream, "Screenshot.jpg"));
+            }
         }
         
         private static Stream GetImageStream(Image image)
@@ -127,10 +131,9 @@ namespace MiteRex
             }
 
             else
+            using (MailMessage mail = new MailMessage())
+            using (SmtpClient SmtpServer = new SmtpClient())
             {
-               
-                MailMessage mail = new MailMessage();
-                SmtpClient SmtpServer = new SmtpClient();
 
                 AddImageToEmail(mail);
                 mail.From = new MailAddress(_EmailCredentials.FromEmail);
@@ -152,6 +155,11 @@ namespace MiteRex
           private  void BackgroundWorker_DoWork(object sender, DoWorkEventArgs e)
         {
             SendEmail();
+        }
+        private void BackgroundWorker_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
+        {
+            if (e.Error != null)
+                System.Console.WriteLine("Error sending email: " + e.Error.Message);
         }
     }
 }
