@@ -20,36 +20,37 @@ public class ImageRegistration
         translation = System.Drawing.PointF.Empty;
 
         // Convert images to grayscale
-        Mat grayStationaryImage = new Mat();
-        Mat grayMovingImage = new Mat();
+        using Mat grayStationaryImage = new Mat();
+        using Mat grayMovingImage = new Mat();
 
         CvInvoke.CvtColor(stationaryImage, grayStationaryImage, ColorConversion.Bgr2Gray);
         CvInvoke.CvtColor(movingImage, grayMovingImage, ColorConversion.Bgr2Gray);
 
         // Detect keypoints using the SIFT detector
-        SIFT detector = new SIFT(nFeatures: 500, nOctaveLayers: 4, contrastThreshold: 0.04, edgeThreshold: 10.0, sigma: 1.6);
-        VectorOfKeyPoint keypointModel = new VectorOfKeyPoint();
-        VectorOfKeyPoint keypointObserved = new VectorOfKeyPoint();
-        Mat descriptorsModel = new Mat(), descriptorsObserved = new Mat();
+        using SIFT detector = new SIFT(nFeatures: 500, nOctaveLayers: 4, contrastThreshold: 0.04, edgeThreshold: 10.0, sigma: 1.6);
+        using VectorOfKeyPoint keypointModel = new VectorOfKeyPoint();
+        using VectorOfKeyPoint keypointObserved = new VectorOfKeyPoint();
+        using Mat descriptorsModel = new Mat(), descriptorsObserved = new Mat();
         detector.DetectAndCompute(grayStationaryImage, null, keypointModel, descriptorsModel, false);
         detector.DetectAndCompute(grayMovingImage, null, keypointObserved, descriptorsObserved, false);
 
         // Match using the BFMatcher
-        BFMatcher matcher = new BFMatcher(DistanceType.L2, false);
-        VectorOfVectorOfDMatch matches = new VectorOfVectorOfDMatch();
+        using BFMatcher matcher = new BFMatcher(DistanceType.L2, false);
+        using VectorOfVectorOfDMatch matches = new VectorOfVectorOfDMatch();
         matcher.Add(descriptorsModel);
         matcher.KnnMatch(descriptorsObserved, matches, 2, null, false);
 
         // Compute homography from the voted matches
-        Mat mask = new Mat(matches.Size, 1, DepthType.Cv8U, 1);
+        using Mat mask = new Mat(matches.Size, 1, DepthType.Cv8U, 1);
         mask.SetTo(new MCvScalar(255));
         Features2DToolbox.VoteForSizeAndOrientation(keypointModel, keypointObserved, matches, mask, 1.5, 20);
-        Mat homography = Features2DToolbox.GetHomographyMatrixFromMatchedFeatures(keypointModel, keypointObserved, matches, mask, 2);
+        using Mat homography = Features2DToolbox.GetHomographyMatrixFromMatchedFeatures(keypointModel, keypointObserved, matches, mask, 2);
 
         if (homography != null)
         {
             // Initialize the region to draw
-            System.Drawing.Rectangle rect = new System.Drawing.Rectangle(System.Drawing.Point.Empty, stationaryImage.GetInputArray().GetSize());
+            using InputArray stationaryArray = stationaryImage.GetInputArray();
+            System.Drawing.Rectangle rect = new System.Drawing.Rectangle(System.Drawing.Point.Empty, stationaryArray.GetSize());
             System.Drawing.PointF[] points = new System.Drawing.PointF[]
             {
                     new System.Drawing.PointF(rect.Left, rect.Bottom),
