@@ -286,7 +286,7 @@ public class WebcamManager : INotifyPropertyChanged
     {
         IsLive = false;
         IsConnected = false;
-        ConnectionStatus = $"Error: {eventArgs}";
+        ConnectionStatus = $"Error: {eventArgs.Description}";
     }
 
     private void VideoSource_NewFrame(object sender, NewFrameEventArgs eventArgs)

@@ -70,7 +70,7 @@ namespace AForge.Video.DirectShow
         {
             if (moniker != FilterInfoCollection.Webcam.MonikerString)
             {
-                VideoSourceError?.Invoke(this, new VideoSourceErrorEventArgs());
+                VideoSourceError?.Invoke(this, new VideoSourceErrorEventArgs("Failed creating device object for moniker"));
                 return;
             }
             for (int n = 0; !stop; n++)

@@ -14,5 +14,10 @@ namespace AForge.Video
         public Bitmap Frame { get; }
     }
 
-    public class VideoSourceErrorEventArgs : EventArgs { }
+    public class VideoSourceErrorEventArgs : EventArgs
+    {
+        public VideoSourceErrorEventArgs(string description) { Description = description; }
+        /// <summary>What went wrong.</summary>
+        public string Description { get; }
+    }
 }
