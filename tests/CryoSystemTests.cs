@@ -137,6 +137,16 @@ namespace MiteRex.Tests
         }
 
         [Fact]
+        public void ANewPlotModelIsAnnouncedUnderItsOwnName()
+        {
+            var window = new MainViewModel();
+            string changed = null;
+            window.PropertyChanged += (s, e) => changed = e.PropertyName;
+            window.Model = new OxyPlot.PlotModel();
+            Assert.Equal(nameof(MainViewModel.Model), changed);
+        }
+
+        [Fact]
         public void TheBuiltProgramHoldsItsMainWindowWhereItsStartupUriLeads()
         {
             // WPF resolves App.xaml's StartupUri="MainWindow.xaml" to this entry of the program's resources.

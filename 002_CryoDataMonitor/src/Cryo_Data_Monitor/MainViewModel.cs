@@ -238,7 +238,7 @@ namespace Cryo_Data_Monitor
             set
             {
                 _plotModel = value;
-                OnPropertyChanged("PlotModel");
+                OnPropertyChanged("Model");
             }
         }
         public event PropertyChangedEventHandler PropertyChanged;

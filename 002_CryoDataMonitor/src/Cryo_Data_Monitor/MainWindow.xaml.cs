@@ -104,6 +104,7 @@ namespace Cryo_Data_Monitor
                             EnableConnected(false);
                         }
                     MainViewModel.SetModel(cryoSystem);
+                    MainViewModel.SensorViewModel.OutputLogger.CollectionChanged += OutputLogger_CollectionChanged;
                 }
         }
         public void Disconnect()
@@ -130,7 +131,6 @@ namespace Cryo_Data_Monitor
         {
             
             Connect();
-            MainViewModel.SensorViewModel.OutputLogger.CollectionChanged += OutputLogger_CollectionChanged;
         }
         private void OutputLogger_CollectionChanged(object sender, NotifyCollectionChangedEventArgs e)
         {
