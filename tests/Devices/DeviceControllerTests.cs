@@ -40,5 +40,20 @@ namespace MiteRex.Tests
                 Assert.Throws<Exception>(() => controller.ChangeReadType(ControllerReadType.XY_Stage));
             }
         }
+
+        [Fact]
+        public void DisconnectFromABoardThatIsGoneSaysWhyAndClosesThePort()
+        {
+            var board = new IndigoController(Wait.Link());
+            var controller = new DeviceController();
+            string id = "";
+            Assert.Equal(0, controller.Init(ref id, board.Link));
+            board.Dispose(); // unplugged
+            string error = "";
+            Assert.Equal(1, controller.Disconnect(ref error));
+            Assert.NotEqual("", error);
+            var port = (SerialPortSpecial)typeof(DeviceController).GetField("MicroController", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(controller);
+            Assert.False(port.IsOpen);
+        }
     }
 }

@@ -130,7 +130,7 @@ namespace MiteRex.LowLevelDeviceControl
             }
             catch (Exception ex)
             {
-                ex.ToString();
+                ERROR = ex.ToString();
                 ret = 1;
             }
             return ret;

@@ -64,7 +64,9 @@ namespace MiteRex.LowLevelDeviceControl
             }
             catch (Exception ex)
             {
-                ex.ToString();
+                if (MicroControllerPort.IsOpen)
+                    MicroControllerPort.Close();
+                ERROR = ex.ToString();
                 ret = 1;
             }
             return ret;
