@@ -50,6 +50,19 @@ namespace MiteRex.Tests
         }
 
         [Fact]
+        public void ND280ZeroingAReadoutThatIsGoneIsAnError()
+        {
+            var readout = new Devices.ND280(Wait.Link());
+            var encoder = Connect(ZEncoder.ZEncoderTypes.ND280, readout.Link);
+            bool failed = false;
+            encoder.encoderError += () => failed = true;
+            readout.Dispose(); // unplugged
+            encoder.ZeroEncoder();
+            Assert.True(failed);
+            Assert.False(encoder.CheckIfConnected());
+        }
+
+        [Fact]
         public void IndigoZEncoderReadsMicrometresAndZeroes()
         {
             using (var reader = new Devices.IndigoZEncoder(Wait.Link()))

@@ -66,7 +66,7 @@ namespace MiteRex.LowLevelDeviceControl
             }
             catch
             {
-
+                throw;
             }
         }
 
