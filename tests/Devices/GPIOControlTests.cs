@@ -68,6 +68,18 @@ namespace MiteRex.Tests
         }
 
         [Fact]
+        public void IndigoGPIODisconnectFromABoardThatIsGoneIsAnError()
+        {
+            var device = new IndigoGPIO(Wait.Link());
+            var gpio = Connect(device.Link, GPIOControl.GPIOType.IndigoGPIO, out string id);
+            device.Dispose(); // unplugged
+            string error = "";
+            Assert.Equal(1, gpio.Disconnect(ref error));
+            Assert.NotEqual("", error);
+            Assert.False(gpio.GPIOPort.IsOpen);
+        }
+
+        [Fact]
         public void CoolLedPE()
         {
             using (var device = new CoolLedPE(Wait.Link()))

@@ -400,23 +400,29 @@ namespace MiteRex.HighLevelDeviceControl
                 case GPIOType.IndigoGPIO:
                     try
                     {
-                        GPIOPort.DataReceived -= DataRecieved;
                         IndigoGPIOController.Disconnect(GPIOPort);
+                        GPIOPort.DataReceived -= DataRecieved;
                         properties.isConnected = false;
                     }
-                    catch
-                    { }
+                    catch (Exception ex)
+                    {
+                        ERROR = ex.ToString();
+                        Error = 1;
+                    }
                     break;
 
                 case GPIOType.Cooled:
                     try
                     {
-                        GPIOPort.DataReceived -= DataRecieved;
                         cooLed.Disconnect(GPIOPort);
+                        GPIOPort.DataReceived -= DataRecieved;
                         properties.isConnected = false;
                     }
-                    catch
-                    { }
+                    catch (Exception ex)
+                    {
+                        ERROR = ex.ToString();
+                        Error = 1;
+                    }
 
                     break;
             }

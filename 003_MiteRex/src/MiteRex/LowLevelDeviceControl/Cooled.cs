@@ -131,8 +131,14 @@ namespace MiteRex.LowLevelDeviceControl
         {
             if (GPIOPort.IsOpen)
             {
-                WriteGPIOCommand("Bye", GPIOPort);
-                GPIOPort.Close();
+                try
+                {
+                    WriteGPIOCommand("Bye", GPIOPort);
+                }
+                finally
+                {
+                    GPIOPort.Close();
+                }
             }
         }
     }

@@ -78,8 +78,14 @@ namespace MiteRex.LowLevelDeviceControl
         {
             if (GPIOPort.IsOpen)
             {
-                WriteGPIOCommand("Bye", GPIOPort);
-                GPIOPort.Close();
+                try
+                {
+                    WriteGPIOCommand("Bye", GPIOPort);
+                }
+                finally
+                {
+                    GPIOPort.Close();
+                }
             }
         }
     }
