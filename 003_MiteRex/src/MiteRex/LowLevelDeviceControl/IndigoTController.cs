@@ -117,7 +117,7 @@ namespace MiteRex.LowLevelDeviceControl
         /// <param name="TPort"></param>
         public void AskForTemperature(SerialPortSpecial TPort)
         {
-            WriteIndigoTPortCmd("?TEMP", SerialPortSpecial);
+            WriteIndigoTPortCmd("?TEMP", TPort);
         }
     }
 }
