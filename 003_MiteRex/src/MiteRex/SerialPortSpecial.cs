@@ -71,7 +71,7 @@ namespace MiteRex
                     int waiting = BytesToRead;
                     if (waiting != untaken && waiting > 0 && dataReceived != null)
                     {
-                        dataReceived(this, null);
+                        dataReceived?.Invoke(this, null);
                         untaken = BytesToRead < waiting ? 0 : waiting;
                     }
                     else
@@ -82,6 +82,9 @@ namespace MiteRex
                 }
             }
             catch (InvalidOperationException)
+            {
+            }
+            catch (System.IO.IOException)
             {
             }
         }
