@@ -80,6 +80,37 @@ namespace MiteRex.Tests
         }
 
         [Fact]
+        public void ARunThatReachesItsLastSectionEndsWithTheStatusComplete()
+        {
+            var rig = new Rig(XYMode.Still, 1, 2);
+
+            var complete = Rig.Completion(run.ExperimentEvents);
+
+            run.StartExperiment(rig.File, rig.Devices, false, 0);
+
+            Assert.False(complete(20000));
+            Assert.Equal("Complete", statuses.Last());
+            Assert.Equal("Complete", run.SectionInformation.CurrentStatus);
+        }
+
+        [Fact]
+        public void ACameraShotThatFailsEndsTheRunWithAnError()
+        {
+            var rig = new Rig(XYMode.Still, 1, 2);
+            rig.Devices.Camera = new CameraLib.ICCamera(); // never opened: its shot throws
+            string error = null;
+            run.ExperimentEvents.ExperimentError += (s, e) => error = e;
+
+            var complete = Rig.Completion(run.ExperimentEvents);
+
+            run.StartExperiment(rig.File, rig.Devices, false, 0);
+
+            Assert.True(complete(10000));
+            Assert.True(Rig.WaitFor(() => error != null));
+            Assert.StartsWith("Error while completing Taking Image P0", error);
+        }
+
+        [Fact]
         public void MultiPositionRunShootsEachProfileAtItsOwnPosition()
         {
             var rig = new Rig(XYMode.MultiPosition, 2, 1);

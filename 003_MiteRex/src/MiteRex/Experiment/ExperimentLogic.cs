@@ -1193,7 +1193,7 @@ namespace MiteRex.Experiment
             }
             catch (Exception ex)
             {
-                Console.WriteLine("ERROR " + ex.ToString());
+                ExperimentEvents.InvokeErrorUpdate("Error while completing " + SectionInformation.CurrentStatus + " :" + ex.ToString());
             }
         }
 
@@ -1371,7 +1371,8 @@ namespace MiteRex.Experiment
                     ExperimentDeviceProperties.ZEncoder.StartEncoderFeed();
                 
                 CheckIfImageArrayInverted();
-                StatusUpdate("Aborted");
+                if (SectionInformation.SectionNumber != GetMaxSections() - 1)
+                    StatusUpdate("Aborted");
                 ExperimentEvents.InvokeCompleteUpdate(false);
                 isPaused = false;
             }
