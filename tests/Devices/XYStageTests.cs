@@ -143,9 +143,12 @@ namespace MiteRex.Tests
             Moves(() => xy.MoveNextMontagePosition());
             Assert.Equal(new decimal[] { 110, 210 }, xy.Properties.Position);
             Moves(() => xy.MoveNextMontagePosition());
-            Assert.Equal(new decimal[] { 100, 205 }, xy.Properties.Position);
+            Assert.Equal(new decimal[] { 100, 200 }, xy.Properties.Position);
             Moves(() => xy.MovePreviousMontagePosition());
-            Assert.Equal(new decimal[] { 100, 205 }, xy.Properties.Position);
+            Assert.Equal(new decimal[] { 100, 200 }, xy.Properties.Position);
+            xy.CalculateMontagePositions(new decimal[] { 100, 200 }, 1, 1, new decimal[] { 10, 5 });
+            Moves(() => xy.MoveNextMontagePosition());
+            Assert.Equal(new decimal[] { 100, 200 }, xy.Properties.Position);
 
             xy.SetStillPositon(new decimal[] { 5, 6 });
             Assert.Equal(ExperimentProperties.Experiment.XYMode.Still, xy.XyMode);
@@ -156,7 +159,7 @@ namespace MiteRex.Tests
             Moves(() => xy.SetMontagePosition(2));
             Assert.Equal(new decimal[] { 5, 6 }, xy.Properties.Position);
             Moves(() => xy.MoveNextMontagePosition());
-            Assert.Equal(new decimal[] { 3, 4 }, xy.Properties.Position);
+            Assert.Equal(new decimal[] { 1, 2 }, xy.Properties.Position);
 
             xy.STOP();
             Assert.False(xy.CheckIfConnected());

@@ -176,7 +176,7 @@ namespace MiteRex.Properties
             }
             else
             {
-                position = 1;
+                position = 0;
             }
             CurrentPos[0] = dict[position][0];
             CurrentPos[1] = dict[position][1];
@@ -185,7 +185,7 @@ namespace MiteRex.Properties
         public decimal[] PositionPrevious()
         {
             decimal[] CurrentPos = new decimal[2];
-            if (position == 1)
+            if (position == 0)
             {
             }
             else
