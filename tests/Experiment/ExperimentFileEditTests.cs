@@ -42,5 +42,33 @@ namespace MiteRex.Tests
             Assert.False(exists);
             Assert.Equal(1.25, file.RemapPixelValue(new[] { 800, 600 }, new[] { 400, 300 }, 2.5));
         }
+
+        [Fact]
+        public void APixelCalibrationForAResolutionInSpacesIsKeptUnderTheResolution()
+        {
+            var camera = new CameraLib.BaslerCamera();
+            Assert.Equal(0, camera.Open());
+            var file = new ImagePropertiesArray();
+            file.AddImageSetup(new ImageProperties { camProperties = new CameraImageProperties() });
+            string[] shot = camera.GetShotResolutions();
+
+            file.AddChangeImageDistancePerPixel(0, " " + shot[0] + " ", 2.5, camera);
+
+            Assert.Equal(shot.Concat(camera.GetLiveResolutions()).Where(r => r != null).Distinct().OrderBy(r => r), file.GetIndex(0).camProperties.CalibratedResolutionIndex.Keys.OrderBy(r => r));
+        }
+
+        [Fact]
+        public void ACopysProfileListIsItsOwn()
+        {
+            var file = new ImagePropertiesArray();
+            file.AddImageSetup(new ImageProperties { imgName = "A" });
+            file.AddImageSetup(new ImageProperties { imgName = "B" });
+
+            var copy = file.CreateCopy();
+            copy.ImageProps.Reverse();
+            copy.AddImageSetup(new ImageProperties { imgName = "C" });
+
+            Assert.Equal(new[] { "A", "B" }, file.ImageProps.Select(p => p.imgName));
+        }
     }
 }

@@ -105,7 +105,9 @@ namespace MiteRex.Properties
         public Setup ApplicationSetup = new Setup();
         public ImagePropertiesArray CreateCopy()
         {
-            return (ImagePropertiesArray)this.MemberwiseClone();
+            ImagePropertiesArray copy = (ImagePropertiesArray)this.MemberwiseClone();
+            copy.ImageProps = new List<ImageProperties>(ImageProps);
+            return copy;
         }
 
         public void CreateJSON(string SavePath)
@@ -180,7 +182,7 @@ namespace MiteRex.Properties
         {
             ImageProperties properties = GetIndex(ImagePropsIndex);
 
-            Resolution.Trim();
+            Resolution = Resolution.Trim();
 
             //Go through all shot resolutions and give same distance per pixel.
 
