@@ -39,6 +39,8 @@ namespace MiteRex.Tests.Imaging
                 index.AddImage(Path.Combine(section, "b.bmp"), "Blue");
                 Assert.Equal(Path.Combine(section, "b.bmp"), index.GetFullName(1, 0));
                 Assert.Equal("a.jpg", index.ShortImageFiles[0][0]);
+                Assert.Equal("", new CurrentImageInformation(2).GetFullName(2, 0));
+                Assert.Equal("", new CurrentImageInformation(0).GetFullName(0, 0));
             }
         }
 

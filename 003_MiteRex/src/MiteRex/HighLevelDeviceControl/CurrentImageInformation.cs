@@ -42,7 +42,7 @@ namespace MiteRex.HighLevelDeviceControl
                 if (ImageFiles[ImageIndex].Count > InnerImageIndex)
                     Result = ImageFiles[ImageIndex][InnerImageIndex];
             }
-            else
+            else if (ImageFiles.Count > 0 && ImageFiles[0].Count > 0)
                 Result = ImageFiles[0][0];
             return Result;
         }
