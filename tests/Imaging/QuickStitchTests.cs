@@ -46,6 +46,28 @@ namespace MiteRex.Tests.Imaging
         }
 
         [Fact]
+        public void ACameraErrorWhileTheStageSettlesCancelsTheCapture()
+        {
+            using (var dir = new TempFolder())
+            {
+                var rig = new Rig();
+                rig.XY.CalculateMontagePositions(new decimal[] { 100, 100 }, 2, 1, new decimal[] { 50, 50 });
+                var quick = new QuickStitch();
+                string complete = null;
+                quick.Complete += (s, e) => complete = e;
+
+                Directory.CreateDirectory(dir["shots"]);
+                quick.Init(rig.Camera, rig.XY, rig.File, dir["shots"], 2, false, false, 100, 5, 5, 1, 300);
+                rig.XY.XYinPosition += () => rig.Camera.Events.CameraErrorInvoke("Camera lost");
+
+                Pictures.WaitFor(() => complete != null, 5000);
+                Assert.Equal("Process Cancelled", complete);
+                System.Threading.Thread.Sleep(1000);
+                lock (rig.Saved) Assert.Empty(rig.Saved);
+            }
+        }
+
+        [Fact]
         public void AProfileFromCustomOffsetsPlacesTheTilesByThem()
         {
             using (var dir = new TempFolder())

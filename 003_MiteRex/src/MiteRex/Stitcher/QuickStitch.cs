@@ -183,6 +183,8 @@ namespace MiteRex.Stitcher
                 if (xYStage.MontageSequenceProperties.position < xYStage.MontageSequenceProperties.maxPosition - 1)
                 {
                     xYStage.XYinPosition += XYStage_XYinPosition;
+                    xYStage.motorError += XYStage_motorError;
+                    Camera.Events.Error += Camera_CameraErrorEvent;
                     xYStage.MoveNextMontagePosition();
                 }
                 else
@@ -257,6 +259,8 @@ namespace MiteRex.Stitcher
             Console.WriteLine("[STITCHER]IN POS");
             DetachEvents();
             xYStage.XYinPosition -= XYStage_XYinPosition;
+            xYStage.motorError += XYStage_motorError;
+            Camera.Events.Error += Camera_CameraErrorEvent;
             if (XYSettleTimems != 0)
             {
                 Timer aTimer = new Timer();
@@ -277,7 +281,11 @@ namespace MiteRex.Stitcher
 
         private void Timer_Elapsed(object sender, ElapsedEventArgs e)
         {
+            if (!isRunning) // cancelled while the stage settled
+                return;
             DetachEvents();
+            xYStage.motorError += XYStage_motorError;
+            Camera.Events.Error += Camera_CameraErrorEvent;
             Camera.Events.ImageSavedEvent += Camera_CameraImageCapturedEvent;
             Camera.ShotSaveWrap(Path.Combine(SavePath, "STITCH_TEST_" + xYStage.MontageSequenceProperties.position.ToString().PadLeft(4, '0')), SaveType.bmp);
         }
