@@ -96,10 +96,10 @@ namespace MiteRex.Stitcher
             if (indigoStitcher != null)
             {
                 Console.WriteLine("[STITCHER] Running External Thread");
-                indigoStitcher.MethodComplete += IndigoStitcher_MethodComplete;
 
                 if (DirectoryTools.CheckIfFolderExists(System.IO.Path.Combine(SaveFolder, "Montage", CurrentStitchFolder.ProfileName), true))
                 {
+                    indigoStitcher.MethodComplete += IndigoStitcher_MethodComplete;
                     indigoStitcher.ApplyStichAsIs(CurrentStitchFolder.FetchPath, System.IO.Path.Combine(SaveFolder, "Montage", CurrentStitchFolder.ProfileName, CurrentStitchFolder.ProfileName + "_" + CurrentStitchFolder.BatchNumber.ToString().PadLeft(6, '0') + ".jpg"));
                 }
             }
