@@ -54,6 +54,28 @@ namespace MiteRex.Tests.Imaging
         }
 
         [Fact]
+        public void AOneOffStitchLeavesTheRecurringStitchersFolderAndCountAlone()
+        {
+            using (var dir = new TempFolder())
+            {
+                Section(Path.Combine(dir["dataset"], "section_0"), 3, 3);
+                Section(dir["other"], 5, 3);
+                var stitching = new Stitching();
+                stitching.StartReccuringStitcher(dir["dataset"], new ImageSavingInformation { ContatinerFolderName = dir["stitched"], ImagePrefix = "S", ImgType = ImgType.jpg }, 3, false);
+                Pictures.WaitFor(() => stitching.properties.CurrentStitch == 1);
+                Section(Path.Combine(dir["dataset"], "section_1"), 4, 1);
+                Pictures.WaitFor(() => stitching.properties.CurrentStatus.StartsWith("Waiting ->1/3"));
+
+                stitching.StitchIndividualFolder(dir["other"], new ImageSavingInformation { FolderPath = dir["one"], ImagePrefix = "One", ImgType = ImgType.jpg }, 7, false);
+                Pictures.WaitFor(() => File.Exists(Path.Combine(dir["one"], "One000007.jpg")) && stitching.properties.CurrentStatus.StartsWith("Complete"));
+
+                Assert.Equal(1, stitching.properties.CurrentStitch);
+                Assert.DoesNotContain(Path.Combine(dir["dataset"], "section_1"), stitching.properties.CompletedStitches);
+                stitching.StopRecurringStitcher();
+            }
+        }
+
+        [Fact]
         public void OneFolderIsStitchedOnDemandWithoutTheRecurringStitcher()
         {
             using (var dir = new TempFolder())
@@ -66,6 +88,11 @@ namespace MiteRex.Tests.Imaging
                 Pictures.WaitFor(() => result != null);
                 Assert.Equal("Ok", result);
                 AssertPanorama(Path.Combine(dir["stitched"], "One000007.jpg"));
+
+                result = null;
+                stitching.StitchIndividualFolder(dir["missing"], new ImageSavingInformation { FolderPath = dir["stitched"], ImagePrefix = "One", ImgType = ImgType.jpg }, 9, false);
+                Pictures.WaitFor(() => result != null);
+                Assert.StartsWith("Stitch Error:", result);
 
                 // Files that are no images: the stitcher's error is the result, not the last one's Ok.
                 Directory.CreateDirectory(dir["broken"]);

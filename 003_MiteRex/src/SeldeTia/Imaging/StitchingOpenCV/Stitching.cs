@@ -45,6 +45,7 @@ namespace SeldeTia.Imaging.StitchingOpenCV
         {
             StitcherBW.DoWork += StitcherBW_DoWork;
             StitcherBW.RunWorkerCompleted += StitcherBW_RunWorkerCompleted;
+            StitchTimer.Elapsed += StitchTimer_Elapsed;
         }
 
 
@@ -116,7 +117,6 @@ namespace SeldeTia.Imaging.StitchingOpenCV
 
 
                 StitchTimer.Interval = 300;
-                StitchTimer.Elapsed += StitchTimer_Elapsed;
 
                 StitchTimer.Enabled = true;
                 StitchTimer.Start();
@@ -133,6 +133,7 @@ namespace SeldeTia.Imaging.StitchingOpenCV
         {
             
 
+            lock (StitchTimer) // ticks overlap on pool threads, and the worker completes on another
             if ((StitcherBW.IsBusy == false) && (properties.isRunning == true) && (paused == false) && (aborted == false))
             {
                 properties.isRunning = true;
@@ -225,12 +226,18 @@ namespace SeldeTia.Imaging.StitchingOpenCV
         }
         private void StitcherBW_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
+            if (e.Error != null)
+                LastStitchResult = "Stitch Error:" + e.Error.Message;
             BackgroundStitchComplete?.Invoke(LastStitchResult, EventArgs.Empty);
 
 
 
-            properties.CompletedStitches.Add(properties.CurrentWorkingDirectory);
-            properties.CurrentStitch++;
+            lock (StitchTimer)
+            if (stitchInputs.StitchFilePath == properties.CurrentWorkingDirectory && !properties.CompletedStitches.Contains(properties.CurrentWorkingDirectory)) // a one-off (StitchIndividualFolder) is no folder of the recurring run
+            {
+                properties.CompletedStitches.Add(properties.CurrentWorkingDirectory);
+                properties.CurrentStitch++;
+            }
             properties.LastStitchStatus = LastStitchResult;
             properties.CurrentStatus = "Complete -> " + LastStitchResult + "  (" + properties.SavingInformation.ImagePrefix + properties.CurrentStitch.ToString().PadLeft(6, '0') + ")";
 
