@@ -41,6 +41,7 @@ namespace MiteRex.Tests
 
                 xy.OriginSearch();
                 Assert.True(Wait.For(() => originFound == 1));
+                Assert.Equal(1, inPosition);
                 Assert.True(xy.isOriginComplete);
                 Moves(() => xy.Move(new decimal[] { 301, 400 }));
                 Assert.Equal(new double[] { 200, 150 }, motors.Motors.Select(m => m.Position));
@@ -55,6 +56,23 @@ namespace MiteRex.Tests
                 Assert.True(error);
                 Assert.False(xy.CheckIfConnected());
                 Assert.True(Wait.For(() => !motors.Engaged.Any(e => e)));
+            }
+        }
+
+        [Fact]
+        public void CoolMuscleInitAgainWhileConnectedQueriesThePositionOnce()
+        {
+            using (var motors = new Devices.CoolMuscle(Wait.Link()))
+            {
+                var xy = Connect(XYStage.XYType.CM, motors.Link);
+                string id = "";
+                // Init closes the port and opens it again: echoes of the commands sent on closing may come back in place of the motors' ID.
+                Assert.True(Wait.For(() => xy.Init(ref id, motors.Link, 1, XYStage.XYType.CM) == 0), id);
+                System.Threading.Thread.Sleep(500);
+                int before = motors.Commands.Count(c => c == "?96.1");
+                System.Threading.Thread.Sleep(2000); // one query of each motor every 500 ms
+                Assert.InRange(motors.Commands.Count(c => c == "?96.1") - before, 1, 6);
+                xy.Disconnect(ref id);
             }
         }
 

@@ -188,6 +188,7 @@ namespace MiteRex.HighLevelDeviceControl
             MotorsInverted = SwapMotors;
             btnPressed = false;
             XYControlType = XYType;
+            timerPosition.Dispose();
             timerPosition = new System.Timers.Timer();
 
             int Error = 0;
@@ -337,7 +338,6 @@ namespace MiteRex.HighLevelDeviceControl
             MovingMotor2 = false;
             XYinPosition -= new XYInPosition(XYStage_XinPosition);
             XYinPosition -= new XYInPosition(XYStage_XYinPosition);
-            XYInPositionInvoke();
             InvokeOriginComplete();
         }
 
