@@ -118,6 +118,7 @@ namespace MiteRex.Tests
                 Assert.Equal(new[] { 40, 25 }, new[] { stage.Settings["Speed.Origin"], stage.Settings["Accel.Origin"] });
                 Assert.DoesNotContain(stage.Commands, c => c.StartsWith("#PSA"));
                 MovesTo(x, 300);
+                Assert.Equal(1, originFound);
                 Assert.Equal(300, x.RealMotorPositions[0]);
                 RunsSequence(x);
 
@@ -148,6 +149,21 @@ namespace MiteRex.Tests
             Assert.DoesNotContain(40m, visited);
             Assert.Equal(10, x.Properties.Position[0]);
             Assert.Throws<Exception>(() => x.SetupSequence(new decimal[] { 20000 }, new decimal[] { 10 }, 30));
+        }
+
+        [Fact]
+        public void SaturnSimulatorVisitsEachSequencePositionOncePerRound()
+        {
+            var x = Connect(MotorTypes.SaturnMotors, "");
+            x.OriginSearch(0, 10, 30, 20);
+            var visited = new List<decimal>();
+            x.XinPosition += () => { if (visited.Count < 4) visited.Add(x.Properties.Position[0]); };
+            x.SetupSequence(new decimal[] { 10, 20 }, new decimal[] { 10, 10 }, 30);
+            x.RunSequence(Repeat: true);
+            Assert.True(Wait.For(() => visited.Count >= 4));
+            x.AbortSequence();
+            Assert.True(Wait.For(() => sequencesDone == 1));
+            Assert.Equal(new decimal[] { 10, 20, 10, 20 }, visited);
         }
     }
 }

@@ -175,7 +175,6 @@ namespace MiteRex.HighLevelDeviceControl
                             RealMotorPositions[0] = 0;
                             RealMotorPositions[1] = 0;
                             isOriginComplete = true;
-                            XStage_XinPosition();
                             Properties.Position = new decimal[2];
                             Properties.Moving = false;
                             XInPositionInvoke();
@@ -215,9 +214,9 @@ namespace MiteRex.HighLevelDeviceControl
             {
                 LineRecieved(xStagePort.ReadLineWithEvent());
             }
-            catch (Exception)
+            catch (Exception ex)
             {
-
+                XStageError("Error reading from motors: " + ex.Message);
             }
         }
 
@@ -436,6 +435,7 @@ namespace MiteRex.HighLevelDeviceControl
             }
 
             Move(NewPosition, Properties.SequenceSpeeds[CurrentSequencePosition], Properties.SequenceAcceleration, Properties.OperationTorque);
+            CurrentSequencePosition++; //iterate up to the next position
             return;
         }
 
@@ -508,6 +508,7 @@ namespace MiteRex.HighLevelDeviceControl
 
                         decimal[] CurrentPosition = new decimal[2] { Properties.SequencePositions[CurrentSequencePosition], Properties.SequencePositions[CurrentSequencePosition] };
                         Move(CurrentPosition, Properties.SequenceSpeeds[CurrentSequencePosition], Properties.SequenceAcceleration, Properties.OperationTorque);
+                        CurrentSequencePosition++; //iterate up to the next position
 
                     }
                 }
