@@ -158,6 +158,10 @@ namespace MiteRex.Tests
             Assert.Equal(0.15m, z.Properties.RealPosition);
             Moves(() => z.MoveMM(0.05m, isAbsolute: true));
             Assert.Equal(50, z.Properties.StepPosition);
+            Moves(() => z.MoveMM(-0.0004m));
+            Assert.Equal(49, z.Properties.StepPosition);
+            Moves(() => z.MoveMM(0m, isAbsolute: true));
+            Assert.Equal(0, z.Properties.StepPosition);
             Moves(() => z.Home(1));
             Assert.Equal(0m, z.Properties.RealPosition);
         }
@@ -181,6 +185,14 @@ namespace MiteRex.Tests
                 Assert.True(Wait.For(() => done, 10000));
                 Assert.Equal(0.0008m, z.ZCalibration.MMPerStep);
                 Assert.Equal(100, z.Properties.StepPosition);
+
+                // Calibrated again on the same object, against a scale that now reads 0.0005 mm per step.
+                readout.ScaleMM = () => stage.Z.Position * 0.0005;
+                encoder.TryGetMeasurement();
+                done = false;
+                z.ZCalibration.StartCalibration(new[] { 100 }, 1);
+                Assert.True(Wait.For(() => done, 10000));
+                Assert.Equal(0.0005m, z.ZCalibration.MMPerStep);
                 z.Disconnect(ref id);
                 encoder.Disconnect(ref id);
             }

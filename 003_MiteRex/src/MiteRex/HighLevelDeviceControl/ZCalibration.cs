@@ -30,6 +30,7 @@ namespace MiteRex.HighLevelDeviceControl
 
         public void StartCalibration(int[] Steps, int Iterations)
         {
+            distancesPerStep.Clear();
             for (int i = 0; i < Iterations; i++)
                 foreach (int s in Steps)
                     moves.Enqueue(s);

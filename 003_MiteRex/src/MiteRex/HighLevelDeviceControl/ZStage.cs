@@ -617,7 +617,7 @@ namespace MiteRex.HighLevelDeviceControl
             int Steps = (int)(Sizemm / (this.Properties.ZStepSize));
             if (Steps == 0)
             {
-                Steps = 1;
+                Steps = Math.Sign(Sizemm);
             }
             return Steps; //Divide mm by step size to get steps.
         }
@@ -715,10 +715,10 @@ namespace MiteRex.HighLevelDeviceControl
             string Temp = line.Split('=')[1].Trim();
             for (int i = 0; i < Temp.Length; i++)
             {
-                if (Char.IsDigit(Temp[i]))
+                if (Char.IsDigit(Temp[i]) || Temp[i] == '-')
                     PositionSteps += Temp[i];
             }
-            return Convert.ToInt32(Temp);
+            return Convert.ToInt32(PositionSteps);
         }
         /// <summary>
         /// This function deals with all responses from the Z stage
