@@ -46,6 +46,21 @@ namespace MiteRex.Tests
         }
 
         [Fact]
+        public void IndigoInitAgainWhileConnectedKeepsTheConnection()
+        {
+            using (var device = new IndigoTurret(Wait.Link()) { MoveTime = TimeSpan.FromMilliseconds(30) })
+            {
+                var turret = new TurretChanger();
+                string id = "";
+                Assert.Equal(0, turret.Init(ref id, device.Link, TurretChanger.ChangerType.INDIGO));
+                Assert.Equal(0, turret.Init(ref id, device.Link, TurretChanger.ChangerType.INDIGO));
+                Assert.True(turret.CheckIfConnected());
+                Assert.Equal(TurretChangerPositions.POS2, MoveAndWait(turret, TurretChangerPositions.POS2));
+                turret.Disconnect();
+            }
+        }
+
+        [Fact]
         public void Simulation()
         {
             var turret = new TurretChanger();

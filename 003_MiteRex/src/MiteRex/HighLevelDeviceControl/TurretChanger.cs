@@ -47,7 +47,7 @@ namespace MiteRex.HighLevelDeviceControl
 
         public int Init(ref string ID_ERROR, string COMPORT, ChangerType changerType = ChangerType.INDIGO, int StartPosition = -1)
         {
-            Properties = new TurretChangerProperties();
+            Properties = Properties ?? new TurretChangerProperties();
 
             this.changerType = changerType;
 
