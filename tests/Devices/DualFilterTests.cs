@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using Devices;
 using MiteRex.HighLevelDeviceControl;
 using Xunit;
@@ -71,6 +72,22 @@ namespace MiteRex.Tests
                 Assert.Contains("Error from filter 1", error);
                 Assert.Contains("Mechanical_Time_Out", error);
                 Assert.False(filter.CheckIfConnected());
+            }
+        }
+
+        [Fact]
+        public void ASliderConnectedAfterAFailedInitMovesToItsStartOnce()
+        {
+            using (var wheel = new FW102C(Wait.Link()))
+            using (var slider = new ElliptecSlider(Wait.Link()) { MoveTime = TimeSpan.FromMilliseconds(20) })
+            {
+                var filter = new FilterHardware();
+                string id = "";
+                Assert.NotEqual(0, filter.Init(ref id, wheel.Link, FilterType.Slider, MoveEnum.Filter2));
+                Assert.Equal(0, filter.Init(ref id, slider.Link, FilterType.Slider, MoveEnum.Filter2));
+                Assert.True(Wait.For(() => slider.Filter == 1));
+                Assert.False(Wait.For(() => slider.Commands.Count(c => c.StartsWith("0ma")) > 1, 1000));
+                filter.Disconnect(ref id);
             }
         }
 

@@ -175,6 +175,7 @@ namespace MiteRex.HighLevelDeviceControl
                         this.FilterPort.ReadTimeout = 1000;
                         this.FilterPort.WriteTimeout = 1000;
                         retVal = filterSlider.Init(ref ID_ERROR, FilterPort);
+                        filterInPosition -= OriginComplete; // once, however often Init runs
                         filterInPosition += OriginComplete;
                         if (retVal == 0)
                         {
