@@ -85,7 +85,7 @@ namespace MiteRex.HighLevelDeviceControl
                             string X_aux = data.Split('|')[2].Split(':')[1];
                             bool readParse = int.TryParse(X_aux, out X_temp);
                             string Y_aux = data.Split('|')[3].Split(':')[1];
-                            readParse = int.TryParse(Y_aux, out Y_temp);
+                            readParse &= int.TryParse(Y_aux, out Y_temp);
                             if (readParse)
                             {
                                 Properties.JoystickValues = new int[] { X_temp, Y_temp };
