@@ -76,6 +76,23 @@ namespace MiteRex.Tests.Imaging
         }
 
         [Fact]
+        public void ASliceThatCannotBeReadIsAnErrorNotAProcessedStack()
+        {
+            using (var dir = new TempFolder())
+            {
+                Directory.CreateDirectory(dir["slices"]);
+                Directory.CreateDirectory(dir["temp"]);
+                File.WriteAllText(Path.Combine(dir["slices"], "slice_0.jpg"), "not an image");
+                var renderer = new Renderer(vtkRenderWindow.New());
+                renderer.init();
+
+                renderer.NewRender(new VolumeRendering.RenderingInformation { FilePath = dir["slices"], TempSaveFolder = dir["temp"], ImageSkip = 1 }, 0.5m);
+                Pictures.WaitFor(() => renderer.Status.StartsWith("Error") || renderer.Status == "Images processed");
+                Assert.StartsWith("Error processing images", renderer.Status);
+            }
+        }
+
+        [Fact]
         public void TheClipperTurnedOffNoLongerClipsOnInteractionUntilCroppingIsTurnedOnAgain()
         {
             var renderer = new Renderer(vtkRenderWindow.New());

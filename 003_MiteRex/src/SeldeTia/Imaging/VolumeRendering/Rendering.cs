@@ -83,7 +83,9 @@ namespace SeldeTia.Imaging.VolumeRendering
 
         private void ImgprocessorWorker_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
-            if (ContinueProcess == true)
+            if (e.Error != null)
+                Status = "Error processing images: " + e.Error.Message;
+            else if (ContinueProcess == true)
             {
                 ProcessImagestoStack(resetCam, clearScene);
                 Status = "Images processed";
