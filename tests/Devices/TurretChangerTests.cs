@@ -28,6 +28,8 @@ namespace MiteRex.Tests
                 string id = "";
                 Assert.Equal(0, turret.Init(ref id, device.Link, TurretChanger.ChangerType.INDIGO));
                 Assert.Contains("LENS CHANGER", id);
+                Assert.Equal(0, turret.Init(ref id, device.Link, TurretChanger.ChangerType.INDIGO)); // again while connected: the connection is kept
+                Assert.True(turret.CheckIfConnected());
 
                 Assert.Equal(TurretChangerPositions.POS3, MoveAndWait(turret, TurretChangerPositions.POS3));
                 Assert.Equal(3, device.Position);
@@ -41,21 +43,6 @@ namespace MiteRex.Tests
                 Assert.Equal(0, turret.Init(ref id, device.Link, TurretChanger.ChangerType.INDIGO));
                 Assert.Equal(TurretChangerPositions.POS1, MoveAndWait(turret, TurretChangerPositions.POS1));
                 Assert.False(Wait.For(() => errors > 0, 1500));
-                turret.Disconnect();
-            }
-        }
-
-        [Fact]
-        public void IndigoInitAgainWhileConnectedKeepsTheConnection()
-        {
-            using (var device = new IndigoTurret(Wait.Link()) { MoveTime = TimeSpan.FromMilliseconds(30) })
-            {
-                var turret = new TurretChanger();
-                string id = "";
-                Assert.Equal(0, turret.Init(ref id, device.Link, TurretChanger.ChangerType.INDIGO));
-                Assert.Equal(0, turret.Init(ref id, device.Link, TurretChanger.ChangerType.INDIGO));
-                Assert.True(turret.CheckIfConnected());
-                Assert.Equal(TurretChangerPositions.POS2, MoveAndWait(turret, TurretChangerPositions.POS2));
                 turret.Disconnect();
             }
         }

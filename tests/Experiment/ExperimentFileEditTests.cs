@@ -41,19 +41,9 @@ namespace MiteRex.Tests
             Assert.Equal(0.0002, file.GetImageDistancePerPixel(0, "1x1", ref exists));
             Assert.False(exists);
             Assert.Equal(1.25, file.RemapPixelValue(new[] { 800, 600 }, new[] { 400, 300 }, 2.5));
-        }
 
-        [Fact]
-        public void APixelCalibrationForAResolutionInSpacesIsKeptUnderTheResolution()
-        {
-            var camera = new CameraLib.BaslerCamera();
-            Assert.Equal(0, camera.Open());
-            var file = new ImagePropertiesArray();
-            file.AddImageSetup(new ImageProperties { camProperties = new CameraImageProperties() });
-            string[] shot = camera.GetShotResolutions();
-
+            // A resolution in spaces is calibrated under its own name: no key of its own.
             file.AddChangeImageDistancePerPixel(0, " " + shot[0] + " ", 2.5, camera);
-
             Assert.Equal(shot.Concat(camera.GetLiveResolutions()).Where(r => r != null).Distinct().OrderBy(r => r), file.GetIndex(0).camProperties.CalibratedResolutionIndex.Keys.OrderBy(r => r));
         }
 
